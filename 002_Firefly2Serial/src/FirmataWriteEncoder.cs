@@ -22,12 +22,12 @@ public static class FirmataWriteEncoder
         _ => (0, 0)
     };
     /// <summary>
-    /// Encodes one value. Returns 0 when the pin is Off (mode NotSet) or the
+    /// Encodes one value. Returns 0 when the pin is Off (mode None) or the
     /// value is negative, since the sketch ignores 0.
     /// </summary>
     public static int Encode(int value, WritePinMode mode)
     {
-        if (mode == WritePinMode.NotSet || value < 0)
+        if (mode == WritePinMode.None || value < 0)
             return 0;
         var (min, max) = Range(mode);
         // The enum value selects the ten-thousands digit, so Pwm 300 clamps to 255 and encodes as
@@ -40,7 +40,7 @@ public static class FirmataWriteEncoder
     /// </summary>
     public static string? Describe(int value, WritePinMode mode, int pin)
     {
-        if (mode == WritePinMode.NotSet || value < 0)
+        if (mode == WritePinMode.None || value < 0)
             return null;
         var (min, max) = Range(mode);
         // Clamped the same way as Encode, so the echoed text matches what was actually sent.

@@ -4,19 +4,6 @@ using System.Collections.Generic;
 namespace Firefly2.Serial.Firmata2
 {
     /// <summary>
-    /// How one command ended up, for a UI that will never see the underlying
-    /// line stream.
-    /// </summary>
-    public enum CommandOutcome
-    {
-        Pending = 0,
-        Ok,
-        Warning,
-        Error,
-        Orphaned
-    }
-
-    /// <summary>
     /// One command handed to <see cref="Firmata2Session.Send"/>, correlated to
     /// the reply the board sends for it.
     ///
