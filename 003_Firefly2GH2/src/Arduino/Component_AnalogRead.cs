@@ -72,23 +72,23 @@ namespace Firefly2.GH2.Arduino
 
         protected override void AddInputs(InputAdder inputs)
         {
-            inputs.Add(new Param_Board(), Requirement.Required);
+            inputs.Add(new Param_Board(), Requirement.MustExist);
             inputs.Add(
                 new Param_Pin("ain", "a", true),
-                Requirement.RequiredList);
+                Requirement.MayBeMissing);
             inputs.AddInteger(
                     "Interval",
                     "Iv",
                     "Milliseconds between updates. 0 = update as fast as data arrives.",
                     Access.Item,
-                    Requirement.Required)
+                    Requirement.MustExist)
                 .Set(DefaultIntervalMs);
         }
 
         protected override void AddOutputs(OutputAdder outputs)
         {
             outputs.AddText("Output", "Op", "The report subscription requested for this branch.", Access.Item);
-            outputs.AddInteger("Values", "Vl", "The latest value for each pin (0-1023 on a 10-bit board; see the board's Description).", Access.List);
+            outputs.AddInteger("Values", "Vl", "The latest value for each pin (0-1023 on a 10-bit board; see the board's Description).", Access.Twig);
         }
 
         /// <summary>Sample every N ms, or report only on change of at least D.</summary>
@@ -508,9 +508,9 @@ namespace Firefly2.GH2.Arduino
         // branch's subscription; the next enable resumes it.
         private void OnActivityChanged(object? sender, ObjectEventArgs e)
         {
-            // Any activity other than Update counts as disabled: the board subscription is dropped
+            // Any activity other than Enabled counts as disabled: the board subscription is dropped
             // at once rather than waiting for a solution.
-            if (Activity != ObjectActivity.Update)
+            if (Activity != ObjectActivity.Enabled)
             {
                 _streaming = false;
                 HaltTimer();

@@ -64,12 +64,12 @@ public sealed class Component_AnalogWrite : Component
 
     protected override void AddInputs(InputAdder inputs)
     {
-        inputs.Add(new Param_Board(), Requirement.Mandatory);
-        inputs.Add(new Param_Pin("pwm", "d", true) { UserName = "Pn" }, Requirement.Recommended);
+        inputs.Add(new Param_Board(), Requirement.MustExist);
+        inputs.Add(new Param_Pin("pwm", "d", true) { UserName = "Pn" }, Requirement.MayBeMissing);
         inputs.Add(new IntegerParameter(new Nomen("Values",
             "The PWM duty value(s), 0 to the pin's maximum (255 on 8-bit boards). One value drives every pin; several pair off with the pins in order."), Access.Twig)
             { UserName = "Vl" },
-            Requirement.Recommended);
+            Requirement.MayBeMissing);
     }
 
     protected override void AddOutputs(OutputAdder outputs)
@@ -206,7 +206,7 @@ public sealed class Component_AnalogWrite : Component
             _stagingSolution = default;
             // Only a solution that ran to completion is committed; a cancelled one just drops its
             // staging.
-            if (e.Solution.Phase == SolutionPhase.Stopped) Commit();
+            if (e.Solution.Phase == SolutionPhase.Completed) Commit();
             _stagedPins.Clear();
             _stagedPairs.Clear();
         }
@@ -235,7 +235,7 @@ public sealed class Component_AnalogWrite : Component
             if (session.ConflictsFor(InstanceId).Count > 0) continue;
             if (!_stagedPairs.TryGetValue(session, out var stagedPairs) || stagedPairs.Count == 0) continue;
             // no `set` until the session is ready; RequestRetry picks it up
-            if (session.Protocol.State != SessionState.Ready)
+            if (session.Protocol.State != SessionState.Running)
             {
                 RequestRetry();
                 continue;
@@ -290,14 +290,14 @@ public sealed class Component_AnalogWrite : Component
 
     void OnActivityChanged(object sender, ObjectEventArgs e)
     {
-        if (Activity == ObjectActivity.Visit)
+        if (Activity == ObjectActivity.Enabled)
         {
             Expire();
             Document?.Solution.Start();
         }
         else
         {
-            // Any activity other than Visit releases the pins; returning to Visit expires and
+            // Any activity other than Enabled releases the pins; returning to Enabled expires and
             // re-solves to declare them again.
             RetractAll();
         }

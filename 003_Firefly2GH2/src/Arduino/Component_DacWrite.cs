@@ -61,15 +61,15 @@ public sealed class Component_DacWrite : Component
 
     protected override void AddInputs(InputAdder inputs)
     {
-        inputs.Add(new Param_Board(), Requirement.MandatoryOnce);
-        inputs.Add(new Param_Pin("dac", "dac", multiRoot: true)
+        inputs.Add(new Param_Board(), Requirement.MustExist);
+        inputs.Add(new Param_Pin("dac", "dac", multiSelect: true)
         {
             UserName = "Dc",
-        }, Requirement.AllAreMandatory);
+        }, Requirement.MayBeMissing);
         inputs.Add(new IntegerParameter(new Nomen("Values",
             "The DAC value(s), 0 to the DAC's maximum (4095 on a 12-bit DAC). One value drives every "
-            + "DAC; several pair off with the DACs in order."), Access.List) { UserName = "Vl" },
-            Requirement.AllAreMandatory);
+            + "DAC; several pair off with the DACs in order."), Access.Twig) { UserName = "Vl" },
+            Requirement.MayBeMissing);
     }
 
     protected override void AddOutputs(OutputAdder outputs)
@@ -77,7 +77,7 @@ public sealed class Component_DacWrite : Component
         outputs.AddText("Output", "Op", "The command sent to the board for this branch.");
         outputs.AddInteger("Values", "Vl",
             "The value(s) actually applied, per DAC — same as the input unless clamped to the DAC's range.",
-            Access.List);
+            Access.Twig);
     }
 
     void RequestRetry()
@@ -172,7 +172,7 @@ public sealed class Component_DacWrite : Component
         if (adjusted is not null)
         {
             access.AddWarning("A value was adjusted.",
-                Firmata2Messages.DescribeAdjustedValues(adjusted, "DAC output"));
+                Firmata2Messages.DescribeAdjustedValues(adjusted, "DAC output", string.Empty));
         }
 
         // Without values, the DACs are still claimed and their errors reported, but nothing is
@@ -219,7 +219,7 @@ public sealed class Component_DacWrite : Component
             _stagingSolution = default;
             // Only a successful solution declares pins or sends values. After any other outcome
             // the staged data is just dropped.
-            if (e.Solution.Phase == SolutionPhase.Succeeded)
+            if (e.Solution.Phase == SolutionPhase.Completed)
                 Commit();
             _stagedPins.Clear();
             _stagedPairs.Clear();
@@ -253,7 +253,7 @@ public sealed class Component_DacWrite : Component
 
             // A board that is not ready gets another solution in about a second instead of a
             // write. The dedup entries stay untouched, so the values are sent once it is ready.
-            if (session.Protocol.State != SessionState.Ready)
+            if (session.Protocol.State != SessionState.Running)
             {
                 RequestRetry();
                 continue;

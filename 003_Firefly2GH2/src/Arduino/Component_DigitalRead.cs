@@ -486,9 +486,9 @@ namespace Firefly2.GH2.Arduino
 
         private void OnActivityChanged(object? sender, ObjectEventArgs e)
         {
-            // Any state but Update stops the sampling and frees the pins; going back to Update
+            // Any state but Enabled stops the sampling and frees the pins; going back to Enabled
             // re-solves so Process declares them again.
-            if (Activity != ObjectActivity.Update)
+            if (Activity != ObjectActivity.Enabled)
             {
                 _streaming = false;
                 HaltTimer();

@@ -160,7 +160,7 @@ public sealed class Component_DigitalWrite : Component
             _stagingSolution = default;
             // Cancelled or failed solutions clear staging without committing, so the previous
             // ownership and outputs stay in force.
-            if (e.Solution.Phase == SolutionPhase.Complete) Commit();
+            if (e.Solution.Phase == SolutionPhase.Completed) Commit();
             _stagedPins.Clear();
             _stagedPairs.Clear();
         }
@@ -187,7 +187,7 @@ public sealed class Component_DigitalWrite : Component
             if (!_stagedPairs.TryGetValue(session, out List<KeyValuePair<string, int>> pairs) || pairs.Count == 0) continue; // no values yet
             // Firmata's capability queries rebuild pin maps on open; never
             // write against a map from before that revision.
-            if (session.Protocol.State != SessionState.Open) { RequestRetry(); continue; }
+            if (session.Protocol.State != SessionState.Running) { RequestRetry(); continue; }
             string sig = string.Join(" ", pairs.Select(p => $"{p.Key}={p.Value}"));
             // Writes are skipped only when both the pair text and the session generation match the
             // last write; a new generation forces a resend of identical values.
@@ -230,13 +230,13 @@ public sealed class Component_DigitalWrite : Component
     /// </summary>
     private void OnActivityChanged(object sender, ObjectEventArgs e) {
         // Any inactive state releases pins immediately.
-        if (Activity != ObjectActivity.Ok) { RetractAll(); return; }
+        if (Activity != ObjectActivity.Enabled) { RetractAll(); return; }
         // Ownership declarations republish only when their SolutionId differs
         // from the previous solution (Expire() bypasses that); reactivating
         // with an unchanged SolutionId would otherwise leave the pin
         // permanently unowned.
         Expire();
-        Document?.Solution.Start(SolutionMode.Normal);
+        Document?.Solution.Start(SolutionMode.Default);
     }
 
     /// <summary>

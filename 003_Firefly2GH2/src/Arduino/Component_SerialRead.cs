@@ -239,9 +239,9 @@ public sealed class Component_SerialRead : Component
     /// Commits or restores in-flight drains once the solution completes.
     /// </summary>
     private void OnSolutionStopped(object sender, SolutionEventArgs e) {
-        if (_hasInFlight && e.SolutionId.Equals(_inFlightId)) {
+        if (_hasInFlight && e.Solution.Id.Equals(_inFlightId)) {
             // Only incomplete solutions restore; a completed solution consumed its batch.
-            if (e.Solution.Phase != SolutionPhase.Complete) {
+            if (e.Solution.Phase != SolutionPhase.Completed) {
                 // A missing/failed result must remain drainable and the
                 // scheduler needs to be armed for its queued tail.
                 _stream.Restore(_inFlightBatch);
@@ -287,6 +287,6 @@ public sealed class Component_SerialRead : Component
         // The undo record is added before the value changes so it captures the old mode.
         AddUndoRecord(new VerbNoun("Serial", "Mode"), new CustomValueAction(this, nameof(AllMessages), Effects.UpdateValue));
         AllMessages = allMessages;
-        Document?.Solution.Start(SolutionMode.Normal);
+        Document?.Solution.Start(SolutionMode.Default);
     }
 }

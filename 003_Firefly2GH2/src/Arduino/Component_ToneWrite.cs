@@ -62,18 +62,18 @@ namespace Firefly2.GH2.Arduino
 
         protected override void AddInputs(InputAdder inputs)
         {
-            inputs.Add(new Param_Board(), Requirement.Optional);
+            inputs.Add(new Param_Board(), Requirement.MayBeMissing);
 
-            inputs.Add(new Param_Pin("tone", "d", false) { UserName = "Pn" }, Requirement.RequiredData);
+            inputs.Add(new Param_Pin("tone", "d", false) { UserName = "Pn" }, Requirement.MayBeMissing);
 
             inputs.Add(new IntegerParameter(new Nomen("Frequency",
-                "The tone frequency in Hz (0 = silent). The audible range is roughly 20 to 20,000 Hz."), Access.Item) { UserName = "Fr" }, Requirement.RequiredData);
+                "The tone frequency in Hz (0 = silent). The audible range is roughly 20 to 20,000 Hz."), Access.Item) { UserName = "Fr" }, Requirement.MayBeMissing);
 
             inputs.Add(new IntegerParameter(new Nomen("Duration",
-                "How long to play the tone, in milliseconds. 0 or less plays until changed. With a Trigger wired, a positive Duration makes each trigger a fixed-length beep the board stops on its own."), Access.Item) { UserName = "Du" }, Requirement.RequiredData);
+                "How long to play the tone, in milliseconds. 0 or less plays until changed. With a Trigger wired, a positive Duration makes each trigger a fixed-length beep the board stops on its own."), Access.Item) { UserName = "Du" }, Requirement.MayBeMissing);
 
             inputs.Add(new BooleanParameter(new Nomen("Trigger",
-                "Optional. Plays while held (with Duration 0 or less), or fires one fixed-length beep on each press (with Duration greater than 0). Leave empty to play continuously."), Access.Item) { UserName = "Tr" }, Requirement.RequiredData);
+                "Optional. Plays while held (with Duration 0 or less), or fires one fixed-length beep on each press (with Duration greater than 0). Leave empty to play continuously."), Access.Item) { UserName = "Tr" }, Requirement.MayBeMissing);
         }
 
         protected override void AddOutputs(OutputAdder outputs)
@@ -295,7 +295,7 @@ namespace Firefly2.GH2.Arduino
 
                 // A solution that does not succeed drops its staged commands unsent, yet the
                 // trigger state below still advances.
-                if (e.Solution.Phase == SolutionPhase.Succeeded)
+                if (e.Solution.Phase == SolutionPhase.Completed)
                 {
                     Commit();
                 }
@@ -340,7 +340,7 @@ namespace Firefly2.GH2.Arduino
                     continue;
                 }
 
-                if (_stagedBeeps.TryGetValue(session, out var pendingBeeps) && pendingBeeps.Count > 0 && session.Protocol.State == SessionState.Go)
+                if (_stagedBeeps.TryGetValue(session, out var pendingBeeps) && pendingBeeps.Count > 0 && session.Protocol.State == SessionState.Running)
                 {
                     foreach (var beep in pendingBeeps)
                     {
@@ -362,7 +362,7 @@ namespace Firefly2.GH2.Arduino
                 // Values staged while the session is not ready are not sent now. _lastPairs is
                 // left alone, so a retry one second later sends the line once the session is
                 // ready.
-                if (session.Protocol.State != SessionState.Go)
+                if (session.Protocol.State != SessionState.Running)
                 {
                     RequestRetry();
                     continue;
@@ -417,10 +417,10 @@ namespace Firefly2.GH2.Arduino
         {
             if (Activity == ObjectActivity.Enabled)
             {
-                // Expiring and starting a silent solve makes the component restage and redeclare
+                // Expiring and starting a solve makes the component restage and redeclare
                 // its pins as soon as it is enabled again.
                 Expire();
-                Document?.Solution.Start(SolutionMode.Silent);
+                Document?.Solution.Start(SolutionMode.Default);
             }
             else
             {

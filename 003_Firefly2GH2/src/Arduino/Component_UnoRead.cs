@@ -57,15 +57,15 @@ namespace Firefly2.GH2.Arduino
 
         protected override void AddInputs(ModularInputAdder inputs)
         {
-            inputs.RegularAdder.AddBoolean("Enable", "En", "Open the serial port and begin streaming. Set to false to stop and close the connection.", Access.Item, Requirement.Optional).Set(true);
-            inputs.RegularAdder.Add(new Param_SerialPort(), Requirement.Optional);
-            var baud = inputs.AddHiddenInteger("Baud", "Bd", "The baud rate in bits per second. Must match the Firefly Firmata (default 115200).", "Serial", Swatch.Yellow4, Access.Item, Requirement.Optional).Set(DefaultBaud);
+            inputs.RegularAdder.AddBoolean("Enable", "En", "Open the serial port and begin streaming. Set to false to stop and close the connection.", Access.Item, Requirement.MayBeMissing).Set(true);
+            inputs.RegularAdder.Add(new Param_SerialPort(), Requirement.MayBeMissing);
+            var baud = inputs.AddHiddenInteger("Baud", "Bd", "The baud rate in bits per second. Must match the Firefly Firmata (default 115200).", "Serial", Swatch.Yellow4, Access.Item, Requirement.MayBeMissing).Set(DefaultBaud);
             foreach (int rate in new[] { 9600, 19200, 38400, 57600, DefaultBaud, 230400, 250000, 1000000 })
             {
                 baud.Presets.Add(rate.ToString(), $"{rate} bits per second.", rate);
             }
 
-            var interval = inputs.AddInteger("Interval", "Iv", "Milliseconds between updates. 0 = update as fast as data arrives.", "Serial", Swatch.Yellow6, Access.Item, Requirement.Optional).Set(DefaultIntervalMs);
+            var interval = inputs.AddInteger("Interval", "Iv", "Milliseconds between updates. 0 = update as fast as data arrives.", "Serial", Swatch.Yellow6, Access.Item, Requirement.MayBeMissing).Set(DefaultIntervalMs);
             interval.Presets.Add("As fast as possible", "Update whenever new data arrives (floored to a UI-safe rate).", 0);
             foreach (int rate in new[] { 10, 20, DefaultIntervalMs, 50, 100, 200, 500, 1000, 2000, 5000 })
             {

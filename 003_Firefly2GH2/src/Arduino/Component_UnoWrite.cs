@@ -16,7 +16,7 @@ namespace Firefly2.GH2.Arduino
     /// When the Port changes, the old connection is closed and a new one is opened;
     /// when the Baud input changes, the open connection switches to the new rate.
     /// </summary>
-    [Id("7c4bb0e2-9d15-4dcb-8a67-3fb4de6ac910")]
+    [IoId("7c4bb0e2-9d15-4dcb-8a67-3fb4de6ac910")]
     public sealed class Component_UnoWrite : ModularComponent
     {
         /// <summary>

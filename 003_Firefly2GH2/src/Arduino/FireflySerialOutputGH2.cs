@@ -265,7 +265,7 @@ public sealed class Component_ServoWrite : Component
             if (!_stagedPairs.TryGetValue(session, out var pairs) || pairs.Count == 0) continue;
 
             // A session that is not ready takes no settings; retry later.
-            if (session.Protocol.State != SessionState.Ready)
+            if (session.Protocol.State != SessionState.Running)
             {
                 RequestRetry();
                 continue;
@@ -314,10 +314,10 @@ public sealed class Component_ServoWrite : Component
     {
         // Going inactive frees the pins on the board; they are declared again on the next active
         // solve.
-        if (Activity != ObjectActivity.Active) { RetractAll(); return; }
+        if (Activity != ObjectActivity.Enabled) { RetractAll(); return; }
         // Becoming active again re-solves, so the current values are sent.
         Expire();
-        Document?.Solution.Start(SolutionMode.Normal);
+        Document?.Solution.Start(SolutionMode.Default);
     }
 
     private void RetractAll()
@@ -440,7 +440,7 @@ public sealed class Component_StepperJog : StepperComponentBase
         access.SetItem(3, shown);
     }
 
-    private protected override void HandleMotion(BoardSession session, (BoardSession session, string motor) key, StagedMotion staged)
+    private protected override void HandleMotion(BoardSession session, (BoardSession Session, string Motor) key, StagedMotion staged)
     {
         // Stop halts the motor once and holds the program where it is.
         var wasStopped = _stopped.TryGetValue(key, out bool stopped) && stopped;
@@ -448,7 +448,7 @@ public sealed class Component_StepperJog : StepperComponentBase
         {
             if (!wasStopped)
             {
-                session.StopMotor(InstanceId, key.motor);
+                session.StopMotor(InstanceId, key.Motor);
                 _stopped[key] = true;
             }
             return;
@@ -475,7 +475,7 @@ public sealed class Component_StepperJog : StepperComponentBase
                 _programs[key] = program;
                 // Jog moves are relative, so the same list arriving again is not resent; only a
                 // changed key starts a new move.
-                session.MoveMotor(InstanceId, key.motor, program.Targets[0], false);
+                session.MoveMotor(InstanceId, key.Motor, program.Targets[0], false);
                 program.Index        = 0;
                 program.EntryStarted = now;
                 return;
@@ -484,7 +484,7 @@ public sealed class Component_StepperJog : StepperComponentBase
             // current entry's pacing; a finished program stays finished
             // unless it loops.
             if (program.Finished && !staged.Loop) return;
-            session.TryGetMotor(key.motor, out _, out bool motorRunning);
+            session.TryGetMotor(key.Motor, out _, out bool motorRunning);
             // Motor state is read from the session; a finished move is noticed only when a later
             // solve runs, such as a pacing retry.
             if (motorRunning) return;   // in flight; wait for completion
@@ -501,7 +501,7 @@ public sealed class Component_StepperJog : StepperComponentBase
             }
             if (now >= nextAt)
             {
-                session.MoveMotor(InstanceId, key.motor, program.Targets[next], false);
+                session.MoveMotor(InstanceId, key.Motor, program.Targets[next], false);
                 program.Index     = next;
                 program.EntryStarted = now;
                 program.Finished  = false;
@@ -552,7 +552,7 @@ public sealed class Component_StepperWrite : StepperComponentBase
     private protected override string StopDescription =>
         "True decelerates the motor to a halt and holds it. Setting it back to false resumes toward the standing Position.";
 
-    private protected override void HandleMotion(BoardSession session, (BoardSession session, string motor) key, StagedMotion staged)
+    private protected override void HandleMotion(BoardSession session, (BoardSession Session, string Motor) key, StagedMotion staged)
     {
         // Stop halts the motor once and records the standing target; a
         // move is sent when the target changes or Stop is released.
@@ -562,7 +562,7 @@ public sealed class Component_StepperWrite : StepperComponentBase
         {
             if (!wasStopped)
             {
-                session.StopMotor(InstanceId, key.motor);
+                session.StopMotor(InstanceId, key.Motor);
                 _stopped[key] = true;
             }
             // The target is recorded while stopped, so releasing Stop moves toward the standing
@@ -576,7 +576,7 @@ public sealed class Component_StepperWrite : StepperComponentBase
         // earlier target.
         if (wasStopped || !_lastMotion.TryGetValue(key, out var seen) || seen != motionKey)
         {
-            session.MoveMotor(InstanceId, key.motor, staged.Targets[0], true);
+            session.MoveMotor(InstanceId, key.Motor, staged.Targets[0], true);
             _lastMotion[key] = motionKey;
         }
     }

@@ -13,7 +13,7 @@ namespace Firefly2.GH2.Arduino
     /// the boards currently connected in this session, and it defaults to an empty
     /// item until connected.
     /// </summary>
-    [Id("c25f81d4-0a97-4e36-bd18-73c9f04a6e52")]
+    [IoId("c25f81d4-0a97-4e36-bd18-73c9f04a6e52")]
     public sealed class Param_Board : Grasshopper2.Parameters.Standard.TextParameter
     {
         public Param_Board() : base(new("Board", "A microcontroller board running the Firefly Firmata 2 over a serial port."))

@@ -24,7 +24,7 @@ namespace Firefly2.GH2.Arduino
     /// The method is persisted with the parameter and consumers match with
     /// <see cref="Matches"/>.
     /// </summary>
-    [Id("c4e1f0a2-3b56-4d89-9a1c-7e2b64d5f083")]
+    [IoId("c4e1f0a2-3b56-4d89-9a1c-7e2b64d5f083")]
     public sealed class Param_MatchText : Grasshopper2.Parameters.Standard.TextParameter
     {
         private const string ModeKey = "FireflyMatchMode";

@@ -21,7 +21,7 @@ namespace Firefly2.GH2.Arduino
     /// ticking a pin clears the others. Picks persist with the parameter and are
     /// set as its value; integers can also be wired in.
     /// </summary>
-    [Id("7d40e9b6-3f15-48c2-a8d9-b62f01c74a3e")]
+    [IoId("7d40e9b6-3f15-48c2-a8d9-b62f01c74a3e")]
     public sealed class Param_Pin : Grasshopper2.Parameters.Standard.IntegerParameter
     {
         private const string ModeKey  = "FireflyRequiredMode";

@@ -8,7 +8,7 @@ namespace Firefly2.GH2.Arduino
     /// pseudonym: <b>Pr</b>). Its presets list the serial ports currently
     /// available on this machine; picking one enters the bare port name.
     /// </summary>
-    [Id("1b8b08a1-6ac3-4cfb-9e33-7c9dd1b21f63")]
+    [IoId("1b8b08a1-6ac3-4cfb-9e33-7c9dd1b21f63")]
     public sealed class Param_SerialPort : Grasshopper2.Parameters.Standard.TextParameter
     {
         public Param_SerialPort() : base(new("Port", "The serial port to communicate with (e.g. COM3 or /dev/cu.usbmodem1101)"))

@@ -19,6 +19,16 @@ public sealed class Param_WritePin : IntegerParameter
     private const string PinKey = "FireflyPin";
     private const string ModeKey = "FireflyPinMode";
 
+    /// <param name="pin">The Arduino pin this input writes (e.g. 13); named "Digital 13", with "~" where it supports PWM.</param>
+    /// <param name="mode">How the value is written at first.</param>
+    public Param_WritePin(int pin, WritePinMode mode)
+        : base(new Nomen($"Digital {pin}" + (UnoWritePins.SupportsPwm(pin) ? "~" : string.Empty), DescribeFor(pin)), Grasshopper2.Parameters.Access.Item)
+    {
+        UserName = $"D{pin}" + (UnoWritePins.SupportsPwm(pin) ? "~" : string.Empty);
+        CustomValues.Set(PinKey, pin);
+        CustomValues.Set(ModeKey, (int)mode);
+    }
+
     public Param_WritePin(IReader reader) : base(reader) { }
 
     /// <summary>Which pin this parameter writes; 0 when unset.</summary>

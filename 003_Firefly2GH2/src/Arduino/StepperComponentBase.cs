@@ -262,7 +262,7 @@ public abstract class StepperComponentBase : Component
             _stagingSolution = default;
             // Only a solution that completed validly reaches the board; a cancelled or failed one
             // just discards its staging.
-            if (e.Solution.Phase == SolutionPhase.Valid) Commit();
+            if (e.Solution.Phase == SolutionPhase.Completed) Commit();
             _stagedPins.Clear();
             _stagedMotions.Clear();
         }
@@ -296,7 +296,7 @@ public abstract class StepperComponentBase : Component
                 (BoardSession Session, string Motor) key = motion.Key;
                 // Retries are requested per motion rather than failing; the declaration above has
                 // still been made.
-                if (session.Protocol.State != SessionState.Connected) { RequestRetry(1000); continue; } // the board isn't open yet: ask again later
+                if (session.Protocol.State != SessionState.Running) { RequestRetry(1000); continue; } // the board isn't open yet: ask again later
                 // Zeroing first means a target given in the same solve is measured from the new
                 // zero.
                 HandleZero(session, key, motion.Value); // before the motion
@@ -348,7 +348,7 @@ public abstract class StepperComponentBase : Component
     {
         // Turning the component back on re-declares its pins through a fresh solution; any other
         // activity releases them on the board.
-        if (Activity == ObjectActivity.Functional) { Expire(); Document?.Solution.Start(SolutionMode.Default); return; }
+        if (Activity == ObjectActivity.Enabled) { Expire(); Document?.Solution.Start(SolutionMode.Default); return; }
         RetractAll();
     }
 

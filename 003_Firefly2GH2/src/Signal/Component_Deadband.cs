@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
+using Grasshopper2.Parameters;
 using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
@@ -41,13 +42,13 @@ public sealed class Component_Deadband : Component
         inputs.AddNumber(
             "Number", "Nm",
             "The incoming value to filter.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required);
+            Access.Item,
+            Requirement.MustExist);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "Threshold", "Th",
             "How far the input must move from the held value before the output follows, in the input's own units.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required)).Set(5);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(5);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
+using Grasshopper2.Parameters;
 using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
@@ -40,13 +41,13 @@ public sealed class Component_Debounce : Component
         inputs.AddInteger(
             "Number", "Nm",
             "The raw (possibly bouncing) on/off input; 0 or 1.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required);
+            Access.Item,
+            Requirement.MustExist);
         ((Parameters.Parameter<int>)inputs.AddInteger(
             "Stable", "Sb",
             "How many consecutive reads a new value must hold before the output accepts it (at least 1).",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required)).Set(3);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(3);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

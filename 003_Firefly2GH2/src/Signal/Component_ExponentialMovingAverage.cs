@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
+using Grasshopper2.Parameters;
 using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
@@ -41,13 +42,13 @@ public sealed class Component_ExponentialMovingAverage : Component
         inputs.AddNumber(
             "Number", "Nm",
             "The incoming value to smooth.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required);
+            Access.Item,
+            Requirement.MustExist);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "Factor", "Fa",
             "The weight on the running history, 0.0-1.0 (clamped just below 1.0). Higher values smooth more and converge more slowly.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required)).Set(0.9);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(0.9);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
+using Grasshopper2.Parameters;
 using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
@@ -41,18 +42,18 @@ public sealed class Component_OneEuroFilter : Component
         inputs.AddNumber(
             "Number", "Nm",
             "The incoming value to smooth.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required);
+            Access.Item,
+            Requirement.MustExist);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "Min Cutoff", "Mc",
             "The smoothing at rest; lower means smoother (per update).",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required)).Set(0.1);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(0.1);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "Beta", "Be",
             "How sharply the filter speeds up on motion; higher means less lag.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required)).Set(0.02);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(0.02);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

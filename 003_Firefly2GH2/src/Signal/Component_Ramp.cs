@@ -3,6 +3,7 @@ using Grasshopper2.Components;
 using Grasshopper2.Doc;
 using Grasshopper2.UI;
 using GrasshopperIO;
+using Grasshopper2.Parameters;
 using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
@@ -62,23 +63,23 @@ public sealed class Component_Ramp : Component
         ((Parameters.Parameter<bool>)inputs.AddBoolean(
             "Enable", "En",
             "Runs the ramp while true; pauses (holding the current value) while false, resuming where it left off.",
-            Parameters.Access.Item,
-            Parameters.Requirement.MayBeMissing)).Set(true);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(true);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "Min", "Mn",
             "The value at the start of each ramp.",
-            Parameters.Access.Item,
-            Parameters.Requirement.MayBeMissing)).Set(0.0);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(0.0);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "Max", "Mx",
             "The value at the end of each ramp.",
-            Parameters.Access.Item,
-            Parameters.Requirement.MayBeMissing)).Set(1.0);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(1.0);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "Period", "Pe",
             "How long one ramp takes, in seconds, before it repeats.",
-            Parameters.Access.Item,
-            Parameters.Requirement.MayBeMissing)).Set(2.0);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(2.0);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
+using Grasshopper2.Parameters;
 using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
@@ -41,18 +42,18 @@ public sealed class Component_SchmittTrigger : Component
         inputs.AddNumber(
             "Number", "Nm",
             "The incoming value to test.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required);
+            Access.Item,
+            Requirement.MustExist);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "Low Threshold", "Lo",
             "The output drops to false when the input falls below this.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required)).Set(400.0);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(400.0);
         ((Parameters.Parameter<double>)inputs.AddNumber(
             "High Threshold", "Hi",
             "The output rises to true when the input climbs above this.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required)).Set(600.0);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(600.0);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

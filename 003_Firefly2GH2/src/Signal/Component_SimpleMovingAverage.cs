@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
+using Grasshopper2.Parameters;
 using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
@@ -40,13 +41,13 @@ public sealed class Component_SimpleMovingAverage : Component
         inputs.AddNumber(
             "Number", "Nm",
             "The incoming value to smooth.",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required);
+            Access.Item,
+            Requirement.MustExist);
         ((Parameters.Parameter<int>)inputs.AddInteger(
             "Samples", "Sa",
             "The number of most-recent samples to average (at least 1).",
-            Parameters.Access.Item,
-            Parameters.Requirement.Required)).Set(5);
+            Access.Item,
+            Requirement.MayBeMissing)).Set(5);
     }
 
     protected override void AddOutputs(OutputAdder outputs)
