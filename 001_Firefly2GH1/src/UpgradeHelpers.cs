@@ -120,7 +120,7 @@ internal static class UpgradeHelpers
             object? servo = type.GetProperty("Servo")?.GetValue(oldParam);
             if (servo is bool s && s) return WritePinMode.Servo;
             object? pwm = type.GetProperty("PWM")?.GetValue(oldParam);
-            if (pwm is bool p && p) return WritePinMode.PWM;
+            if (pwm is bool p && p) return WritePinMode.Pwm;
         }
         catch { }
         return WritePinMode.Digital;
@@ -213,7 +213,7 @@ public class Upgrade_UnoWrite : IGH_UpgradeObject
             {
                 WritePinMode mode = UpgradeHelpers.ReadV1PinMode(old.Params.Input[i]);
                 // A pin without PWM support gets Digital, never an unsupported mode.
-                if (mode == WritePinMode.PWM && !writePin.AllowPwm) mode = WritePinMode.Digital;
+                if (mode == WritePinMode.Pwm && !writePin.AllowPwm) mode = WritePinMode.Digital;
                 pinModeSchedule.Add((writePin, mode));
             }
         }

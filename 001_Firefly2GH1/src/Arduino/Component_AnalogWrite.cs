@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Firefly2.GH1.IOComponents;
+using IOComponents;
 using Firefly2.Serial.Firmata2;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
@@ -194,14 +194,14 @@ namespace Firefly2.GH1.Arduino
             {
                var adjusted = session.BoardWarningFor(InstanceGuid);
                if (adjusted is not null)
-                  AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, Firmata2Messages.DescribeAdjustedValues(adjusted, "PWM output"));
+                  AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, Firmata2Messages.DescribeAdjustedValues(adjusted, "PWM output", string.Empty));
 
                // A session staged only through pin assignments has nothing to send.
                if (!_stagedPairs.TryGetValue(session, out var collected) || collected.Count == 0)
                   continue;
 
                // The board is not ready yet: try again shortly.
-               if (session.Protocol.State != SessionState.Ready)
+               if (session.Protocol.State != SessionState.Running)
                {
                   SetSchedule(true, 1000);
                   continue;

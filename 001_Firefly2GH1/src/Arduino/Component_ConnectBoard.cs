@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 
-using Firefly2.GH1.IOComponents;
+using IOComponents;
 using Firefly2.Serial;
 using Firefly2.Serial.Firmata2;
 using Grasshopper.Kernel;
@@ -132,7 +132,7 @@ namespace Firefly2.GH1.Arduino
          var identity = _session.Protocol.Identity;
          switch (_session.Protocol.State)
          {
-            case SessionState.Ready:
+            case SessionState.Running:
                // The board's display name is shown once its identity is known, otherwise
                // "Connected".
                Message = identity is null ? "Connected" : identity.DisplayName;

@@ -167,7 +167,7 @@ namespace Firefly2.GH1.Arduino
                     if (clamped != null)
                     {
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
-                            Firmata2Messages.DescribeAdjustedValues(clamped, "DAC output"));
+                            Firmata2Messages.DescribeAdjustedValues(clamped, "DAC output", string.Empty));
                     }
                 }
 
@@ -175,7 +175,7 @@ namespace Firefly2.GH1.Arduino
                 {
                     // Values are held back until the protocol is Ready, with a retry scheduled in
                     // one second; _lastPairs is not updated, so the send happens on that retry.
-                    if (session.Protocol.State != SessionState.Ready)
+                    if (session.Protocol.State != SessionState.Running)
                     {
                         SetSchedule(true, 1000);
                         continue;

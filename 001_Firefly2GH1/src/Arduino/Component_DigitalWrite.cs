@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Firefly2.GH1.IOComponents;
+using IOComponents;
 using Firefly2.Serial.Firmata2;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
@@ -192,7 +192,7 @@ namespace Firefly2.GH1.Arduino
                 {
                     // Values staged before the session is ready are not written or remembered; the
                     // component re-solves in a second to try again.
-                    if (session.Protocol.State != SessionState.Ready)
+                    if (session.Protocol.State != SessionState.Running)
                     {
                         SetSchedule(true, 1000);
                         continue;

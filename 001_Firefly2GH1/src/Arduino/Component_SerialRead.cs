@@ -1,6 +1,6 @@
 using System;
 using System.Windows.Forms;
-using Firefly2.GH1.IOComponents;
+using IOComponents;
 using GH_IO.Serialization;
 using Firefly2.Serial;
 using Firefly2.Signal;

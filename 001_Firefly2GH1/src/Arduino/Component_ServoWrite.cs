@@ -227,7 +227,7 @@ namespace Firefly2.GH1.Arduino
                 if (!_stagedPairs.TryGetValue(session, out List<KeyValuePair<string, int>> pairs) || pairs.Count == 0)
                     continue;
 
-                if (session.Protocol.State != SessionState.Active)
+                if (session.Protocol.State != SessionState.Running)
                 {
                     // The board is not active yet; check again later.
                     SetSchedule(true, 1000);

@@ -160,7 +160,7 @@ namespace Firefly2.GH1.Arduino
             // identical list keeps playing. Loop is not part of the key, so toggling it does not
             // restart.
             string programKey = string.Join(",", staged.Targets) + "|" + string.Join(",", staged.Rests);
-            long now = Environment.TickCount64;
+            long now = System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
             if (!_programs.TryGetValue(key, out Program? program) || program.Key != programKey)
             {
                 program = new Program { Key = programKey, Targets = staged.Targets, Rests = staged.Rests };

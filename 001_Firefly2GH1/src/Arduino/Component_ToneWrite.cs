@@ -233,7 +233,7 @@ namespace Firefly2.GH1.Arduino
                     // Beeps that arrive while the board is not Ready are dropped, not queued: a
                     // press during a reconnect produces no beep.
                     if (_stagedBeeps.TryGetValue(session, out var stagedBeeps) && stagedBeeps.Count > 0 &&
-                        session.Protocol.State == SessionState.Ready)
+                        session.Protocol.State == SessionState.Running)
                     {
                         foreach (var (pin, frequency, milliseconds) in stagedBeeps)
                             session.Beep(InstanceGuid, pin, frequency, milliseconds);
@@ -245,7 +245,7 @@ namespace Firefly2.GH1.Arduino
 
                     if (_stagedPairs.TryGetValue(session, out var pairs) && pairs.Count > 0)
                     {
-                        if (session.Protocol.State != SessionState.Ready)
+                        if (session.Protocol.State != SessionState.Running)
                         {
                             SetSchedule(true, 1000);
                             // Not Ready leaves _lastPairs unchanged, so the retry a second later

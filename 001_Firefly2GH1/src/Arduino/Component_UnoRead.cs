@@ -7,7 +7,6 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using IOComponents;
-using IOComponents.Goo.Types;
 using Firefly2.Serial;
 using Rhino.Geometry;
 
@@ -138,14 +137,14 @@ namespace Firefly2.GH1.Arduino
       {
         // Disable and close: no redundant reconnecting, nothing left open.
         Disconnect();
-        SetSchedule(enabled: false);
+        SetSchedule(false, 0);
         return;
       }
 
       if (string.IsNullOrWhiteSpace(portName))
       {
         Disconnect();
-        SetSchedule(enabled: false);
+        SetSchedule(false, 0);
         AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No serial port specified. Right-click the Port input to choose one.");
         return;
       }
@@ -154,7 +153,7 @@ namespace Firefly2.GH1.Arduino
       // needs no reopen.
       if (!SerialPort_Utility.IsValidBaudRate(baud, this))
       {
-        SetSchedule(enabled: false);
+        SetSchedule(false, 0);
         return;
       }
 
@@ -175,7 +174,7 @@ namespace Firefly2.GH1.Arduino
         catch (Exception e)
         {
           AddRuntimeMessage(GH_RuntimeMessageLevel.Error, SerialPort_Utility.DescribeOpenError(portName, e));
-          SetSchedule(enabled: false);
+          SetSchedule(false, 0);
           return;
         }
       }
@@ -187,13 +186,13 @@ namespace Firefly2.GH1.Arduino
         catch (Exception e)
         {
           AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"Could not change '{portName}' to {baud} baud: {e.Message}");
-          SetSchedule(enabled: false);
+          SetSchedule(false, 0);
           return;
         }
       }
 
       // 0 means "update as fast as data arrives": run at the fastest interval the timer allows.
-      SetSchedule(enabled: true, intervalMs: intervalMs <= 0 ? FastestIntervalMs : intervalMs);
+      SetSchedule(true, intervalMs <= 0 ? FastestIntervalMs : intervalMs);
 
       // One snapshot per solve, so all nine outputs come from the same moment even while data
       // keeps arriving.

@@ -99,7 +99,7 @@ if (preselect >= 0)
 listBox.SelectedIndex = preselect;
 }
 listBox.SelectedIndexChanged += (_, _) => BoardPicked(listBox, ports, item);
-DocumentObject.Menu_AppendCustomItem(item.DropDown, listBox, null, true, listBox.Width);
+GH_DocumentObject.Menu_AppendCustomItem(item.DropDown, listBox, null, true, listBox.Width);
 return item;
 }
 

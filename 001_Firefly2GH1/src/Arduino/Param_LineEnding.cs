@@ -76,7 +76,7 @@ return goo?.Value;
 public override void AppendAdditionalMenuItems(ToolStripDropDown menu)
 {
 base.AppendAdditionalMenuItems(menu);
-DocumentObject.Menu_AppendSeparator(menu);
+GH_DocumentObject.Menu_AppendSeparator(menu);
 
 // Read once so every preset is compared against the same stored value for its check mark.
 var current = CurrentValue;
@@ -86,7 +86,7 @@ foreach (var (name, stored) in Presets)
 var captured = stored;
 // Presets are enabled only while nothing is wired, because a wired value overrides persistent
 // data; the check uses ordinal equality on the escaped text.
-DocumentObject.Menu_AppendItem(menu, name, (_, _) => SetEnding(captured),
+GH_DocumentObject.Menu_AppendItem(menu, name, (_, _) => SetEnding(captured),
 SourceCount == 0, string.Equals(current, captured, StringComparison.Ordinal));
 }
 }

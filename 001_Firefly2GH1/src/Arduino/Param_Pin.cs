@@ -178,7 +178,7 @@ var takenArray = taken.ToArray();
 // The arrays are copied so the handler keeps the row-to-pin mapping of the moment the menu was
 // built.
 listBox.SelectedIndexChanged += (_, _) => PinsPicked(item, listBox, pinArray, takenArray, current, order);
-DocumentObject.Menu_AppendCustomItem(item.DropDown, listBox, null, true, listBox.Width);
+GH_DocumentObject.Menu_AppendCustomItem(item.DropDown, listBox, null, true, listBox.Width);
 return item;
 }
 

@@ -93,7 +93,7 @@ StringComparison.OrdinalIgnoreCase));
 if (preselect != null) listBox.SelectedItem = preselect;
 }
 listBox.SelectedIndexChanged += (_, _) => PortPicked(listBox, item);
-DocumentObject.Menu_AppendCustomItem(item.DropDown, listBox, null, true, width);
+GH_DocumentObject.Menu_AppendCustomItem(item.DropDown, listBox, null, true, width);
 return item;
 }
 

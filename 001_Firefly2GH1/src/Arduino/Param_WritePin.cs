@@ -104,7 +104,7 @@ return GH_GetterResult.cancel;
 public override void AppendAdditionalMenuItems(ToolStripDropDown menu)
 {
 base.AppendAdditionalMenuItems(menu);
-DocumentObject.Menu_AppendSeparator(menu);
+GH_DocumentObject.Menu_AppendSeparator(menu);
 AppendModeItem(menu, WritePinMode.Digital);
 // PWM is offered only on PWM pins; an already stored Pwm mode on another pin stays set but has no
 // menu entry.
@@ -114,7 +114,7 @@ AppendModeItem(menu, WritePinMode.Servo);
 
 private void AppendModeItem(ToolStripDropDown menu, WritePinMode mode)
 {
-var item = DocumentObject.Menu_AppendItem(menu, ModeLabel(mode),
+var item = GH_DocumentObject.Menu_AppendItem(menu, ModeLabel(mode),
 (_, _) =>
 {
 RecordUndoEvent("Pin Mode");

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Firefly2.GH1.IOComponents;
+using IOComponents;
 using Firefly2.Serial.Firmata2;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
@@ -373,7 +373,7 @@ namespace Firefly2.GH1.Arduino
                 // touch the per-motor dictionaries keyed on the same session.
                 foreach (var ((sess, motorName), staged2) in _stagedMotions.Where(m => m.Key.Session == session).ToArray())
                 {
-                    if (session.Protocol.State != SessionState.Ready)
+                    if (session.Protocol.State != SessionState.Running)
                     {
                         // Not ready yet: declarations and commands are held, not
                         // sent, so the motion cannot show — ask again shortly.
