@@ -15,6 +15,9 @@ namespace Firefly2.GH2.Tests;
 
 public class GH2HostTests
 {
+    // The host's loop blocks a pool thread the way Grasshopper's UI thread waits; the components' timers need others.
+    static GH2HostTests() => ThreadPool.SetMinThreads(16, 16);
+
     internal static void Solve(Document document)
     {
         document.Solution.Start();
