@@ -1,9 +1,11 @@
 // Stands in for Grasshopper 1 (Grasshopper.Kernel.GH_Document): the objects of a definition, their solution and the
-// scheduled solutions, all on the host's one thread, written from the project's call sites.
+// scheduled solutions, all on the host's one thread, and the document's own archive (objects and wires), written from
+// the project's call sites and the host's part (examples/GH1Host).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using GH_IO.Serialization;
 
 namespace Grasshopper.Kernel;
 
@@ -113,4 +115,68 @@ public class GH_Document
             Thread.Sleep(1);
         } while (DateTime.UtcNow < end);
     }
+
+    /// <summary>
+    /// Stores every object (its component GUID, instance GUID and its own <see cref="GH_ISerializable.Write"/> chunk)
+    /// and every wire (source and target object by instance GUID, each with its parameter index).
+    /// </summary>
+    public bool Write(GH_IWriter writer)
+    {
+        writer.SetInt32("ObjectCount", Objects.Count);
+        int wires = 0;
+        for (int i = 0; i < Objects.Count; i++)
+        {
+            var obj = Objects[i];
+            var chunk = writer.CreateChunk("Object" + i);
+            chunk.SetString("ComponentGuid", obj.ComponentGuid.ToString());
+            chunk.SetString("InstanceGuid", obj.InstanceGuid.ToString());
+            obj.Write(chunk.CreateChunk("Data"));
+            var inputs = Inputs(obj);
+            for (int index = 0; index < inputs.Count; index++)
+                foreach (var source in inputs[index].Sources)
+                {
+                    var from = source.Attributes.GetTopLevel.DocObject;
+                    var wire = writer.CreateChunk("Wire" + wires++);
+                    wire.SetString("Source", from.InstanceGuid.ToString());
+                    wire.SetInt32("SourceIndex", Outputs(from).IndexOf(source));
+                    wire.SetString("Target", obj.InstanceGuid.ToString());
+                    wire.SetInt32("TargetIndex", index);
+                }
+        }
+        writer.SetInt32("WireCount", wires);
+        return true;
+    }
+
+    /// <summary>
+    /// Rebuilds what <see cref="Write"/> stored: each object by its component GUID through the component server,
+    /// reading its own chunk, then the wires. An object whose GUID no loaded plug-in knows is left out.
+    /// </summary>
+    public bool Read(GH_IReader reader)
+    {
+        for (int i = 0; i < reader.GetInt32("ObjectCount"); i++)
+        {
+            var chunk = reader.FindChunk("Object" + i);
+            var obj = Instances.ComponentServer.EmitObject(new Guid(chunk.GetString("ComponentGuid")));
+            if (obj == null) continue;
+            ((GH_DocumentObject)obj).InstanceGuid = new Guid(chunk.GetString("InstanceGuid"));
+            obj.Read(chunk.FindChunk("Data"));
+            AddObject(obj, false);
+        }
+        for (int i = 0; i < reader.GetInt32("WireCount"); i++)
+        {
+            var wire = reader.FindChunk("Wire" + i);
+            var from = Objects.FirstOrDefault(o => o.InstanceGuid == new Guid(wire.GetString("Source")));
+            var to = Objects.FirstOrDefault(o => o.InstanceGuid == new Guid(wire.GetString("Target")));
+            if (from != null && to != null)
+                Inputs(to)[wire.GetInt32("TargetIndex")].AddSource(Outputs(from)[wire.GetInt32("SourceIndex")]);
+        }
+        return true;
+    }
+
+    /// <summary>A component's input or output parameters; a parameter placed on its own is both its input and output.</summary>
+    private static IList<IGH_Param> Inputs(IGH_DocumentObject obj)
+        => obj is IGH_Component component ? component.Params.Input : new List<IGH_Param> { (IGH_Param)obj };
+
+    private static IList<IGH_Param> Outputs(IGH_DocumentObject obj)
+        => obj is IGH_Component component ? component.Params.Output : new List<IGH_Param> { (IGH_Param)obj };
 }

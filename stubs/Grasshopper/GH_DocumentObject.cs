@@ -51,7 +51,8 @@ public abstract class GH_DocumentObject : IGH_DocumentObject
     public string Description { get; set; }
     public string Category { get; }
     public string SubCategory { get; }
-    public Guid InstanceGuid { get; } = Guid.NewGuid();
+    /// <summary>Set again by <see cref="GH_Document.Read"/> to the one the document stored.</summary>
+    public Guid InstanceGuid { get; internal set; } = Guid.NewGuid();
     public abstract Guid ComponentGuid { get; }
     public virtual GH_Exposure Exposure => GH_Exposure.primary;
     protected virtual Bitmap Icon => null;

@@ -1,7 +1,9 @@
-// Stands in for GH_IO (Grasshopper's archive library): a plain key/value archive with nested chunks, written from
-// the project's call sites.
+// Stands in for GH_IO (Grasshopper's archive library): a plain key/value archive with nested chunks and a text form of
+// it for a file, written from the project's call sites and the host's part (examples/GH1Host).
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace GH_IO.Serialization;
 
@@ -67,4 +69,52 @@ public sealed class GH_Chunk : GH_IWriter, GH_IReader
     }
 
     public GH_IReader FindChunk(string name) => _chunks.TryGetValue(name, out var chunk) ? chunk : null;
+
+    /// <summary>
+    /// The archive as indented text, for a file: "name = value" per item (backslash, CR and LF escaped), then
+    /// "name {" … "}" per child chunk. An item set to null is left out.
+    /// </summary>
+    public string ToText()
+    {
+        var text = new StringBuilder();
+        AppendText(text, string.Empty);
+        return text.ToString();
+    }
+
+    private void AppendText(StringBuilder text, string indent)
+    {
+        foreach (var item in _items)
+            if (item.Value != null)
+            {
+                var value = item.Value.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r");
+                text.Append(indent).Append(item.Key).Append(" = ").Append(value).Append('\n');
+            }
+        foreach (var chunk in _chunks)
+        {
+            text.Append(indent).Append(chunk.Key).Append(" {\n");
+            chunk.Value.AppendText(text, indent + "  ");
+            text.Append(indent).Append("}\n");
+        }
+    }
+
+    /// <summary>Reads back what <see cref="ToText"/> wrote.</summary>
+    public static GH_Chunk FromText(string text)
+    {
+        var root = new GH_Chunk();
+        var open = new Stack<GH_Chunk>();
+        open.Push(root);
+        foreach (var raw in text.Split('\n'))
+        {
+            var line = raw.TrimStart();
+            int equals = line.IndexOf(" = ", System.StringComparison.Ordinal);
+            if (equals >= 0)
+                open.Peek()._items[line.Substring(0, equals)] = Regex.Replace(line.Substring(equals + 3), @"\\(.)",
+                    m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value);
+            else if (line.EndsWith(" {", System.StringComparison.Ordinal))
+                open.Push((GH_Chunk)open.Peek().CreateChunk(line.Substring(0, line.Length - 2)));
+            else if (line == "}")
+                open.Pop();
+        }
+        return root;
+    }
 }
