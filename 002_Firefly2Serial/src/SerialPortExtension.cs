@@ -51,8 +51,8 @@ public class SerialPortExtension : SerialPort
         DtrEnable = true;
         NewLine = Environment.NewLine;
         // A high threshold keeps the base class's own event quiet. Data is delivered by ReadLoop
-        // instead.
-        ReceivedBytesThreshold = 1024;
+        // instead. Mono raises no such event and its setter throws NotImplementedException.
+        try { ReceivedBytesThreshold = 1024; } catch (NotImplementedException) { }
         ReadTimeout = ReadTimeoutMs;
     }
 
