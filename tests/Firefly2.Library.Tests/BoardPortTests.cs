@@ -22,6 +22,7 @@ public class BoardPortTests
             var running = described.StartsWith("Connected", StringComparison.Ordinal);
             board.Expect(() => session.Protocol.State == (running ? SessionState.Running : SessionState.Incompatible), described);
             Assert.Equal(described, session.Describe());
+            // Offered below 2.0.0, the version this build ships; a 2.x firmware is never older, a 1.x one is incompatible.
             Assert.False(session.FirmwareUpdateAvailable);
             if (running)
             {
