@@ -15,9 +15,10 @@ internal sealed class BoardStandIn : IDisposable
 
     public BoardStandIn(string mode, string options)
     {
+        var dll = FindDll();
         Directory.CreateDirectory(_directory);
         Path = System.IO.Path.Combine(_directory, "board");
-        var start = new ProcessStartInfo("dotnet", $"\"{FindDll()}\" {mode} {Path} {options}")
+        var start = new ProcessStartInfo("dotnet", $"\"{dll}\" {mode} {Path} {options}")
         {
             UseShellExecute = false,
             RedirectStandardInput = true,
