@@ -7,6 +7,9 @@ using GH1Host;
 using Grasshopper.Kernel;
 using Xunit;
 
+// Mono's Windows Forms, behind the stand-in's menus, is not made for several test threads at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Firefly2.GH1.Tests;
 
 /// <summary>The plug-in's jobs as its start, examples/GH1Host, runs them: loaded through the component server, then scripted.</summary>
