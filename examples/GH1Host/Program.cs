@@ -9,6 +9,12 @@
 //   menu <id>[.<Param>]               the context menu, item by item, nested ones indented
 //   click <id>[.<Param>] "<item>"     perform a menu item (or pick a row of a menu's list); nested: "Parent/Item"
 //   save <file> / open <file>         write / read the document through GH_IO
+//   old <id> <guid> <In:type ...> | <Out:type ...>
+//                                     place an object of a plug-in's older version as an old document holds it: its
+//                                     GUID and parameters (type bool, int, number or text; pin, pwm or servo: an int
+//                                     with the Servo and PWM flags of an old write pin)
+//   upgrade                           replace each object that a loaded upgrader upgrades from, as Grasshopper does
+//                                     when it opens an old document, and print its successor's inputs and wires
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +24,9 @@ using System.Windows.Forms;
 using GH_IO.Serialization;
 using Grasshopper;
 using Grasshopper.Kernel;
+using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Parameters;
+using Grasshopper.Kernel.Types;
 
 namespace GH1Host;
 
@@ -110,6 +119,8 @@ public sealed class Host
                 File.WriteAllText(rest, archive.ToText());
                 break;
             case "open": Open(rest); break;
+            case "old": Old(rest); break;
+            case "upgrade": Upgrade(); break;
             default: throw new ArgumentException("unknown command: " + line);
         }
     }
@@ -143,7 +154,7 @@ public sealed class Host
             if (data.PathCount == 0) _out.WriteLine($"  {id}.{output.Name}: (none)");
             foreach (var path in data.Paths)
             {
-                var items = data.get_Branch(path).Cast<object>().Select(v => v?.ToString() ?? "null");
+                var items = data.get_Branch(path).Cast<object>().Select(v => v?.ToString().Replace("\r", @"\r").Replace("\n", @"\n") ?? "null");
                 _out.WriteLine($"  {id}.{output.Name} {path}: {string.Join(", ", items)}");
             }
         }
@@ -173,6 +184,43 @@ public sealed class Host
         Document.ChangeContext(GH_DocumentContext.Loaded);
         Document.NewSolution(false);
     }
+
+    private void Old(string text)
+    {
+        var words = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        int bar = Array.IndexOf(words, "|");
+        var old = new OldObject(new Guid(words[1]), words.Skip(2).Take(bar - 2), words.Skip(bar + 1));
+        Document.AddObject(old, false);
+        _ids[words[0]] = old.InstanceGuid;
+    }
+
+    private void Upgrade()
+    {
+        var upgraded = new List<(string Id, Guid From, IGH_DocumentObject Successor)>();
+        foreach (var old in Document.Objects.ToList())
+        {
+            if (!Instances.ComponentServer.Upgraders.TryGetValue(old.ComponentGuid, out var upgrader)) continue;
+            var id = _ids.First(pair => pair.Value == old.InstanceGuid).Key;
+            var successor = upgrader.Upgrade(old, Document);
+            _ids[id] = successor.InstanceGuid;
+            upgraded.Add((id, old.ComponentGuid, successor));
+        }
+        foreach (var (id, from, successor) in upgraded)
+        {
+            _out.WriteLine($"  {id}: {from} became {successor.Name}, object {Document.Objects.IndexOf(successor)} of the document");
+            foreach (var input in Inputs(successor))
+            {
+                var values = (input.GetType().GetProperty("PersistentData")?.GetValue(input) as IGH_Structure)?.AllData(true) ?? new IGH_Goo[0];
+                _out.WriteLine($"  {id}.{input.Name}:{(values.Any() ? " " : "")}{string.Join(", ", values)}{Wires(" <- ", input.Sources)}");
+            }
+            foreach (var output in Outputs(successor).Where(o => o.Recipients.Count > 0))
+                _out.WriteLine($"  {id}.{output.Name}{Wires(" -> ", output.Recipients)}");
+        }
+    }
+
+    /// <summary>The other ends of wires, by the script's ids.</summary>
+    private string Wires(string arrow, IEnumerable<IGH_Param> ends)
+        => string.Concat(ends.Select(p => arrow + _ids.FirstOrDefault(pair => pair.Value == p.Attributes.GetTopLevel.DocObject.InstanceGuid).Key + "." + p.Name));
 
     private IGH_DocumentObject Find(string id)
         => (_ids.TryGetValue(id, out var guid) ? Document.Objects.FirstOrDefault(o => o.InstanceGuid == guid) : null)
@@ -236,4 +284,47 @@ public sealed class Host
             }
         }
     }
+}
+
+/// <summary>An object of a plug-in's older version, as an old document holds it: its GUID and its parameters.</summary>
+public sealed class OldObject : GH_Component
+{
+    private readonly Guid _guid;
+
+    /// <summary>Parameters as "Name:type" (bool, int, number, text; pin, pwm, servo).</summary>
+    public OldObject(Guid guid, IEnumerable<string> inputs, IEnumerable<string> outputs) : base("Old object", "Old", "", "", "")
+    {
+        _guid = guid;
+        foreach (var (list, layout) in new[] { (Params.Input, inputs), (Params.Output, outputs) })
+            foreach (var word in layout)
+            {
+                var param = Param(word.Substring(word.IndexOf(':') + 1));
+                param.Name = param.NickName = word.Substring(0, word.IndexOf(':'));
+                param.CreateAttributes();
+                list.Add(param);
+            }
+    }
+
+    public override Guid ComponentGuid => _guid;
+
+    private static IGH_Param Param(string type) => type switch
+    {
+        "bool" => new Param_Boolean(),
+        "int" => new Param_Integer(),
+        "number" => new Param_Number(),
+        "text" => new Param_String(),
+        "pin" or "pwm" or "servo" => new OldPin { PWM = type == "pwm", Servo = type == "servo" },
+        _ => throw new ArgumentException("no parameter type " + type),
+    };
+
+    protected override void RegisterInputParams(GH_InputParamManager pManager) { }
+    protected override void RegisterOutputParams(GH_OutputParamManager pManager) { }
+    protected override void SolveInstance(IGH_DataAccess DA) { }
+}
+
+/// <summary>An old write pin: an integer with the PWM and Servo flags that its upgrader reads.</summary>
+public sealed class OldPin : Param_Integer
+{
+    public bool PWM { get; set; }
+    public bool Servo { get; set; }
 }

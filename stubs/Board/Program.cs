@@ -1,6 +1,7 @@
 // Stands in for a board running the firmware the project talks to (no board is attached here).
 // It plays Firefly Firmata 2, the legacy read stream or plain text on a pseudo-terminal linked at
-// the path given on its command line, and prints every line it receives ("<") and sends (">").
+// the path given on its command line, and prints every line it receives ("<", a carriage return in it shown as \r),
+// every line it sends (">") and the line speed whenever the host sets another ("baud 57600").
 namespace Firefly2.Stubs.Board;
 
 using System.Diagnostics;
@@ -54,9 +55,14 @@ public static class Program
         var firmware = new Firmware(options, inputs, send);
         Start(() => ReadLines(port, line =>
         {
-            Console.WriteLine("< " + line);
-            if (mode == "firmata2") firmware.Receive(line);
+            Console.WriteLine("< " + line.Replace("\r", @"\r"));
+            if (mode == "firmata2") firmware.Receive(line.TrimEnd('\r'));
         }));
+        Start(() =>
+        {
+            for (var baud = port.Baud; ; Thread.Sleep(50))
+                if (port.Baud != baud) Console.WriteLine("baud " + (baud = port.Baud));
+        });
         if (mode == "legacy")
         {
             var every = int.Parse(options["every"], CultureInfo.InvariantCulture);
@@ -98,7 +104,7 @@ public static class Program
             int end;
             while ((end = pending.ToString().IndexOf('\n')) >= 0)
             {
-                var line = pending.ToString(0, end).TrimEnd('\r');
+                var line = pending.ToString(0, end);
                 pending.Remove(0, end + 1);
                 received(line);
             }

@@ -59,6 +59,23 @@ internal sealed class PseudoTerminal : IDisposable
         return new PseudoTerminal(master, slave, device, link);
     }
 
+    /// <summary>The line speed the host last set on its side, in baud.</summary>
+    public int Baud
+    {
+        get
+        {
+            var termios = new byte[256];
+            if (tcgetattr(_slave, termios) != 0) return 0;
+            var speed = cfgetospeed(termios);
+            // Linux numbers the speeds up to 38400 from 0, and those above from 0x1001 (57600).
+            if (speed < Speeds.Length) return Speeds[speed];
+            return speed >= 0x1001 && speed < 0x1001 + HighSpeeds.Length ? HighSpeeds[speed - 0x1001] : (int)speed;
+        }
+    }
+
+    private static readonly int[] Speeds = { 0, 50, 75, 110, 134, 150, 200, 300, 600, 1200, 1800, 2400, 4800, 9600, 19200, 38400 };
+    private static readonly int[] HighSpeeds = { 57600, 115200, 230400, 460800, 500000, 576000, 921600, 1000000 };
+
     /// <summary>Blocks until the host writes; returns the byte count, or 0 or less on an error.</summary>
     public int Read(byte[] buffer) => (int)read(_master, buffer, buffer.Length);
 
@@ -92,6 +109,7 @@ internal sealed class PseudoTerminal : IDisposable
     [DllImport("libc", SetLastError = true)] private static extern int close(int fd);
     [DllImport("libc", SetLastError = true)] private static extern int tcgetattr(int fd, byte[] termios);
     [DllImport("libc", SetLastError = true)] private static extern int tcsetattr(int fd, int when, byte[] termios);
+    [DllImport("libc")] private static extern uint cfgetospeed(byte[] termios);
     [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
     [DllImport("libc", SetLastError = true)] private static extern nint read(int fd, byte[] buffer, nint count);
     [DllImport("libc", SetLastError = true)] private static extern nint write(int fd, byte[] buffer, nint count);
