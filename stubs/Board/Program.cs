@@ -69,11 +69,13 @@ public static class Program
 
         Console.WriteLine($"board {mode} on {port.Device}, linked at {port.Link}");
 
-        // Text mode sends each typed line; the other modes take pin inputs such as "a0=700 d2=1".
+        // Text mode sends each typed line; the other modes take pin inputs such as "a0=700 d2=1",
+        // and "restart" plays the board restarting on its own.
         string? typed;
         while ((typed = Console.ReadLine()) != null)
         {
             if (mode == "text") send(typed);
+            else if (mode == "firmata2" && typed == "restart") firmware.Restart();
             else if (!firmware.SetInputs(typed)) Console.WriteLine("? expected pin=value, e.g. a0=700 d2=1");
         }
         Thread.Sleep(Timeout.Infinite);
@@ -190,6 +192,16 @@ internal sealed class Firmware
     public string LegacyLine()
     {
         lock (_lock) return string.Join(",", LegacyPins.Select(p => _values.GetValueOrDefault(p)));
+    }
+
+    /// <summary>The board restarting mid-session (a reset button, a brown-out): it forgets its setup and sends !ready.</summary>
+    public void Restart()
+    {
+        lock (_lock)
+        {
+            Reset();
+            _send("!ready " + Identity);
+        }
     }
 
     public void Receive(string line)

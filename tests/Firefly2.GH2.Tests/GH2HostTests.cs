@@ -260,7 +260,7 @@ public class GH2HostTests
 [Collection("Grasshopper 2 host")]
 public class GH2PanelTests
 {
-    private static readonly Eto.Forms.Application Platform = new(Eto.Platforms.Gtk);
+    internal static readonly Eto.Forms.Application Platform = new(Eto.Platforms.Gtk);
 
     [Fact]
     public void SerialReadModeToggle_SwitchesToAllMessages_AndUndoRestoresIt()

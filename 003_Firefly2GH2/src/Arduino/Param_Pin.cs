@@ -96,8 +96,8 @@ namespace Firefly2.GH2.Arduino
 
                 bool isPicked = picked.Contains(pin);
                 // Picked pins are never marked in use, so the user can always untick their own
-                // pins.
-                bool inUse = !isPicked && session.WouldConflict(Guid.Empty, name, RequiredMode);
+                // pins; the parent component's own claims never count against it.
+                bool inUse = !isPicked && session.WouldConflict((ParentObject as Grasshopper2.Components.Component)?.InstanceId ?? Guid.Empty, name, RequiredMode);
                 var box = new CheckBox
                 {
                     Text = inUse ? entry.DisplayName + "  (in use)" : entry.DisplayName,

@@ -46,9 +46,14 @@ public abstract class DocumentObject : IDocumentObject
 
     public event EventHandler<ObjectDocumentEventArgs>? DocumentChanged;
 
+    /// <summary>
+    /// Marks the object and, every time, those downstream: an object expired from another thread while a solution runs
+    /// may still be marked when the objects after it have been computed in that solution.
+    /// </summary>
     public virtual void Expire()
     {
-        if (Interlocked.Exchange(ref _expired, 1) == 0) Document?.ExpireDownstream(this);
+        Interlocked.Exchange(ref _expired, 1);
+        Document?.ExpireDownstream(this);
     }
 
     /// <summary>Adds an undo record, made before the change it undoes, to the document's undo list.</summary>
