@@ -205,6 +205,8 @@ public static class Program
     {
         null => "null",
         double d => d.ToString("0.####", CultureInfo.InvariantCulture),
+        // Line endings shown as typed, so a message keeps to its line.
+        string s => s.Replace("\r", "\\r").Replace("\n", "\\n"),
         _ => Convert.ToString(item, CultureInfo.InvariantCulture) ?? string.Empty
     };
 

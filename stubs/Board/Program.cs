@@ -1,6 +1,7 @@
 // Stands in for a board running the firmware the project talks to (no board is attached here).
 // It plays Firefly Firmata 2, the legacy read stream or plain text on a pseudo-terminal linked at
-// the path given on its command line, and prints every line it receives ("<") and sends (">").
+// the path given on its command line, and prints every line it receives ("<") and sends (">") and
+// the line speed the host sets ("~ 115200 baud").
 namespace Firefly2.Stubs.Board;
 
 using System.Diagnostics;
@@ -52,6 +53,16 @@ public static class Program
             port.Write(line + "\r\n");
         };
         var firmware = new Firmware(options, inputs, send);
+        // The line speed the host sets when it opens the port or changes its baud.
+        Start(() =>
+        {
+            for (var baud = port.Baud; ; Thread.Sleep(100))
+            {
+                if (port.Baud == baud) continue;
+                baud = port.Baud;
+                Console.WriteLine($"~ {baud} baud");
+            }
+        });
         Start(() => ReadLines(port, line =>
         {
             Console.WriteLine("< " + line);

@@ -16,6 +16,7 @@ internal sealed class PseudoTerminal : IDisposable
     private const int O_NOCTTY = 0x100;
     private const int TCSANOW = 0;
     private const int EINTR = 4;
+    private const uint TCGETS2 = 0x802C542A;
 
     private readonly int _master;
     private readonly int _slave;
@@ -59,6 +60,16 @@ internal sealed class PseudoTerminal : IDisposable
         return new PseudoTerminal(master, slave, device, link);
     }
 
+    /// <summary>The line speed the host set on the port in bits per second, read as Linux's struct termios2.</summary>
+    public int Baud
+    {
+        get
+        {
+            var termios2 = new byte[44];
+            return ioctl(_slave, TCGETS2, termios2) == 0 ? BitConverter.ToInt32(termios2, 40) : 0;
+        }
+    }
+
     /// <summary>Blocks until the host writes; returns the byte count, or 0 or less on an error.</summary>
     public int Read(byte[] buffer) => (int)read(_master, buffer, buffer.Length);
 
@@ -93,6 +104,7 @@ internal sealed class PseudoTerminal : IDisposable
     [DllImport("libc", SetLastError = true)] private static extern int tcgetattr(int fd, byte[] termios);
     [DllImport("libc", SetLastError = true)] private static extern int tcsetattr(int fd, int when, byte[] termios);
     [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
+    [DllImport("libc", SetLastError = true)] private static extern int ioctl(int fd, nuint request, byte[] argument);
     [DllImport("libc", SetLastError = true)] private static extern nint read(int fd, byte[] buffer, nint count);
     [DllImport("libc", SetLastError = true)] private static extern nint write(int fd, byte[] buffer, nint count);
 }

@@ -260,7 +260,7 @@ public class GH2HostTests
 [Collection("Grasshopper 2 host")]
 public class GH2PanelTests
 {
-    private static readonly Eto.Forms.Application Platform = new(Eto.Platforms.Gtk);
+    internal static readonly Eto.Forms.Application Platform = new(Eto.Platforms.Gtk);
 
     [Fact]
     public void SerialReadModeToggle_SwitchesToAllMessages_AndUndoRestoresIt()
@@ -301,7 +301,7 @@ public class GH2PanelTests
     }
 
     /// <summary>A radio toggle of the input panel of a component or a parameter, by its name.</summary>
-    private static RadioToggle Toggle(object owner, string name)
+    internal static RadioToggle Toggle(object owner, string name)
     {
         var panel = new InputPanel();
         if (owner is Component component) component.AppendToInputPanel(panel);

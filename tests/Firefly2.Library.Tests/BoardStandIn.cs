@@ -49,6 +49,12 @@ internal sealed class BoardStandIn : IDisposable
         lock (_log) return _log.Contains(line) || _log.Exists(l => l.EndsWith(line, StringComparison.Ordinal));
     }
 
+    /// <summary>How many times the stand-in printed exactly <paramref name="line"/>.</summary>
+    public int Count(string line)
+    {
+        lock (_log) return _log.Count(l => l == line);
+    }
+
     /// <summary>Waits for the condition; on a timeout the test fails with everything the board said and heard.</summary>
     public void Expect(Func<bool> condition, string what)
     {

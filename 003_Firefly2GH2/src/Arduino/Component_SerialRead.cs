@@ -287,6 +287,7 @@ public sealed class Component_SerialRead : Component
         // The undo record is added before the value changes so it captures the old mode.
         AddUndoRecord(new VerbNoun("Serial", "Mode"), new CustomValueAction(this, nameof(AllMessages), Effects.UpdateValue));
         AllMessages = allMessages;
+        Expire();
         Document?.Solution.Start(SolutionMode.Default);
     }
 }
