@@ -16,6 +16,7 @@ internal sealed class PseudoTerminal : IDisposable
     private const int O_NOCTTY = 0x100;
     private const int TCSANOW = 0;
     private const int EINTR = 4;
+    private const uint TCGETS2 = 0x802C542A;
 
     private readonly int _master;
     private readonly int _slave;
@@ -59,22 +60,15 @@ internal sealed class PseudoTerminal : IDisposable
         return new PseudoTerminal(master, slave, device, link);
     }
 
-    /// <summary>The line speed the host last set on its side, in baud.</summary>
+    /// <summary>The line speed the host set on the port in bits per second, read as Linux's struct termios2.</summary>
     public int Baud
     {
         get
         {
-            var termios = new byte[256];
-            if (tcgetattr(_slave, termios) != 0) return 0;
-            var speed = cfgetospeed(termios);
-            // Linux numbers the speeds up to 38400 from 0, and those above from 0x1001 (57600).
-            if (speed < Speeds.Length) return Speeds[speed];
-            return speed >= 0x1001 && speed < 0x1001 + HighSpeeds.Length ? HighSpeeds[speed - 0x1001] : (int)speed;
+            var termios2 = new byte[44];
+            return ioctl(_slave, TCGETS2, termios2) == 0 ? BitConverter.ToInt32(termios2, 40) : 0;
         }
     }
-
-    private static readonly int[] Speeds = { 0, 50, 75, 110, 134, 150, 200, 300, 600, 1200, 1800, 2400, 4800, 9600, 19200, 38400 };
-    private static readonly int[] HighSpeeds = { 57600, 115200, 230400, 460800, 500000, 576000, 921600, 1000000 };
 
     /// <summary>Blocks until the host writes; returns the byte count, or 0 or less on an error.</summary>
     public int Read(byte[] buffer) => (int)read(_master, buffer, buffer.Length);
@@ -109,8 +103,8 @@ internal sealed class PseudoTerminal : IDisposable
     [DllImport("libc", SetLastError = true)] private static extern int close(int fd);
     [DllImport("libc", SetLastError = true)] private static extern int tcgetattr(int fd, byte[] termios);
     [DllImport("libc", SetLastError = true)] private static extern int tcsetattr(int fd, int when, byte[] termios);
-    [DllImport("libc")] private static extern uint cfgetospeed(byte[] termios);
     [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
+    [DllImport("libc", SetLastError = true)] private static extern int ioctl(int fd, nuint request, byte[] argument);
     [DllImport("libc", SetLastError = true)] private static extern nint read(int fd, byte[] buffer, nint count);
     [DllImport("libc", SetLastError = true)] private static extern nint write(int fd, byte[] buffer, nint count);
 }
