@@ -70,7 +70,7 @@ public class GH2SerialTests
         Set(write, 4, Preset(write, 4, "Both CR & NL"));
         Set(write, 3, "cd");
         GH2HostTests.Solve(document);
-        board.Expect(() => board.Logged("< abcd"), "abcd at the board");
+        board.Expect(() => board.Logged(@"< abcd\r"), "abcd and its CR at the board");
 
         Set(write, 0, false);
         GH2HostTests.Solve(document);
