@@ -290,7 +290,7 @@ namespace IOComponents
             // Wait is the rest of the 10 ms window since the last push: 3 ms after a push it is 7
             // ms. Once the window has passed it is at least 1 ms.
             var span = DateTime.UtcNow - _lastPushExpire;
-            int wait = Math.Max(1, MinPushSpacingMs - (int)span.TotalMilliseconds);
+            int wait = Math.Max(1, MinPushSpacingMs - (int)Math.Min(MinPushSpacingMs, span.TotalMilliseconds));
             doc.ScheduleSolution(wait, DeferredPushCallback);
         }
 

@@ -192,8 +192,10 @@ namespace Firefly2.GH1.Arduino
             {
                 if (!staged.Loop)
                 {
-                    // Setting Finished here is what makes Index read -1 on the next output.
+                    // Setting Finished here is what makes Index read -1 on the next output, which
+                    // is asked for here: nothing else solves the component once the motor rests.
                     program.Finished = true;
+                    ScheduleRetry(10);
                     return;
                 }
 
