@@ -363,6 +363,27 @@ public class Firmata2Tests
     }
 
     [Fact]
+    public void BoardSession_ZeroAnsweredBeforeItIsRegistered_StillZeroesTheMotor()
+    {
+        // A quick board answers while the command is still being sent.
+        var sent = new List<string>();
+        BoardSession board = null!;
+        board = new BoardSession("test", line => { sent.Add(line); if (line.StartsWith("zero ")) board.ReceiveLine("ok " + line); });
+        board.Start();
+        board.ReceiveLine(UnoHello);
+        AnswerAll(board.Protocol);
+        board.MoveMotor(A, "m1", 100, absolute: false);
+        board.ReceiveLine("ok move m1");
+        board.ReceiveLine("!done m1 pos=100");
+        int changes = 0;
+        board.Changed += (_, _) => changes++;
+
+        board.ZeroMotor(A, "m1");
+        board.TryGetMotor("m1", out var position, out _);
+        Assert.Equal((0L, 1), (position, changes));
+    }
+
+    [Fact]
     public void BoardSession_DescribesStalledAndIncompatibleBoards()
     {
         var board = new BoardSession("COM3", _ => { });

@@ -718,6 +718,7 @@ public sealed class BoardSession
         // Zero goes through the generic Send. OnCommandCompleted tells it apart by the "zero "
         // prefix of the command line.
         var command = Protocol.Send(Firmata2Commands.Zero(key));
+        var zeroed = false;
         lock (_lock)
         {
             if (!command.IsComplete)
@@ -725,6 +726,17 @@ public sealed class BoardSession
                 _pendingSetOwners[command] = owner;
                 _pendingMotionMotor[command] = key;
             }
+            // A board that answered before the command was registered above zeroes the cache here.
+            else if (command.Applied)
+            {
+                MotorFor(key).Position = 0;
+                zeroed = true;
+            }
+        }
+
+        if (zeroed)
+        {
+            Changed?.Invoke(this, EventArgs.Empty);
         }
 
         return command;
