@@ -118,6 +118,7 @@ public class SerialJobsTests
         SolveUntil(host, () => Values().SequenceEqual(new[] { "100", "0", "0", "0", "0", "600", "1", "0", "1" }), "A0-A5, D2, D4, D7");
 
         host.Run("click ur.Interval \"1000 ms\"");
+        host.Run("solve 0");
         board.Type("a0=700 d4=1");
         host.Run("solve 500");
         Assert.Equal("100", Values()[0]);
