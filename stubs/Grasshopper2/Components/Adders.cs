@@ -89,12 +89,8 @@ public sealed class ModularInputAdder
 
     public AbstractParameter this[int index] => _owner.Parameters.Input(index);
 
-    public void Add(AbstractParameter parameter, string group, Color tint, Requirement requirement = Requirement.MustExist)
-    {
-        parameter.Group = group;
-        parameter.Tint = tint;
-        RegularAdder.Add(parameter, requirement);
-    }
+    public void Add(AbstractParameter parameter, string group, Color tint, Requirement requirement = Requirement.MustExist) =>
+        RegularAdder.Add(Grouped(parameter, group, tint, false), requirement);
 
     public IntegerParameter AddInteger(string name, string nickname, string info, string group, Color tint,
         Access access = Access.Item, Requirement requirement = Requirement.MustExist) =>

@@ -28,7 +28,7 @@ public interface IDataAccess
 
     void SetTwig<T>(int index, Twig<T> twig);
 
-    /// <summary>Sets the items, with their meta data, and null where <paramref name="nulls"/> says so.</summary>
+    /// <summary>Sets the items, and null where <paramref name="nulls"/> says so; no meta data is kept here.</summary>
     void SetTwig<T>(int index, T[] items, MetaData?[]? meta, bool[] nulls);
 
     void AddRemark(string title, string details);
@@ -87,7 +87,7 @@ internal sealed class DataAccess(Component component, Solution solution, Abstrac
     {
         var twig = Output(index);
         for (int i = 0; i < items.Length; i++)
-            twig.Add(i < nulls.Length && nulls[i] ? null : items[i], meta is not null && i < meta.Length ? meta[i] : null);
+            twig.Add(i < nulls.Length && nulls[i] ? null : items[i]);
     }
 
     public void AddRemark(string title, string details) => component.AddMessage(RuntimeMessageLevel.Remark, title, details);

@@ -4,5 +4,4 @@ namespace Grasshopper2.Data.Meta;
 /// <summary>Values attached to one item of a twig.</summary>
 public sealed class MetaData
 {
-    public KeyedValues Values { get; } = new();
 }

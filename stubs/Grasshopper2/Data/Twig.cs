@@ -1,6 +1,5 @@
 // Stands in for Grasshopper 2 (Grasshopper2.Data): written from the plug-in's call sites, not from Grasshopper's source.
 using System.Globalization;
-using Grasshopper2.Data.Meta;
 
 namespace Grasshopper2.Data;
 
@@ -23,7 +22,6 @@ public enum ToArrayMethod
 public class Twig
 {
     private protected readonly List<object?> Items = new();
-    private readonly List<MetaData?> _meta = new();
 
     internal Twig(IEnumerable<object?> items) => Items.AddRange(items);
 
@@ -31,15 +29,7 @@ public class Twig
 
     public object? ItemAt(int index) => Items[index];
 
-    public MetaData? MetaAt(int index) => index < _meta.Count ? _meta[index] : null;
-
-    internal void Add(object? item, MetaData? meta = null)
-    {
-        Items.Add(item);
-        if (meta is null) return;
-        while (_meta.Count < Items.Count - 1) _meta.Add(null);
-        _meta.Add(meta);
-    }
+    internal void Add(object? item) => Items.Add(item);
 
     internal IEnumerable<object?> All => Items;
 

@@ -94,8 +94,6 @@ public sealed class Document
         get { lock (_objects) return _objects.ToArray(); }
     }
 
-    public IReadOnlyList<UndoRecord> UndoRecords => _undo;
-
     public void Add(DocumentObject obj)
     {
         lock (_objects) _objects.Add(obj);

@@ -59,8 +59,6 @@ public sealed class RadioToggle : BarItem
 
     public IconTextStyle Style { get; set; } = IconTextStyle.IconAndText;
 
-    public bool ShowsIcon => Style == IconTextStyle.IconAndText && Icon is not null;
-
     public bool HasBorder => Style == IconTextStyle.TextOnlyWithBorder;
 
     /// <summary>What the toggle shows as text.</summary>
