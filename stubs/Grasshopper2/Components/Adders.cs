@@ -104,13 +104,7 @@ public sealed class ModularInputAdder
         Access access = Access.Item, Requirement requirement = Requirement.MustExist) =>
         Grouped(RegularAdder.AddBoolean(name, nickname, info, access, requirement), group, tint, true);
 
-    internal static T Grouped<T>(T parameter, string group, Color tint, bool hidden) where T : AbstractParameter
-    {
-        parameter.Group = group;
-        parameter.Tint = tint;
-        parameter.Hidden = hidden;
-        return parameter;
-    }
+    internal static T Grouped<T>(T parameter, string group, Color tint, bool hidden) where T : AbstractParameter => parameter;
 }
 
 /// <summary>Adds a modular component's outputs.</summary>

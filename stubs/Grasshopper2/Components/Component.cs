@@ -77,7 +77,7 @@ public abstract class Component : DocumentObject
             if (_activity == value) return;
             _activity = value;
             Expire();
-            ActivityChanged?.Invoke(this, new ObjectEventArgs(this));
+            ActivityChanged?.Invoke(this, new ObjectEventArgs());
         }
     }
 

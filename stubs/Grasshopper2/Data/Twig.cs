@@ -32,9 +32,6 @@ public class Twig
     internal void Add(object? item) => Items.Add(item);
 
     internal IEnumerable<object?> All => Items;
-
-    public override string ToString() =>
-        string.Join(", ", Items.Select(i => i is null ? "<null>" : Convert.ToString(i, CultureInfo.InvariantCulture)));
 }
 
 /// <summary>A twig whose items are all of type <typeparamref name="T"/> (or null).</summary>

@@ -20,12 +20,11 @@ public interface IDocumentObject
     void Expire();
 }
 
-public class ObjectEventArgs(IDocumentObject obj) : EventArgs
+public class ObjectEventArgs : EventArgs
 {
-    public IDocumentObject Object { get; } = obj;
 }
 
-public sealed class ObjectDocumentEventArgs(IDocumentObject obj, Document? oldDocument, Document? newDocument) : ObjectEventArgs(obj)
+public sealed class ObjectDocumentEventArgs(Document? oldDocument, Document? newDocument) : ObjectEventArgs
 {
     public Document? OldDocument { get; } = oldDocument;
 
@@ -57,7 +56,7 @@ public abstract class DocumentObject : IDocumentObject
     }
 
     /// <summary>Adds an undo record, made before the change it undoes, to the document's undo list.</summary>
-    public void AddUndoRecord(VerbNoun name, params UndoAction[] actions) => Document?.AddUndoRecord(new UndoRecord(name, actions));
+    public void AddUndoRecord(VerbNoun name, params UndoAction[] actions) => Document?.AddUndoRecord(new UndoRecord(actions));
 
     /// <summary>Saves the object; its (IReader) constructor rebuilds it from what this wrote.</summary>
     public abstract void Write(IWriter writer);
@@ -75,7 +74,7 @@ public abstract class DocumentObject : IDocumentObject
     {
         var old = _document;
         _document = document;
-        DocumentChanged?.Invoke(this, new ObjectDocumentEventArgs(this, old, document));
+        DocumentChanged?.Invoke(this, new ObjectDocumentEventArgs(old, document));
     }
 }
 

@@ -26,11 +26,9 @@ public enum SolutionMode
 public readonly record struct SolutionId(int Number);
 
 /// <summary>One run over a document's expired objects.</summary>
-public sealed class Solution(SolutionId id, SolutionMode mode)
+public sealed class Solution(SolutionId id)
 {
     public SolutionId Id { get; } = id;
-
-    public SolutionMode Mode { get; } = mode;
 
     public SolutionPhase Phase { get; internal set; } = SolutionPhase.Running;
 }
@@ -86,14 +84,12 @@ public sealed class SolutionServer
         int count = 0;
         while (true)
         {
-            SolutionMode mode;
             lock (_gate)
             {
                 if (_requested is null) return count;
-                mode = _requested.Value;
                 _requested = null;
             }
-            Run(new Solution(new SolutionId(++_lastId), mode));
+            Run(new Solution(new SolutionId(++_lastId)));
             count++;
         }
     }

@@ -57,13 +57,6 @@ public abstract class AbstractParameter : DocumentObject
 
     public Requirement Requirement { get; internal set; } = Requirement.MustExist;
 
-    /// <summary>The group of a modular component's input or output, its tint, and whether it is tucked away.</summary>
-    public string Group { get; internal set; } = string.Empty;
-
-    public Eto.Drawing.Color? Tint { get; internal set; }
-
-    public bool Hidden { get; internal set; }
-
     /// <summary>The component this parameter belongs to, or null for a parameter of its own.</summary>
     public Component? ParentObject { get; internal set; }
 
@@ -79,8 +72,6 @@ public abstract class AbstractParameter : DocumentObject
 
     /// <summary>The data of the last solution: collected for an input, set by Process for an output.</summary>
     public IReadOnlyList<Twig> VolatileData { get; internal set; } = Array.Empty<Twig>();
-
-    public IIcon Icon => IconInternal;
 
     protected virtual IIcon IconInternal => AbstractIcon.FromText(UserName);
 
@@ -190,13 +181,6 @@ public abstract class Parameter<T> : AbstractParameter
             Text = string.Join(", ", PersistentDataWeak.AllTwigs.SelectMany(t => t.All)
                 .Select(i => Convert.ToString(i, CultureInfo.InvariantCulture)))
         };
-        text.LostFocus += (_, _) =>
-        {
-            var parts = typeof(T) == typeof(string) ? new[] { text.Text } : text.Text.Split(',');
-            var values = parts.Select(p => Cast(p.Trim())).ToArray();
-            if (values.Any(v => v is null)) return;
-            Apply(values.Cast<T>());
-        };
         if (Presets.Count == 0) return text;
         var list = new DropDown();
         foreach (var preset in Presets) list.Items.Add(preset.Name);
@@ -227,7 +211,7 @@ public sealed class PresetList<T> : IReadOnlyList<Preset<T>>
 
     public Preset<T> this[int index] => _presets[index];
 
-    public void Add(string name, string info, T value) => _presets.Add(new Preset<T>(name, info, value));
+    public void Add(string name, string info, T value) => _presets.Add(new Preset<T>(name, value));
 
     public void Clear() => _presets.Clear();
 
@@ -236,4 +220,4 @@ public sealed class PresetList<T> : IReadOnlyList<Preset<T>>
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public sealed record Preset<T>(string Name, string Info, T Value);
+public sealed record Preset<T>(string Name, T Value);

@@ -22,7 +22,7 @@ public sealed class InputPanel
 
     public Bar AddBar(bool vertical = false)
     {
-        var bar = new Bar(vertical);
+        var bar = new Bar();
         Current.Items.Add(bar);
         return bar;
     }

@@ -17,26 +17,22 @@ public enum IconTextStyle
 }
 
 /// <summary>An item of a toolbar.</summary>
-public abstract class BarItem(IIcon? icon, Nomen nomen)
+public abstract class BarItem(Nomen nomen)
 {
-    public IIcon? Icon { get; } = icon;
-
     public Nomen Nomen { get; } = nomen;
 }
 
 /// <summary>A row (or column) of toolbar items.</summary>
-public sealed class Bar(bool vertical)
+public sealed class Bar
 {
     private readonly List<BarItem> _elements = new();
-
-    public bool Vertical { get; } = vertical;
 
     public IEnumerable<BarItem> Elements => _elements;
 
     /// <summary>Adds a toggle of which one in the bar is on; <paramref name="callback"/> hears it turn on (true) and off (false).</summary>
     public RadioToggle AddRadioToggle(IIcon? icon, Nomen nomen, bool isActive, Action<bool> callback)
     {
-        var toggle = new RadioToggle(this, icon, nomen, isActive, callback);
+        var toggle = new RadioToggle(this, nomen, isActive, callback);
         _elements.Add(toggle);
         return toggle;
     }
@@ -48,7 +44,7 @@ public sealed class RadioToggle : BarItem
     private readonly Bar _bar;
     private readonly Action<bool> _callback;
 
-    internal RadioToggle(Bar bar, IIcon? icon, Nomen nomen, bool isActive, Action<bool> callback) : base(icon, nomen)
+    internal RadioToggle(Bar bar, Nomen nomen, bool isActive, Action<bool> callback) : base(nomen)
     {
         _bar = bar;
         IsActive = isActive;

@@ -6,13 +6,11 @@ using Grasshopper2.Doc;
 namespace Grasshopper2.Undo
 {
     /// <summary>The name of an undo record, e.g. "Update Mode".</summary>
-    public sealed class VerbNoun(string verb, string noun)
+    public sealed class VerbNoun
     {
-        public string Verb { get; } = verb;
-
-        public string Noun { get; } = noun;
-
-        public override string ToString() => Verb + " " + Noun;
+        public VerbNoun(string verb, string noun)
+        {
+        }
     }
 
     /// <summary>What else an undone action sets going, after it restores the old value.</summary>
@@ -48,11 +46,9 @@ namespace Grasshopper2.Undo
         }
     }
 
-    /// <summary>A named group of actions undone together, the last first.</summary>
-    public sealed class UndoRecord(VerbNoun name, IReadOnlyList<UndoAction> actions)
+    /// <summary>A group of actions undone together, the last first.</summary>
+    public sealed class UndoRecord(IReadOnlyList<UndoAction> actions)
     {
-        public VerbNoun Name { get; } = name;
-
         public IReadOnlyList<UndoAction> Actions { get; } = actions;
 
         public void Undo()
