@@ -42,6 +42,7 @@ public class SerialJobsTests
         // Updated every second, the lines typed since the last update arrive together.
         host.Run("click sr \"All Messages\"");
         host.Run("click sr.Interval \"1000 ms\"");
+        host.Run("solve 100");
         board.Type("two");
         board.Type("three");
         SolveUntil(host, () => Data(read, "Data").SequenceEqual(new[] { "two", "three" }), "two, three");
@@ -118,7 +119,7 @@ public class SerialJobsTests
         SolveUntil(host, () => Values().SequenceEqual(new[] { "100", "0", "0", "0", "0", "600", "1", "0", "1" }), "A0-A5, D2, D4, D7");
 
         host.Run("click ur.Interval \"1000 ms\"");
-        host.Run("solve 0");
+        host.Run("solve 100");
         board.Type("a0=700 d4=1");
         host.Run("solve 500");
         Assert.Equal("100", Values()[0]);
