@@ -9,6 +9,8 @@
 //   menu <id>[.<Param>]               the context menu, item by item, nested ones indented
 //   click <id>[.<Param>] "<item>"     perform a menu item (or pick a row of a menu's list); nested: "Parent/Item"
 //   save <file> / open <file>         write / read the document through GH_IO
+//   context <Unloaded|Loaded|...>     tell every object that the document's context changed (Grasshopper unloads a
+//                                     document when another one is shown, and loads it again when it is shown again)
 //   old <id> <guid> <In:type ...> | <Out:type ...>
 //                                     place an object of a plug-in's older version as an old document holds it: its
 //                                     GUID and parameters (type bool, int, number or text; pin, pwm or servo: an int
@@ -119,6 +121,7 @@ public sealed class Host
                 File.WriteAllText(rest, archive.ToText());
                 break;
             case "open": Open(rest); break;
+            case "context": Document.ChangeContext((GH_DocumentContext)Enum.Parse(typeof(GH_DocumentContext), rest)); break;
             case "old": Old(rest); break;
             case "upgrade": Upgrade(); break;
             default: throw new ArgumentException("unknown command: " + line);

@@ -70,6 +70,17 @@ public sealed class GH1BoardTests : IDisposable
 
     private void BoardGot(string line) => Assert.True(Serve(() => _board.Logged(line)), "The board did not log: " + line);
 
+    /// <summary>
+    /// Unloads the document and loads it again, as showing another document and then this one does: the port and the
+    /// claims are released, then the board must get <paramref name="line"/> once more.
+    /// </summary>
+    private void ReloadedBoardGotAgain(string line)
+    {
+        int sent = _board.Count(line);
+        Run("context Unloaded", "context Loaded");
+        Assert.True(Serve(() => _board.Count(line) > sent), "Loaded again, the board did not get again: " + line);
+    }
+
     [Fact]
     public void ConnectBoardNamesTheBoardListsEveryPinAndReleasesThePortWhenDisabled()
     {
@@ -136,6 +147,7 @@ public sealed class GH1BoardTests : IDisposable
         Run($"add w {name}", "wire cb.Board w.Board", $"set w.Pins {pin}", $"set w.{input} {value}");
         Until("w", "w.Output {0}: " + line);
         BoardGot("< " + line);
+        ReloadedBoardGotAgain("< " + line);
         if (clamped == null) return;
         Until("w", $"w.{input} {{0}}: {clamped}", "w warning: " + warning);
         BoardGot($"> wrn {line.Split('=')[0]}={clamped}");
@@ -162,6 +174,7 @@ public sealed class GH1BoardTests : IDisposable
         Run("add tw Tone Write", "wire cb.Board tw.Board", "set tw.Pins 8", "set tw.Frequency 440");
         Until("tw", "tw.Output {0}: set d8=440");
         BoardGot("< set d8=440");
+        ReloadedBoardGotAgain("< set d8=440");
 
         Run("set tw.Duration 200", "set tw.Trigger true");
         Until("tw", "tw.Output {0}: beep d8 440 200");
@@ -197,6 +210,7 @@ public sealed class GH1BoardTests : IDisposable
         // The driver menu: 4-wire, half step, on four pins.
         Run("set sw.Pins 4,5,6,7", "click sw \"4-Wire (Half Step)\"");
         BoardGot("< cfg m1 stepper type=half4 pins=d4,d5,d6,d7 speed=1000 accel=1000");
+        ReloadedBoardGotAgain("< cfg m1 stepper type=half4 pins=d4,d5,d6,d7 speed=1000 accel=1000");
     }
 
     [Fact]

@@ -26,6 +26,14 @@ public class SerialJobsTests
         Assert.True(condition(), what);
     }
 
+    /// <summary>True when the port is held by nobody: opened afresh, it takes the baud asked for, not the one it was held at.</summary>
+    private static bool Released(string port)
+    {
+        var connection = SerialConnectionManager.Open(port, 9600);
+        try { return connection.BaudRate == 9600; }
+        finally { SerialConnectionManager.Close(connection); }
+    }
+
     [Fact]
     public void SerialReadSplitsTheTypedTextByTheLineEndingGivesTheLatestOrAllMessagesAndAppliesTheBaud()
     {
@@ -80,10 +88,7 @@ public class SerialJobsTests
 
         host.Run("set sw.Enable false");
         host.Run("solve 0");
-        // Released, the port opens afresh at the baud asked for, not at the one it was held at.
-        var connection = SerialConnectionManager.Open(board.Path, 9600);
-        try { Assert.Equal(9600, connection.BaudRate); }
-        finally { SerialConnectionManager.Close(connection); }
+        Assert.True(Released(board.Path));
     }
 
     [Fact]
@@ -124,6 +129,13 @@ public class SerialJobsTests
         host.Run("solve 500");
         Assert.Equal("100", Values()[0]);
         SolveUntil(host, () => Values().SequenceEqual(new[] { "700", "0", "0", "0", "0", "600", "1", "1", "1" }), "a0=700 d4=1 a second later");
+
+        // Unloaded as another document is shown, the port is released; loaded again, the stream is followed again.
+        host.Run("context Unloaded");
+        Assert.True(Released(board.Path));
+        host.Run("context Loaded");
+        board.Type("a0=800");
+        SolveUntil(host, () => Values()[0] == "800", "a0=800 after loading again");
     }
 
     [Fact]
@@ -149,6 +161,8 @@ public class SerialJobsTests
         host.Run("solve 0");
         board.Expect(() => board.Logged("< 10000,0,0,0,0,0,30060,0,0"), "pin 13 low");
         Assert.Equal(1, board.Count(line));
+        host.Run("context Unloaded");
+        Assert.True(Released(board.Path), "Unloading the document releases the port");
     }
 
     /// <summary>Each Firefly 1 object, placed with the parameters its upgrader reads, becomes its successor in its place.</summary>

@@ -362,6 +362,13 @@ public class Component_AnalogRead : ScheduledZuiComponent
             BoardSessionManager.BoardsChanged -= OnBoardsChanged;
             RetractAll();
         }
+        else if (context == GH_DocumentContext.Loaded)
+        {
+            // Loaded again after unloading: listen for board changes and re-declare the claims.
+            BoardSessionManager.BoardsChanged -= OnBoardsChanged;
+            BoardSessionManager.BoardsChanged += OnBoardsChanged;
+            RequestSolveSoon();
+        }
         base.DocumentContextChanged(document, context);
     }
 }

@@ -227,6 +227,11 @@ namespace Firefly2.GH1.Arduino
          {
             ReleaseSession();
          }
+         else if (context == GH_DocumentContext.Loaded)
+         {
+            // Loaded again after unloading: the next solve acquires the board again.
+            RequestSolveSoon();
+         }
          base.DocumentContextChanged(document, context);
       }
    }

@@ -247,9 +247,11 @@ namespace Firefly2.GH1.Arduino
 
     public override void DocumentContextChanged(GH_Document document, GH_DocumentContext context)
     {
-      // Reconnect after the document is loaded; disconnect when it is locked.
-      if (context == GH_DocumentContext.Loaded || context == GH_DocumentContext.Lock)
+      // Disconnect when the document is unloaded, closed or locked; reconnect after it is loaded.
+      if (context == GH_DocumentContext.Unloaded || context == GH_DocumentContext.Close || context == GH_DocumentContext.Lock)
         Disconnect();
+      else if (context == GH_DocumentContext.Loaded)
+        RequestSolveSoon();
       base.DocumentContextChanged(document, context);
     }
   }

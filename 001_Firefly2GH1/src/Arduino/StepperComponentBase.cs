@@ -484,6 +484,13 @@ namespace Firefly2.GH1.Arduino
                 BoardSessionManager.BoardsChanged -= OnBoardsChanged;
                 RetractAll();
             }
+            else if (context == GH_DocumentContext.Loaded)
+            {
+                // Loaded again after unloading: listen for board changes and re-declare the claims.
+                BoardSessionManager.BoardsChanged -= OnBoardsChanged;
+                BoardSessionManager.BoardsChanged += OnBoardsChanged;
+                RequestSolveSoon();
+            }
 
             base.DocumentContextChanged(document, context);
         }
