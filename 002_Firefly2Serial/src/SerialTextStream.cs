@@ -171,6 +171,7 @@ public sealed class SerialTextStream
             _buffer.Clear();
             _queue.Clear();
             _dropped = 0;
+            _latest = string.Empty;
         }
     }
 }

@@ -42,7 +42,7 @@ public class Firmata2Tests
     [Fact]
     public void Commands_BuildTheWireLines()
     {
-        Assert.Equal("cfg d13 pwm freq=500", Firmata2Commands.Configure("D13", "PWM", "freq=500", " "));
+        Assert.Equal("cfg d13 pwm freq=500", Firmata2Commands.Configure(" D13 ", "PWM", "freq=500", " "));
         Assert.Equal("cfg m0 stepper step=d2 dir=d3 speed=800 accel=400", Firmata2Commands.ConfigureStepper("m0", "D2", "d3", 800, 400));
         Assert.Equal("report d2,a0 every 50 delta 5", Firmata2Commands.Report(new[] { "d2", "A0" }, 50, 5));
         Assert.Equal("report a0 every 20", Firmata2Commands.Report(new[] { "a0" }, 20));
@@ -363,12 +363,17 @@ public class Firmata2Tests
     }
 
     [Fact]
-    public void BoardSession_ZeroAnsweredBeforeItIsRegistered_StillZeroesTheMotor()
+    public void BoardSession_AnsweredBeforeItIsRegistered_AZeroStillZeroesTheMotorAndARefusedMoveDoesNotLatch()
     {
         // A quick board answers while the command is still being sent.
         var sent = new List<string>();
         BoardSession board = null!;
-        board = new BoardSession("test", line => { sent.Add(line); if (line.StartsWith("zero ")) board.ReceiveLine("ok " + line); });
+        board = new BoardSession("test", line =>
+        {
+            sent.Add(line);
+            if (line.StartsWith("zero ")) board.ReceiveLine("ok " + line);
+            if (line.StartsWith("moveto ")) board.ReceiveLine("err " + line + " unconfigured");
+        });
         board.Start();
         board.ReceiveLine(UnoHello);
         AnswerAll(board.Protocol);
@@ -381,6 +386,10 @@ public class Firmata2Tests
         board.ZeroMotor(A, "m1");
         board.TryGetMotor("m1", out var position, out _);
         Assert.Equal((0L, 1), (position, changes));
+
+        board.MoveMotor(A, "m1", 50, absolute: true);
+        board.TryGetMotor("m1", out _, out var moving);
+        Assert.False(moving);
     }
 
     [Fact]

@@ -112,13 +112,14 @@ public class SerialTests
         stream.Drain(out dropped);
         Assert.Equal(0, dropped);
 
-        // Toggling the queue and Reset both discard what is queued, Reset also the partial line.
+        // Toggling the queue and Reset both discard what is queued, Reset also the partial line and the latest one.
         stream.Append(Bytes("x\n"));
         stream.SetQueueing(false);
         stream.SetQueueing(true);
         Assert.Empty(stream.Drain(out _));
         stream.Append(Bytes("y\nhalf"));
         stream.Reset();
+        Assert.Equal(string.Empty, stream.Latest());
         stream.Append(Bytes("z\n"));
         Assert.Equal(new[] { "z" }, stream.Drain(out _));
     }

@@ -679,8 +679,8 @@ public sealed class BoardSession
         lock (_lock)
         {
             // Latches before the reply arrives. OnMotionCompleted or a non-applied completion
-            // clears it.
-            MotorFor(key).Moving = true;
+            // clears it; a move already refused by the time it returns does not latch.
+            MotorFor(key).Moving = !command.IsComplete || command.Applied;
             if (!command.IsComplete)
             {
                 _pendingSetOwners[command] = owner;

@@ -154,7 +154,8 @@ namespace Firefly2.Serial.Firmata2
                 throw new ArgumentException("A command token must not be empty.", parameter);
             }
 
-            if (token.IndexOf(' ') >= 0)
+            // Checked on the trimmed token, as Normalize trims it before it goes on the wire.
+            if (token.Trim().IndexOf(' ') >= 0)
             {
                 throw new ArgumentException("'" + token + "' is not a single token (contains a space).", parameter);
             }
