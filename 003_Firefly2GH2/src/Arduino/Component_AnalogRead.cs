@@ -49,6 +49,8 @@ namespace Firefly2.GH2.Arduino
         private readonly Dictionary<BoardSession, (string[] Targets, int Delta)> _committedNeeds = new Dictionary<BoardSession, (string[] Targets, int Delta)>();
         private TimeSpan _interval = TimeSpan.FromMilliseconds(DefaultIntervalMs);
         private DateTime _nextDue = DateTime.MaxValue;
+        // When a queued retry is due; a stream tick before then polls on and leaves the retry queued.
+        private DateTime _retryDue;
 
         public Component_AnalogRead() : base(
             new Grasshopper2.UI.Nomen(
@@ -287,6 +289,7 @@ namespace Firefly2.GH2.Arduino
                 // The retry flag makes Tick ask for a re-solve even while nothing is streaming;
                 // one second gives the port a chance to reappear.
                 _retryQueued = true;
+                _retryDue = DateTime.UtcNow.AddMilliseconds(1000);
                 _timer.Change(TimeSpan.FromMilliseconds(1000), Timeout.InfiniteTimeSpan);
                 return;
             }
@@ -341,8 +344,10 @@ namespace Firefly2.GH2.Arduino
                 $"report {string.Join(",", ourTargets.Distinct())} every {effectiveInterval}{deltaNote}");
 
             // An interval of 0 polls every FastestIntervalMs (2 ms) for new reports, but a
-            // re-solve is only requested when one has actually arrived.
-            _interval = TimeSpan.FromMilliseconds(interval <= 0 ? FastestIntervalMs : interval);
+            // re-solve is only requested when one has actually arrived. The fastest branch of the
+            // solution sets the poll: branches asking for 20 and 1000 ms poll every 20 ms.
+            var poll = TimeSpan.FromMilliseconds(interval <= 0 ? FastestIntervalMs : interval);
+            if (!_streaming || poll < _interval) _interval = poll;
             _nextDue = DateTime.UtcNow + _interval;
             _streaming = true;
         }
@@ -420,9 +425,10 @@ namespace Firefly2.GH2.Arduino
 
         private void Tick(object? state)
         {
-            // A pending retry takes priority and returns without re-arming, so the stream cadence
-            // resumes with the next solution's OnSolutionStopped.
-            if (_retryQueued)
+            // A pending retry takes priority once due (at any tick while nothing streams) and
+            // returns without re-arming, so the stream cadence resumes with the next solution's
+            // OnSolutionStopped.
+            if (_retryQueued && (!_streaming || DateTime.UtcNow >= _retryDue))
             {
                 // The boards changed (or a previously open board dropped) — re-solve regardless of the stream.
                 var document = Document;
@@ -475,6 +481,7 @@ namespace Firefly2.GH2.Arduino
         private void OnBoardsChanged(object? sender, EventArgs e)
         {
             _retryQueued = true;
+            _retryDue = DateTime.UtcNow.AddMilliseconds(100);
             // A short delay lets several board changes in a row end in a single re-solve.
             _timer.Change(TimeSpan.FromMilliseconds(100), Timeout.InfiniteTimeSpan);
         }

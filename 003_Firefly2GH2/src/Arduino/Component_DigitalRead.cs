@@ -61,6 +61,8 @@ namespace Firefly2.GH2.Arduino
         // The due time is a wall-clock moment, not a remaining countdown — so
         // neither a solve that ran long nor a busy canvas can push it out.
         private DateTime _nextDue = DateTime.MaxValue;
+        // When a queued retry is due; a stream tick before then polls on and leaves the retry queued.
+        private DateTime _retryDue;
 
         public Component_DigitalRead()
             : base(new Nomen(
@@ -228,7 +230,7 @@ namespace Firefly2.GH2.Arduino
                 access.AddWarning("Board not connected.", "The board on " + boardName + " is not connected.");
                 // A missing board schedules one retry a second later; Tick then requests a solve
                 // instead of sampling.
-                _retryQueued = true; _timer.Change(TimeSpan.FromMilliseconds(1000), Timeout.InfiniteTimeSpan);
+                _retryQueued = true; _retryDue = DateTime.UtcNow.AddMilliseconds(1000); _timer.Change(TimeSpan.FromMilliseconds(1000), Timeout.InfiniteTimeSpan);
                 return;
             }
 
@@ -285,8 +287,9 @@ namespace Firefly2.GH2.Arduino
             // match Commit; an interval of 0 prints as 10.
             access.SetItem(0, $"report {string.Join(",", targets.Distinct())} every {Math.Max(10, intervalMs)}{note}");
             // An interval of 0 means as fast as possible, which for the timer is 2 ms (about 500
-            // Hz), not zero.
-            _interval = TimeSpan.FromMilliseconds(intervalMs <= 0 ? FastestIntervalMs : intervalMs);
+            // Hz), not zero. The fastest branch of the solution sets the poll.
+            TimeSpan poll = TimeSpan.FromMilliseconds(intervalMs <= 0 ? FastestIntervalMs : intervalMs);
+            if (!_streaming || poll < _interval) _interval = poll;
             // The deadline is set from the end of this solve, so the next tick comes one interval
             // after the values were produced.
             _nextDue = DateTime.UtcNow + _interval;
@@ -383,9 +386,9 @@ namespace Firefly2.GH2.Arduino
         // only when a fresh report arrived since the last solve.
         private void Tick(object? state)
         {
-            // A queued retry takes the tick over entirely and does not re-arm the timer; the
-            // requested solve re-arms it through Process.
-            if (_retryQueued)
+            // A queued retry, once due (at any tick while nothing streams), takes the tick over
+            // entirely and does not re-arm the timer; the requested solve re-arms it through Process.
+            if (_retryQueued && (!_streaming || DateTime.UtcNow >= _retryDue))
             {
                 Document? restored = Document;
                 if (restored == null)
@@ -457,6 +460,7 @@ namespace Firefly2.GH2.Arduino
         private void OnBoardsChanged(object? sender, EventArgs e)
         {
             _retryQueued = true;
+            _retryDue = DateTime.UtcNow.AddMilliseconds(100);
             _timer.Change(TimeSpan.FromMilliseconds(100), Timeout.InfiniteTimeSpan);
         }
 

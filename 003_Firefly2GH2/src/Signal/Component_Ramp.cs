@@ -118,8 +118,8 @@ public sealed class Component_Ramp : Component
     private void Tick(object? state)
     {
         // A tick already queued when Enable went false or the component was disabled exits here
-        // without requesting a solve.
-        if (!_running) return;
+        // without requesting a solve, also when a solve still running as it was disabled armed it.
+        if (!_running || Activity != ObjectActivity.Enabled) return;
 
         Document? document = Document;
         if (document is null) return;
