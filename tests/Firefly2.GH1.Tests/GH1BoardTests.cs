@@ -77,7 +77,10 @@ public sealed class GH1BoardTests : IDisposable
     private void ReloadedBoardGotAgain(string line)
     {
         int sent = _board.Count(line);
-        Run("context Unloaded", "context Loaded");
+        Run("context Unloaded");
+        // Another document is shown for a while (a port closed and at once opened again read nothing here under Mono).
+        Thread.Sleep(500);
+        Run("context Loaded");
         Assert.True(Serve(() => _board.Count(line) > sent), "Loaded again, the board did not get again: " + line);
     }
 
@@ -147,10 +150,12 @@ public sealed class GH1BoardTests : IDisposable
         Run($"add w {name}", "wire cb.Board w.Board", $"set w.Pins {pin}", $"set w.{input} {value}");
         Until("w", "w.Output {0}: " + line);
         BoardGot("< " + line);
+        if (clamped != null)
+        {
+            Until("w", $"w.{input} {{0}}: {clamped}", "w warning: " + warning);
+            BoardGot($"> wrn {line.Split('=')[0]}={clamped}");
+        }
         ReloadedBoardGotAgain("< " + line);
-        if (clamped == null) return;
-        Until("w", $"w.{input} {{0}}: {clamped}", "w warning: " + warning);
-        BoardGot($"> wrn {line.Split('=')[0]}={clamped}");
     }
 
     [Fact]
