@@ -31,7 +31,10 @@ namespace IOComponents
         {
             using var stream = typeof(CoreResources).Assembly
                 .GetManifestResourceStream($"Firefly2.Core.Resources.{name}.png");
-            return stream == null ? null : new Bitmap(stream);
+            if (stream == null) return null;
+            // A bitmap reads its stream for as long as it lives, so a copy that needs no stream is returned.
+            using var image = new Bitmap(stream);
+            return new Bitmap(image);
         }
 
         #endregion

@@ -69,13 +69,20 @@ namespace IOComponents
                             for (int j = range.Item1; j < range.Item2; ++j)
                             {
                                 ComputeInstance(Instances[j]);
-                                // A false result ends only this range's loop; other ranges keep
-                                // running.
+                                // A false result (the meter was cancelled) cancels the whole run: no
+                                // range starts after it, and the running ones stop at the meter too.
                                 if (!(Attributes as ZuiAttributes).UpdateProgressMeter(1, false))
+                                {
+                                    CancellationTokenSource.Cancel();
                                     break;
+                                }
                             }
                         });
                 }
+
+                // A cancelled run left instances uncomputed, so no iteration writes its outputs.
+                if (CancelToken.IsCancellationRequested)
+                    return;
 
                 // Retrieve output from cache.
                 instance = Instances[DA.Iteration];

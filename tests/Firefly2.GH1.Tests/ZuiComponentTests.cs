@@ -99,9 +99,13 @@ public class ZuiComponentTests
             return new[] { number, 0 };
         }
 
+        /// <summary>The first instance computed stops the progress meter, as cancelling it does.</summary>
+        public bool CancelMeter;
+
         protected override void ComputeInstance(int[] instance)
         {
-            if (((IGH_TaskCapableComponent)this).UseTasks && _meeting.SignalAndWait(10000)) Interlocked.Increment(ref Met);
+            if (CancelMeter) ((ZuiAttributes)Attributes).StopProgressMeter();
+            else if (((IGH_TaskCapableComponent)this).UseTasks && _meeting.SignalAndWait(10000)) Interlocked.Increment(ref Met);
             instance[1] = instance[0] * 2;
         }
 
@@ -143,5 +147,12 @@ public class ZuiComponentTests
 
         ParallelItem(reopened).PerformClick();
         Assert.False(((IGH_TaskCapableComponent)reopened).UseTasks);
+
+        // A cancelled meter stops the whole run, and no output is written.
+        doubler.CancelMeter = true;
+        ((Param_Integer)doubler.Params.Input[0]).SetPersistentData(Enumerable.Range(1, 40).Cast<object>().ToArray());
+        document.NewSolution(true);
+        Assert.Empty(Values(doubler.Params.Output[0]));
+        Assert.Equal(new[] { new OperationCanceledException().Message }, doubler.RuntimeMessages(GH_RuntimeMessageLevel.Error));
     }
 }
