@@ -30,11 +30,11 @@ public sealed class SchmittTrigger
             _state = sample >= high || (sample > low && sample >= (low + high) / 2.0);
             _seeded = true;
         }
-        else if (_state && sample < low)
+        else if (_state && sample <= low)
         {
             _state = false;
         }
-        else if (!_state && sample > high)
+        else if (!_state && sample >= high)
         {
             _state = true;
         }
