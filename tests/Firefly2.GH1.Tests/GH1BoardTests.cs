@@ -70,20 +70,6 @@ public sealed class GH1BoardTests : IDisposable
 
     private void BoardGot(string line) => Assert.True(Serve(() => _board.Logged(line)), "The board did not log: " + line);
 
-    /// <summary>
-    /// Unloads the document and loads it again, as showing another document and then this one does: the port and the
-    /// claims are released, then the board must get <paramref name="line"/> once more.
-    /// </summary>
-    private void ReloadedBoardGotAgain(string line)
-    {
-        int sent = _board.Count(line);
-        Run("context Unloaded");
-        // Another document is shown for a while (a port closed and at once opened again read nothing here under Mono).
-        Thread.Sleep(500);
-        Run("context Loaded");
-        Assert.True(Serve(() => _board.Count(line) > sent), "Loaded again, the board did not get again: " + line);
-    }
-
     [Fact]
     public void ConnectBoardNamesTheBoardListsEveryPinAndReleasesThePortWhenDisabled()
     {
@@ -150,12 +136,44 @@ public sealed class GH1BoardTests : IDisposable
         Run($"add w {name}", "wire cb.Board w.Board", $"set w.Pins {pin}", $"set w.{input} {value}");
         Until("w", "w.Output {0}: " + line);
         BoardGot("< " + line);
-        if (clamped != null)
+        if (clamped == null) return;
+        Until("w", $"w.{input} {{0}}: {clamped}", "w warning: " + warning);
+        BoardGot($"> wrn {line.Split('=')[0]}={clamped}");
+    }
+
+    /// <summary>
+    /// The document unloaded, as showing another one does, and loaded again: Connect Board opens the port anew and a
+    /// writer, its Board picked by name, sends its line once more; and it still hears of the board: disabled and enabled
+    /// again, the board gets the line again.
+    /// </summary>
+    [Theory]
+    [InlineData("Digital Write", "Values", "13", "true", "set d13=1")]
+    [InlineData("Analog Write", "Values", "3", "100", "set d3=100")]
+    [InlineData("DAC Write", "Values", "0", "100", "set dac0=100")]
+    [InlineData("Servo Write", "Angle", "9", "90", "set d9=90")]
+    [InlineData("Tone Write", "Frequency", "8", "440", "set d8=440")]
+    [InlineData("Stepper Write", "Position", "2,3", "100", "cfg m1 stepper step=d2 dir=d3 speed=500 accel=1000")]
+    public void AWriterSendsItsLineAgainWhenItsDocumentIsLoadedAgain(string name, string input, string pins, string value, string line)
+    {
+        Connect("--board due");
+        Run($"add w {name}", "set w.Board $port", $"set w.Pins {pins}", $"set w.{input} {value}");
+        BoardGot("< " + line);
+        SentAgainAfter(new[] { "context Unloaded" }, "context Loaded");
+        SentAgainAfter(new[] { "set cb.Enable false", "solve 0" }, "set cb.Enable true");
+
+        void SentAgainAfter(string[] closing, string opening)
         {
-            Until("w", $"w.{input} {{0}}: {clamped}", "w warning: " + warning);
-            BoardGot($"> wrn {line.Split('=')[0]}={clamped}");
+            // Every reply is read before the port closes, and the port is opened again a while later: the stand-in's
+            // pseudo-terminal would keep a late reply for the next connection, and a port opened again at once lost
+            // what it read under Mono.
+            var session = BoardSessionManager.Find(_port, _host.Document);
+            Serve(() => session.Protocol.PendingCount == 0);
+            int sent = _board.Count("< " + line);
+            Run(closing);
+            Thread.Sleep(500);
+            Run(opening);
+            Assert.True(Serve(() => _board.Count("< " + line) > sent), $"After \"{opening}\" the board did not get again: {line}");
         }
-        ReloadedBoardGotAgain("< " + line);
     }
 
     [Fact]
@@ -179,7 +197,6 @@ public sealed class GH1BoardTests : IDisposable
         Run("add tw Tone Write", "wire cb.Board tw.Board", "set tw.Pins 8", "set tw.Frequency 440");
         Until("tw", "tw.Output {0}: set d8=440");
         BoardGot("< set d8=440");
-        ReloadedBoardGotAgain("< set d8=440");
 
         Run("set tw.Duration 200", "set tw.Trigger true");
         Until("tw", "tw.Output {0}: beep d8 440 200");
@@ -215,7 +232,6 @@ public sealed class GH1BoardTests : IDisposable
         // The driver menu: 4-wire, half step, on four pins.
         Run("set sw.Pins 4,5,6,7", "click sw \"4-Wire (Half Step)\"");
         BoardGot("< cfg m1 stepper type=half4 pins=d4,d5,d6,d7 speed=1000 accel=1000");
-        ReloadedBoardGotAgain("< cfg m1 stepper type=half4 pins=d4,d5,d6,d7 speed=1000 accel=1000");
     }
 
     [Fact]

@@ -133,7 +133,7 @@ public class SerialJobsTests
         // Unloaded as another document is shown, the port is released; loaded again, the stream is followed again.
         host.Run("context Unloaded");
         Assert.True(Released(board.Path));
-        // Another document is shown for a while (a port closed and at once opened again read nothing here under Mono).
+        // Another document is shown for a while (a port closed and at once opened again lost what it read under Mono).
         Thread.Sleep(500);
         host.Run("context Loaded");
         board.Type("a0=800");

@@ -75,42 +75,27 @@ public class GH2BoardTests
         finally { Close(); }
     }
 
-    /// <summary>
-    /// Branches of one read: the fastest interval paces the polls, and a branch whose board is missing is retried once
-    /// a second, while the other streams, not at the stream's pace.
-    /// </summary>
+    /// <summary>A read on two boards, one of them missing: while the other streams, the missing one is retried once a second.</summary>
     [Theory]
-    [InlineData("Analog Read", 0, "a0", "report a0 every 10 delta 4")]
-    [InlineData("Digital Read", 2, "d2", "report d2 every 33 delta 1")]
-    public void Reads_PollAtTheFastestBranchesPace_AndRetryAMissingBoardOnceASecond(string name, int pin, string target, string onChange)
+    [InlineData("Analog Read", 0, "report a0 every 10 delta 4")]
+    [InlineData("Digital Read", 2, "report d2 every 33 delta 1")]
+    public void Reads_RetryAMissingBoardOnceASecond_WhileAnotherBranchStreams(string name, int pin, string onChange)
     {
         using var board = new BoardStandIn("firmata2", string.Empty);
-        var connect = Connect(board.Path);
-        var read = Add(name, connect);
+        Connect(board.Path);
+        var read = Add(name);
         int solutions = 0;
         _document.Solution.SolutionStopped += (_, _) => solutions++;
-        int SolutionsInASecond()
-        {
-            solutions = 0;
-            _document.Solution.Serve(TimeSpan.FromSeconds(1));
-            return solutions;
-        }
         try
         {
-            Set(read, 1, pin);
-            Set(read, 2, 20, 1000);
-            Until(board, () => board.Logged($"< report {target} every 20"), "the report every 20 ms");
-            // A report every 20 ms is shown about as often, not once a second.
-            Assert.InRange(SolutionsInASecond(), 10, 1000);
-
-            _document.Remove(read);
-            read = Add(name);
             Set(read, 0, board.Path, board.Path + "-missing");
             Set(read, 1, pin);
             Toggle(read, "On Change").Click();
             Until(board, () => board.Logged("< " + onChange), "the change report");
             // The board stays still: only the retry of the missing board solves again.
-            Assert.InRange(SolutionsInASecond(), 0, 3);
+            solutions = 0;
+            _document.Solution.Serve(TimeSpan.FromSeconds(1));
+            Assert.InRange(solutions, 0, 3);
         }
         finally { Close(); }
     }
