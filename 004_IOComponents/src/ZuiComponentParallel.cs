@@ -126,11 +126,11 @@ namespace IOComponents
 
         protected override void AppendAdditionalComponentMenuItems(ToolStripDropDown menu)
         {
-            var p = ((IGH_TaskCapableComponent)this).UseTasks ?
+            var item = ((IGH_TaskCapableComponent)this).UseTasks ?
                 Menu_AppendItem(menu, "Parallel computing", Menu_UseTaskClicked, CoreResources.Object_UseTasks_On_20x20, enabled: true, true) :
                 Menu_AppendItem(menu, "Parallel computing", Menu_UseTaskClicked, CoreResources.Object_UseTasks_Off_20x20, enabled: true, false);
-            p.ToolTipText = "Assign all available processors to this component.";
-            Menu_MoveItem(p, "Enabled", "Preview");
+            item.ToolTipText = "Assign all available processors to this component.";
+            Menu_MoveItem(item, "Enabled", "Preview");
             base.AppendAdditionalComponentMenuItems(menu);
         }
 
