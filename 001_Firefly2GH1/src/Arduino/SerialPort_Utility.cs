@@ -34,7 +34,7 @@ if (!SerialPortUtility.IsValidBaudRate(baud))
 {
 owner.AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
 string.Format(Resources.ArgumentOutOfRange_Bounds_Lower_Upper,
-1200, 1000000));
+SerialPortUtility.MinBaudRate, SerialPortUtility.MaxBaudRate));
 return false;
 }
 return true;
