@@ -230,7 +230,7 @@ public class Component_AnalogRead : ScheduledZuiComponent
         DA.SetDataList("Values", _hold.Read(session, targets, delta));
         // Uses the same 10 ms floor as Commit, so the Output text matches what is declared to the
         // board.
-        int effective = Math.Max(10, interval);
+        int effective = Math.Max(Firmata2Protocol.MinReportIntervalMs, interval);
         string deltaSuffix = delta > 0 ? $" delta {delta}" : string.Empty;
         TrySetData(DA, "Output", () => $"report {string.Join(",", targets.Distinct())} every {effective}{deltaSuffix}");
     }
@@ -264,7 +264,7 @@ public class Component_AnalogRead : ScheduledZuiComponent
             int interval = _stagedInterval[session];
             // The board is never asked to report faster than every 10 ms. An interval of 0
             // declares 10, and 33 stays 33.
-            int period = Math.Max(10, interval);
+            int period = Math.Max(Firmata2Protocol.MinReportIntervalMs, interval);
             session.Declare(InstanceGuid, pins.Select(t => new PinAssignment(t, "ain", Array.Empty<string>())).ToArray(),
                 new ReportNeed(pins, period, _stagedDelta[session]));
             Watch(session);

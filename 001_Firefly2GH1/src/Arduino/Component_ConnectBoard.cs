@@ -44,7 +44,7 @@ namespace Firefly2.GH1.Arduino
 
          new (new Param_SerialPort { Optional = true }, ParamRelevance.Primary),
 
-         ParamDefinition.Create<Param_Integer>("Baud", "Bd", "The baud rate in bits per second. Leave at 115200 unless you changed BAUD in the Firefly Firmata sketch.", 115200, GH_ParamAccess.item, true, ParamRelevance.Occasional),
+         ParamDefinition.Create<Param_Integer>("Baud", "Bd", "The baud rate in bits per second. Leave at 115200 unless you changed BAUD in the Firefly Firmata sketch.", Firmata2Protocol.BaudRate, GH_ParamAccess.item, true, ParamRelevance.Occasional),
       };
 
       private static readonly ParamDefinition[] outputs =
@@ -82,7 +82,7 @@ namespace Firefly2.GH1.Arduino
 
          TryGetData(DA, "Port", out string? port);
          // 115200 is used when the Baud input gives no value.
-         int baud = 115200;
+         int baud = Firmata2Protocol.BaudRate;
          if (TryGetData(DA, "Baud", out int? baudValue) && baudValue is int parsed)
             baud = parsed;
 

@@ -188,7 +188,7 @@ namespace Firefly2.GH1.Arduino
             DA.SetDataList("Values", _hold.Read(session, targets, _changeMode ? 1 : 0));
             // The displayed rate never goes below 10 ms, so an Interval of 0 or 5 reads "every 10"
             // in the Output text, while "As fast as possible" stays on the menu as 0.
-            var effective = System.Math.Max(10, interval); // the board clamps sub-floor; state the truth here
+            var effective = System.Math.Max(Firmata2Protocol.MinReportIntervalMs, interval); // the board clamps sub-floor; state the truth here
             var deltaSuffix = _changeMode ? " delta 1" : string.Empty;
             TrySetData<string>(DA, "Output", () => $"report {string.Join(",", targets.Distinct())} every {effective}{deltaSuffix}");
         }
@@ -227,7 +227,7 @@ namespace Firefly2.GH1.Arduino
                 // gives the same need, whatever the order in which branches staged them.
                 var targets = staged.Distinct().OrderBy(t => t, System.StringComparer.Ordinal).ToArray();
                 var interval = _stagedInterval[session];
-                var effective = System.Math.Max(10, interval);
+                var effective = System.Math.Max(Firmata2Protocol.MinReportIntervalMs, interval);
                 // The pull-up setting is part of each assignment, so branches that ask for the
                 // same pin with and without pull-up survive DistinctAssignments as separate
                 // commands and show up as a conflict.

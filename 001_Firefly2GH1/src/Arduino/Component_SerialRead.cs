@@ -256,7 +256,7 @@ namespace Firefly2.GH1.Arduino
                 string[] messages = _stream.Drain(out int dropped);
                 if (dropped > 0)
                 {
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Message backlog exceeded {1000}; the oldest {dropped} messages were dropped.");
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Message backlog exceeded {SerialTextStream.MaxQueue}; the oldest {dropped} messages were dropped.");
                 }
 
                 TrySetDataList(DA, "Data", () => messages);

@@ -110,7 +110,7 @@ namespace Firefly2.GH1.Arduino
       {
         intervalParam.ClearNamedValues();
         intervalParam.AddNamedValue("As fast as possible", 0);
-        foreach (int ms in new[] { 10, 20, 33, 50, 100, 200, 500, 1000, 2000, 5000 })
+        foreach (int ms in new[] { FastestIntervalMs, 20, DefaultIntervalMs, 50, 100, 200, 500, 1000, 2000, 5000 })
           intervalParam.AddNamedValue(ms.ToString(CultureInfo.InvariantCulture) + " ms", ms);
       }
     }
