@@ -177,7 +177,7 @@ public class Component_AnalogRead : ScheduledZuiComponent
 
     protected override void SolveInstance(IGH_DataAccess DA)
     {
-        TryGetData(DA, "Board", out GH_Board? boardLine);
+        TryGetData(DA, "Board", out GH_Board? board);
         var pins = new List<int>();
         DA.GetDataList("Pins", pins);
         // The two figures mean different things by mode: an interval schedules, a delta screens.
@@ -189,17 +189,17 @@ public class Component_AnalogRead : ScheduledZuiComponent
         if (_deltaMode) { interval = 0; delta = Math.Max(1, figure ?? DefaultDelta); }
         else { interval = Math.Max(0, figure ?? DefaultIntervalMs); delta = 0; }
 
-        if (boardLine == null || !boardLine.IsValid)
+        if (board == null || !board.IsValid)
         {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No board. Connect one to the Board input, or right-click it to pick a connected one.");
             // Keeps polling once a second so the component can recover when a board appears.
             SetSchedule(true, 1000);
             return;
         }
-        var session = BoardSessionManager.Find(boardLine.Value, OnPingDocument());
+        var session = BoardSessionManager.Find(board.Value, OnPingDocument());
         if (session == null)
         {
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"The board on {boardLine.Value} is not connected.");
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"The board on {board.Value} is not connected.");
             SetSchedule(true, 1000);
             return;
         }

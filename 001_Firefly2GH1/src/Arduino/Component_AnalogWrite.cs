@@ -83,7 +83,7 @@ namespace Firefly2.GH1.Arduino
 
       protected override void SolveInstance(IGH_DataAccess DA)
       {
-         TryGetData(DA, "Board", out GH_Board? boardParam);
+         TryGetData(DA, "Board", out GH_Board? board);
 
          var pins = new List<int>();
          DA.GetDataList("Pins", pins);
@@ -93,7 +93,7 @@ namespace Firefly2.GH1.Arduino
 
          // Returning here stages nothing for this branch. If no branch stages a session, Commit
          // retracts that session's earlier declaration.
-         if (boardParam is null || !boardParam.IsValid)
+         if (board is null || !board.IsValid)
          {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No board. Connect one to the Board input, or right-click it to pick a connected one.");
             // Retry every second until a board is wired and connected.
@@ -101,10 +101,10 @@ namespace Firefly2.GH1.Arduino
             return;
          }
 
-         var session = BoardSessionManager.Find(boardParam.Value, OnPingDocument());
+         var session = BoardSessionManager.Find(board.Value, OnPingDocument());
          if (session is null)
          {
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"The board on {boardParam.Value} is not connected.");
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"The board on {board.Value} is not connected.");
             SetSchedule(true, 1000);
             return;
          }

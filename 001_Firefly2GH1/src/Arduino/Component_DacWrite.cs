@@ -83,13 +83,13 @@ namespace Firefly2.GH1.Arduino
                 return;
             }
 
-            var promised = pins.Select(d => $"dac{d}").ToArray();
+            var targets = pins.Select(d => $"dac{d}").ToArray();
             // Pins from every branch of one solve accumulate per session here; Commit declares the
             // whole set once after all branches have run, so a DAC listed in two branches shows up
             // as a conflict.
             if (!_stagedPins.TryGetValue(session, out var staged))
                 _stagedPins[session] = staged = new List<PinAssignment>();
-            staged.AddRange(promised.Select(target => new PinAssignment(target, "dac")));
+            staged.AddRange(targets.Select(target => new PinAssignment(target, "dac")));
 
             // Returning here still leaves the DACs claimed, so they stay reserved without being
             // driven.
@@ -98,17 +98,17 @@ namespace Firefly2.GH1.Arduino
             var capabilities = session.Protocol.Capabilities;
             if (!_stagedPairs.TryGetValue(session, out var staging))
                 _stagedPairs[session] = staging = new List<KeyValuePair<string, int>>();
-            var branchPairs = new KeyValuePair<string, int>[promised.Length];
-            var clamped = new int[promised.Length];
-            for (int i = 0; i < promised.Length; i++)
+            var branchPairs = new KeyValuePair<string, int>[targets.Length];
+            var clamped = new int[targets.Length];
+            for (int i = 0; i < targets.Length; i++)
             {
                 // With fewer values than DACs the last value repeats; for DACs 0,1,2 and values
                 // [100, 200], DAC 2 gets 200.
                 int requested = values[Math.Min(i, values.Count - 1)];
-                branchPairs[i] = new KeyValuePair<string, int>(promised[i], requested);
+                branchPairs[i] = new KeyValuePair<string, int>(targets[i], requested);
                 // The clamped copy only feeds the Values output; the board receives the requested
                 // value and reports any adjustment, which surfaces as the warning in Commit.
-                int max = capabilities?.Find(promised[i])?.MaxValue("dac") ?? FallbackMax;
+                int max = capabilities?.Find(targets[i])?.MaxValue("dac") ?? FallbackMax;
                 clamped[i] = Math.Clamp(requested, 0, max);
             }
             staging.AddRange(branchPairs);

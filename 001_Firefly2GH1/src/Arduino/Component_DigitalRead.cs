@@ -220,7 +220,7 @@ namespace Firefly2.GH1.Arduino
 
             // Keep the shortest schedule among the healthy branches; a branch with a
             // conflict or a board error hands down no schedule.
-            var declaredDeltaMs = int.MaxValue;
+            var soonest = int.MaxValue;
             foreach (var (session, staged) in _stagedTargets)
             {
                 // Targets are deduplicated and put in ordinal order so the same set of pins always
@@ -258,12 +258,12 @@ namespace Firefly2.GH1.Arduino
                 // In change mode the schedule delta is 0 regardless of Interval, because refreshes
                 // come from OnReportReceived rather than from a timer; in interval mode the raw
                 // Interval is scheduled, not the clamped effective value.
-                declaredDeltaMs = System.Math.Min(declaredDeltaMs, _changeMode ? 0 : interval);
+                soonest = System.Math.Min(soonest, _changeMode ? 0 : interval);
             }
-            // When every branch was contested or rejected, the delta stays int.MaxValue and no
+            // When every branch was contested or rejected, soonest stays int.MaxValue and no
             // schedule is set, so the component does not wake for a subscription the board is not
             // honouring.
-            if (declaredDeltaMs != int.MaxValue) SetSchedule(true, declaredDeltaMs);
+            if (soonest != int.MaxValue) SetSchedule(true, soonest);
         }
 
         // One register per pin: the assignment list must not carry a duplicate.

@@ -105,7 +105,7 @@ namespace Firefly2.GH1.Arduino
         baud = baudValue.Value;
 
       // Laid out in PinOrder, the firmware's order; a pin with no value stays 0 in its slot.
-      int[] huddles = new int[UnoWritePins.PinOrder.Length];
+      int[] encodedValues = new int[UnoWritePins.PinOrder.Length];
       // The readable string of every pin, in display order (3,5,6,8,9,10,11,12,13) — null for a pin the
       // component leaves untouched.
       var readable = new string[UnoWritePins.DisplayOrder.Length];
@@ -119,10 +119,10 @@ namespace Firefly2.GH1.Arduino
         int displayIndex = Array.IndexOf(UnoWritePins.DisplayOrder, pin.Pin);
         // A pin missing from either order is skipped instead of writing out of bounds.
         if (arrayIndex < 0 || displayIndex < 0) continue;
-        // A pin with no data keeps its default 0 in huddles and null in readable.
+        // A pin with no data keeps its default 0 in encodedValues and null in readable.
         if (!TryGetData(DA, pin.Name, out int? value) || !value.HasValue) continue;
 
-        huddles[arrayIndex] = FirmataWriteEncoder.Encode(value.Value, pin.Mode);
+        encodedValues[arrayIndex] = FirmataWriteEncoder.Encode(value.Value, pin.Mode);
         readable[displayIndex] = FirmataWriteEncoder.Describe(value.Value, pin.Mode, pin.Pin);
       }
 
@@ -174,7 +174,7 @@ namespace Firefly2.GH1.Arduino
         }
       }
 
-      string line = FirmataWriteEncoder.BuildLine(huddles);
+      string line = FirmataWriteEncoder.BuildLine(encodedValues);
 
       // Only write to the board when the encoded write string changes.
       if (line == _lastLine) return;

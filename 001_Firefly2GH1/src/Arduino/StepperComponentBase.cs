@@ -371,7 +371,7 @@ namespace Firefly2.GH1.Arduino
 
                 // The pairs are copied with ToArray before iterating because the handlers may
                 // touch the per-motor dictionaries keyed on the same session.
-                foreach (var ((sess, motorName), staged2) in _stagedMotions.Where(m => m.Key.Session == session).ToArray())
+                foreach (var ((sess, motorName), motion) in _stagedMotions.Where(m => m.Key.Session == session).ToArray())
                 {
                     if (session.Protocol.State != SessionState.Running)
                     {
@@ -383,8 +383,8 @@ namespace Firefly2.GH1.Arduino
 
                     // Zero is handled before the motion so that a zero and a move arriving in the
                     // same solve act on the freshly zeroed position.
-                    HandleZero(session, (sess, motorName), staged2);
-                    HandleMotion(session, (sess, motorName), staged2);
+                    HandleZero(session, (sess, motorName), motion);
+                    HandleMotion(session, (sess, motorName), motion);
 
                     // Still moving: look again soon so the outputs follow.
                     if (session.TryGetMotor(motorName, out _, out var moving))
