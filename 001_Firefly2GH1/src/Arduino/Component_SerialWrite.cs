@@ -104,7 +104,7 @@ namespace Firefly2.GH1.Arduino
             TryGetData<string>(DA, "Port", out string portName);
             int baud = DefaultBaud;
             // A missing or null Baud keeps DefaultBaud.
-            if (TryGetData<int>(DA, "Baud", out int? b) && b.HasValue) baud = b.Value;
+            if (TryGetData<int>(DA, "Baud", out int? baudValue) && baudValue.HasValue) baud = baudValue.Value;
             string data = null;
             bool hasData = TryGetData<string>(DA, "Data", out data) && data != null;
             // The default is the two-character escape text, not a newline. Unescape turns it into

@@ -88,12 +88,12 @@ namespace Firefly2.GH1.Arduino
             DA.GetDataList("Pins", pins);
 
             int frequency = 0;
-            bool hasFrequency = TryGetData(DA, "Frequency", out int? f);
+            bool hasFrequency = TryGetData(DA, "Frequency", out int? frequencyValue);
             if (hasFrequency)
-                frequency = f.GetValueOrDefault();
+                frequency = frequencyValue.GetValueOrDefault();
             int duration = 0;
-            if (TryGetData(DA, "Duration", out int? d))
-                duration = d.GetValueOrDefault();
+            if (TryGetData(DA, "Duration", out int? durationValue))
+                duration = durationValue.GetValueOrDefault();
             bool hasTrigger = TryGetData(DA, "Trigger", out bool? triggerValue);
             bool trigger = triggerValue.GetValueOrDefault();
             if (hasTrigger)

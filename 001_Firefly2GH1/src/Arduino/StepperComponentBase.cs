@@ -206,13 +206,13 @@ namespace Firefly2.GH1.Arduino
 
             var speed = 500;
             // A null or missing value keeps the default of 500 steps/s rather than sending zero.
-            if (TryGetData<int>(DA, "Speed", out var s) && s != null) speed = s.Value;
+            if (TryGetData<int>(DA, "Speed", out var speedValue) && speedValue != null) speed = speedValue.Value;
 
             var acceleration = 1000;
-            if (TryGetData<int>(DA, "Acceleration", out var a) && a != null) acceleration = a.Value;
+            if (TryGetData<int>(DA, "Acceleration", out var accelerationValue) && accelerationValue != null) acceleration = accelerationValue.Value;
 
-            var stop = TryGetData<bool>(DA, "Stop", out var st) && st == true;
-            var zero = TryGetData<bool>(DA, "Zero", out var z) && z == true;
+            var stop = TryGetData<bool>(DA, "Stop", out var stopValue) && stopValue == true;
+            var zero = TryGetData<bool>(DA, "Zero", out var zeroValue) && zeroValue == true;
 
             // No board and no session both retry every second, so the component picks the board up
             // once it appears without the user re-solving.
