@@ -8,7 +8,7 @@ namespace Firefly2.GH1.Signal
 {
     /// <summary>
     /// Grasshopper component exposing a one-euro adaptive filter.
-    /// Per Grasshopper component-design: registers components, params, icon +
+    /// Registers components, params, icon +
     /// exposure, no logic baked into the component. Logic lives in Firefly2.Signal.
     /// </summary>
     public class Component_OneEuroFilter : GH_Component

@@ -9,7 +9,7 @@ namespace Firefly2.GH1.Signal
 {
     /// <summary>
     /// Grasshopper component exposing a repeating linear ramp — Firefly 2.
-    /// Per Grasshopper component-design, this declares its parameters through the
+    /// This declares its parameters through the
     /// framework (<see cref="ZuiComponent"/>), registers the component and its
     /// parameters, sets the icon + exposure, and wires its own schedule. The component
     /// has no logic of its own: it pulls the inputs, asks the <see cref="Ramp"/> model

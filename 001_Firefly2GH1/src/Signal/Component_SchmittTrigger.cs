@@ -10,8 +10,8 @@ namespace Firefly2.GH1.Signal
     /// Grasshopper component exposing a threshold-with-hysteresis (Schmitt trigger).
     /// Turns a noisy analog value into a clean on/off state:
     /// goes true above the high threshold, false below the low threshold, and holds
-    /// its last state in between so it doesn't chatter. Per Grasshopper
-    /// component-design: registers components, params, icon + exposure, no logic baked
+    /// its last state in between so it doesn't chatter.
+    /// Registers components, params, icon + exposure, no logic baked
     /// into the component. Logic lives in Firefly2.Signal.
     /// </summary>
     public class Component_SchmittTrigger : GH_Component

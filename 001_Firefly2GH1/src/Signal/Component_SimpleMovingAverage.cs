@@ -8,7 +8,7 @@ namespace Firefly2.GH1.Signal
 {
     /// <summary>
     /// Grasshopper component exposing a simple moving average (fixed-N window) from
-    /// Firefly2.Signal. Per Grasshopper component-design: registers components,
+    /// Firefly2.Signal. Registers components,
     /// params, icon + exposure, no logic baked into the component. Logic lives in
     /// Firefly2.Signal.
     /// </summary>

@@ -9,7 +9,7 @@ namespace Firefly2.GH1.Signal
     /// <summary>
     /// Grasshopper component exposing a slew-rate (rate-of-change) limiter.
     /// Caps how fast the output may move toward the input, smoothing
-    /// step changes. Per Grasshopper component-design: registers components, params,
+    /// step changes. Registers components, params,
     /// icon + exposure, no logic baked into the component. Logic lives in
     /// Firefly2.Signal.
     /// </summary>
