@@ -177,7 +177,7 @@ public class Component_AnalogRead : ScheduledZuiComponent
 
     protected override void SolveInstance(IGH_DataAccess DA)
     {
-        TryGetData(DA, "Board", out GH_Board? boardLine);
+        TryGetData(DA, "Board", out GH_Board? board);
         var pins = new List<int>();
         DA.GetDataList("Pins", pins);
         // The two figures mean different things by mode: an interval schedules, a delta screens.
@@ -189,17 +189,17 @@ public class Component_AnalogRead : ScheduledZuiComponent
         if (_deltaMode) { interval = 0; delta = Math.Max(1, figure ?? DefaultDelta); }
         else { interval = Math.Max(0, figure ?? DefaultIntervalMs); delta = 0; }
 
-        if (boardLine == null || !boardLine.IsValid)
+        if (board == null || !board.IsValid)
         {
             AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "No board. Connect one to the Board input, or right-click it to pick a connected one.");
             // Keeps polling once a second so the component can recover when a board appears.
             SetSchedule(true, 1000);
             return;
         }
-        var session = BoardSessionManager.Find(boardLine.Value, OnPingDocument());
+        var session = BoardSessionManager.Find(board.Value, OnPingDocument());
         if (session == null)
         {
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"The board on {boardLine.Value} is not connected.");
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"The board on {board.Value} is not connected.");
             SetSchedule(true, 1000);
             return;
         }
@@ -230,7 +230,7 @@ public class Component_AnalogRead : ScheduledZuiComponent
         DA.SetDataList("Values", _hold.Read(session, targets, delta));
         // Uses the same 10 ms floor as Commit, so the Output text matches what is declared to the
         // board.
-        int effective = Math.Max(10, interval);
+        int effective = Math.Max(Firmata2Protocol.MinReportIntervalMs, interval);
         string deltaSuffix = delta > 0 ? $" delta {delta}" : string.Empty;
         TrySetData(DA, "Output", () => $"report {string.Join(",", targets.Distinct())} every {effective}{deltaSuffix}");
     }
@@ -264,7 +264,7 @@ public class Component_AnalogRead : ScheduledZuiComponent
             int interval = _stagedInterval[session];
             // The board is never asked to report faster than every 10 ms. An interval of 0
             // declares 10, and 33 stays 33.
-            int period = Math.Max(10, interval);
+            int period = Math.Max(Firmata2Protocol.MinReportIntervalMs, interval);
             session.Declare(InstanceGuid, pins.Select(t => new PinAssignment(t, "ain", Array.Empty<string>())).ToArray(),
                 new ReportNeed(pins, period, _stagedDelta[session]));
             Watch(session);

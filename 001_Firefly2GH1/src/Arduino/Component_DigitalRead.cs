@@ -188,7 +188,7 @@ namespace Firefly2.GH1.Arduino
             DA.SetDataList("Values", _hold.Read(session, targets, _changeMode ? 1 : 0));
             // The displayed rate never goes below 10 ms, so an Interval of 0 or 5 reads "every 10"
             // in the Output text, while "As fast as possible" stays on the menu as 0.
-            var effective = System.Math.Max(10, interval); // the board clamps sub-floor; state the truth here
+            var effective = System.Math.Max(Firmata2Protocol.MinReportIntervalMs, interval); // the board clamps sub-floor; state the truth here
             var deltaSuffix = _changeMode ? " delta 1" : string.Empty;
             TrySetData<string>(DA, "Output", () => $"report {string.Join(",", targets.Distinct())} every {effective}{deltaSuffix}");
         }
@@ -220,14 +220,14 @@ namespace Firefly2.GH1.Arduino
 
             // Keep the shortest schedule among the healthy branches; a branch with a
             // conflict or a board error hands down no schedule.
-            var declaredDeltaMs = int.MaxValue;
+            var soonest = int.MaxValue;
             foreach (var (session, staged) in _stagedTargets)
             {
                 // Targets are deduplicated and put in ordinal order so the same set of pins always
                 // gives the same need, whatever the order in which branches staged them.
                 var targets = staged.Distinct().OrderBy(t => t, System.StringComparer.Ordinal).ToArray();
                 var interval = _stagedInterval[session];
-                var effective = System.Math.Max(10, interval);
+                var effective = System.Math.Max(Firmata2Protocol.MinReportIntervalMs, interval);
                 // The pull-up setting is part of each assignment, so branches that ask for the
                 // same pin with and without pull-up survive DistinctAssignments as separate
                 // commands and show up as a conflict.
@@ -258,12 +258,12 @@ namespace Firefly2.GH1.Arduino
                 // In change mode the schedule delta is 0 regardless of Interval, because refreshes
                 // come from OnReportReceived rather than from a timer; in interval mode the raw
                 // Interval is scheduled, not the clamped effective value.
-                declaredDeltaMs = System.Math.Min(declaredDeltaMs, _changeMode ? 0 : interval);
+                soonest = System.Math.Min(soonest, _changeMode ? 0 : interval);
             }
-            // When every branch was contested or rejected, the delta stays int.MaxValue and no
+            // When every branch was contested or rejected, soonest stays int.MaxValue and no
             // schedule is set, so the component does not wake for a subscription the board is not
             // honouring.
-            if (declaredDeltaMs != int.MaxValue) SetSchedule(true, declaredDeltaMs);
+            if (soonest != int.MaxValue) SetSchedule(true, soonest);
         }
 
         // One register per pin: the assignment list must not carry a duplicate.
