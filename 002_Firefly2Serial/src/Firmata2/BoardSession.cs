@@ -11,7 +11,7 @@ namespace Firefly2.Serial.Firmata2;
 /// </summary>
 /// <remarks>
 /// One cfg command and one report command exist on the device, so they are
-/// an owners' resource (D2): any number of devices and modules declare
+/// an owners' resource: any number of devices and modules declare
 /// pins and data intent, this class merges them, and the per-owner
 /// completion says whether THIS owner's request was honoured.
 ///
@@ -607,7 +607,7 @@ public sealed class BoardSession
         return (cfg, report);
     }
 
-    /// <summary>Set: pin/camera targets to values, all or none (debugrep rule R4-13-a).</summary>
+    /// <summary>Set: pin/camera targets to values, all or none.</summary>
     /// <remarks>
     /// The whole line is accepted or rejected together, which is the truthful
     /// contract — a set that part of it ignored would report success it can
@@ -630,7 +630,7 @@ public sealed class BoardSession
     }
 
     /// <summary>
-    /// Beep (debugrep rule F-16): tone on a Tone:-configured pin. The
+    /// Beep: tone on a Tone:-configured pin. The
     /// device runs the 2.1 lineage only; callers gate on firmware.
     /// </summary>
     public PendingCommand Beep(Guid owner, string pin, int freq, int durationMs)
@@ -665,7 +665,7 @@ public sealed class BoardSession
     }
 
     /// <summary>
-    /// Move a motor (debugrep rule F-9): relative (steps) or absolute
+    /// Move a motor: relative (steps) or absolute
     /// (position). Moving latches on until the motor is reported
     /// complete; the device-reported position updates master-owned
     /// state at that boundary.
@@ -691,7 +691,7 @@ public sealed class BoardSession
         return command;
     }
 
-    /// <summary>Stop a motor (F-9) — settles in-flight motion promptly.</summary>
+    /// <summary>Stop a motor — settles in-flight motion promptly.</summary>
     public PendingCommand StopMotor(Guid owner, string motor)
     {
         var key = (motor ?? string.Empty).Trim().ToLowerInvariant();
@@ -709,7 +709,7 @@ public sealed class BoardSession
     }
 
     /// <summary>
-    /// Zero a motor (F-11): the current physical position becomes step 0.
+    /// Zero a motor: the current physical position becomes step 0.
     /// The device retains the new zero across reboots and power loss.
     /// </summary>
     public PendingCommand ZeroMotor(Guid owner, string motor)
@@ -906,7 +906,7 @@ public sealed class BoardSession
                         break;
                 }
 
-                // F-9 latch: a refused move never latched, and its early
+                // Moving latch: a refused move never latched, and its early
                 // non-Ok outcome clears the latch set when it was sent.
                 if (isMotion)
                 {
@@ -914,7 +914,7 @@ public sealed class BoardSession
                     // share _pendingMotionMotor.
                     var zero = command.CommandLine.StartsWith("zero ", StringComparison.Ordinal);
 
-                    // F-11: an applied zero makes the physical position the
+                    // An applied zero makes the physical position the
                     // origin, so the cached position becomes 0. A refused
                     // zero moved nothing and leaves the cache as it is.
                     if (zero && command.Applied)
