@@ -71,7 +71,7 @@ namespace Firefly2.Serial.Firmata2
 
         /// <summary>True when this is the protocol the host expects on the port.</summary>
         public bool IsCompatible
-        { get { return string.Equals(Firmware, "firefly2", StringComparison.Ordinal) && MajorVersion == 2; } }
+        { get { return string.Equals(Firmware, "firefly2", StringComparison.Ordinal) && MajorVersion == Firmata2Protocol.ProtocolVersion; } }
 
         public static BoardIdentity FromTokens(IEnumerable<string> tokens)
         {

@@ -453,7 +453,7 @@ public sealed class BoardSession
             // The fastest interval any owner asks for wins, but never below 10 ms. For example,
             // needs of 50 ms and 4 ms report every 10 ms.
             var everyMs = Math.Max(
-                10,
+                Firmata2Protocol.MinReportIntervalMs,
                 reports.Min(n => n.EveryMs));
             // The smallest positive delta wins, and a single owner with a delta of zero or less
             // makes the report continuous. For example, deltas 3 and 5 give 3, while deltas 3 and

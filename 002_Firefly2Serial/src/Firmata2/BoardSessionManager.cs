@@ -112,7 +112,7 @@ namespace Firefly2.Serial.Firmata2
         /// <param name="scope">Who is claiming the board. Recorded the first time a
         /// board is opened and checked on every later acquire, so a board cannot
         /// silently end up driven by two hosts.</param>
-        public static BoardSession Acquire(string portName, int baudRate = 115200, object scope = null)
+        public static BoardSession Acquire(string portName, int baudRate = Firmata2Protocol.BaudRate, object scope = null)
         {
             // Every lookup goes through the cleaned key, so a full name and a display label reach
             // the same entry.
