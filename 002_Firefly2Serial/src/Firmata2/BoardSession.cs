@@ -412,16 +412,16 @@ public sealed class BoardSession
 
             // Agreeing inputs (every claimer wants the SAME input function)
             // are not a conflict: one pin may be read by several owners.
-            var firstInput = list[0].IsInput;
-            for (var i = 1; firstInput && i < list.Count; i++)
+            var agreeingInputs = list[0].IsInput;
+            for (var i = 1; agreeingInputs && i < list.Count; i++)
             {
                 if (!string.Equals(list[i].Command, list[0].Command, StringComparison.Ordinal))
                 {
-                    firstInput = false;
+                    agreeingInputs = false;
                 }
             }
 
-            if (!firstInput)
+            if (!agreeingInputs)
             {
                 _conflicted.Add(target);
             }
@@ -439,16 +439,16 @@ public sealed class BoardSession
 
         // The cfg/report algebra lives in BoardConfiguration; this class owns
         // only the distributed state around it.
-        var patterned = new HashSet<string>(assignments.Select(a => a.Target), StringComparer.Ordinal);
+        var configuredTargets = new HashSet<string>(assignments.Select(a => a.Target), StringComparer.Ordinal);
         var reports = _declarations.Values.Select(d => d.Report).Where(n => n is not null).Cast<ReportNeed>().ToArray();
-        var fields = reports
+        var reportPins = reports
             .SelectMany(n => n.Pins)
             .Distinct()
-            .Where(patterned.Contains)
+            .Where(configuredTargets.Contains)
             .OrderBy(p => p, StringComparer.Ordinal)
             .ToArray();
         ReportRequest? report = null;
-        if (fields.Length > 0)
+        if (reportPins.Length > 0)
         {
             // The fastest interval any owner asks for wins, but never below 10 ms. For example,
             // needs of 50 ms and 4 ms report every 10 ms.
@@ -463,7 +463,7 @@ public sealed class BoardSession
                 ? 0
                 : reports.Min(n => n.Delta);
             report = new ReportRequest(
-                fields,
+                reportPins,
                 everyMs,
                 continuous && delta == 0 ? null : delta);
         }
@@ -538,12 +538,12 @@ public sealed class BoardSession
         // same target but new text, so it goes out again.
         var oldSet = new HashSet<string>(oldCfgOnly, StringComparer.Ordinal);
         var delta = newCfgOnly.Where(line => !oldSet.Contains(line)).ToArray();
-        string? withdraw = null;
+        string? reportLine = null;
         if (!string.Equals(oldReport, newReport, StringComparison.Ordinal))
         {
             // The board's report replaces its pin set; when no report
             // remains, it is withdrawn with "report none".
-            withdraw = newReport ?? "report none";
+            reportLine = newReport ?? "report none";
         }
 
         // Keep the protocol's record of the applied configuration current.
@@ -569,9 +569,9 @@ public sealed class BoardSession
             Protocol.Send(line);
         }
 
-        if (withdraw is not null)
+        if (reportLine is not null)
         {
-            Protocol.Send(withdraw);
+            Protocol.Send(reportLine);
         }
 
         return true;

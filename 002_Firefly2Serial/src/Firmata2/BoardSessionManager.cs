@@ -147,7 +147,7 @@ namespace Firefly2.Serial.Firmata2
                 var connection = SerialConnectionManager.Open(key, baudRate);
                 // Each line gets its newline terminator here. Writes to a closed port are skipped,
                 // and write exceptions are swallowed.
-                var sent = new BoardSession(key, line =>
+                var created = new BoardSession(key, line =>
                 {
                     try
                     {
@@ -162,14 +162,14 @@ namespace Firefly2.Serial.Firmata2
                 // The delegate is held in a variable so the same instance can be removed again in
                 // Release.
                 System.EventHandler<DataReceivedArgs> handler =
-                    (s, e) => sent.ReceiveBytes(e?.Data);
+                    (s, e) => created.ReceiveBytes(e?.Data);
                 connection.DataReceived += handler;
 
-                s_entries[key] = new Entry(connection, sent, handler, scope);
+                s_entries[key] = new Entry(connection, created, handler, scope);
                 // Start sends hello, so it must run only after the receive handler is attached and
                 // the entry is registered. Otherwise the first reply could be lost.
-                sent.Start();
-                session = sent;
+                created.Start();
+                session = created;
             }
 
             RaiseBoardsChanged();
