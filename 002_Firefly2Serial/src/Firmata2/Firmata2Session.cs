@@ -430,8 +430,7 @@ namespace Firefly2.Serial.Firmata2
 
         private void PushConfiguration()
         {
-            var commands = _configuration.BuildPushCommands();
-            foreach (var command in commands)
+            foreach (var command in _configuration.BuildPushCommands())
             {
                 _lastPushCommand = SendTracked(command);
             }
