@@ -11,7 +11,7 @@ namespace Firefly2.Serial.Firmata2;
 /// </summary>
 /// <remarks>
 /// One cfg command and one report command exist on the device, so they are
-/// an owners' resource (D2): any number of devices and modules declare
+/// an owners' resource: any number of devices and modules declare
 /// pins and data intent, this class merges them, and the per-owner
 /// completion says whether THIS owner's request was honoured.
 ///
@@ -412,16 +412,16 @@ public sealed class BoardSession
 
             // Agreeing inputs (every claimer wants the SAME input function)
             // are not a conflict: one pin may be read by several owners.
-            var firstInput = list[0].IsInput;
-            for (var i = 1; firstInput && i < list.Count; i++)
+            var agreeingInputs = list[0].IsInput;
+            for (var i = 1; agreeingInputs && i < list.Count; i++)
             {
                 if (!string.Equals(list[i].Command, list[0].Command, StringComparison.Ordinal))
                 {
-                    firstInput = false;
+                    agreeingInputs = false;
                 }
             }
 
-            if (!firstInput)
+            if (!agreeingInputs)
             {
                 _conflicted.Add(target);
             }
@@ -439,21 +439,21 @@ public sealed class BoardSession
 
         // The cfg/report algebra lives in BoardConfiguration; this class owns
         // only the distributed state around it.
-        var patterned = new HashSet<string>(assignments.Select(a => a.Target), StringComparer.Ordinal);
+        var configuredTargets = new HashSet<string>(assignments.Select(a => a.Target), StringComparer.Ordinal);
         var reports = _declarations.Values.Select(d => d.Report).Where(n => n is not null).Cast<ReportNeed>().ToArray();
-        var fields = reports
+        var reportPins = reports
             .SelectMany(n => n.Pins)
             .Distinct()
-            .Where(patterned.Contains)
+            .Where(configuredTargets.Contains)
             .OrderBy(p => p, StringComparer.Ordinal)
             .ToArray();
         ReportRequest? report = null;
-        if (fields.Length > 0)
+        if (reportPins.Length > 0)
         {
             // The fastest interval any owner asks for wins, but never below 10 ms. For example,
             // needs of 50 ms and 4 ms report every 10 ms.
             var everyMs = Math.Max(
-                10,
+                Firmata2Protocol.MinReportIntervalMs,
                 reports.Min(n => n.EveryMs));
             // The smallest positive delta wins, and a single owner with a delta of zero or less
             // makes the report continuous. For example, deltas 3 and 5 give 3, while deltas 3 and
@@ -463,7 +463,7 @@ public sealed class BoardSession
                 ? 0
                 : reports.Min(n => n.Delta);
             report = new ReportRequest(
-                fields,
+                reportPins,
                 everyMs,
                 continuous && delta == 0 ? null : delta);
         }
@@ -538,12 +538,12 @@ public sealed class BoardSession
         // same target but new text, so it goes out again.
         var oldSet = new HashSet<string>(oldCfgOnly, StringComparer.Ordinal);
         var delta = newCfgOnly.Where(line => !oldSet.Contains(line)).ToArray();
-        string? withdraw = null;
+        string? reportLine = null;
         if (!string.Equals(oldReport, newReport, StringComparison.Ordinal))
         {
             // The board's report replaces its pin set; when no report
             // remains, it is withdrawn with "report none".
-            withdraw = newReport ?? "report none";
+            reportLine = newReport ?? "report none";
         }
 
         // Keep the protocol's record of the applied configuration current.
@@ -569,9 +569,9 @@ public sealed class BoardSession
             Protocol.Send(line);
         }
 
-        if (withdraw is not null)
+        if (reportLine is not null)
         {
-            Protocol.Send(withdraw);
+            Protocol.Send(reportLine);
         }
 
         return true;
@@ -607,7 +607,7 @@ public sealed class BoardSession
         return (cfg, report);
     }
 
-    /// <summary>Set: pin/camera targets to values, all or none (debugrep rule R4-13-a).</summary>
+    /// <summary>Set: pin/camera targets to values, all or none.</summary>
     /// <remarks>
     /// The whole line is accepted or rejected together, which is the truthful
     /// contract — a set that part of it ignored would report success it can
@@ -630,7 +630,7 @@ public sealed class BoardSession
     }
 
     /// <summary>
-    /// Beep (debugrep rule F-16): tone on a Tone:-configured pin. The
+    /// Beep: tone on a Tone:-configured pin. The
     /// device runs the 2.1 lineage only; callers gate on firmware.
     /// </summary>
     public PendingCommand Beep(Guid owner, string pin, int freq, int durationMs)
@@ -665,7 +665,7 @@ public sealed class BoardSession
     }
 
     /// <summary>
-    /// Move a motor (debugrep rule F-9): relative (steps) or absolute
+    /// Move a motor: relative (steps) or absolute
     /// (position). Moving latches on until the motor is reported
     /// complete; the device-reported position updates master-owned
     /// state at that boundary.
@@ -691,7 +691,7 @@ public sealed class BoardSession
         return command;
     }
 
-    /// <summary>Stop a motor (F-9) — settles in-flight motion promptly.</summary>
+    /// <summary>Stop a motor — settles in-flight motion promptly.</summary>
     public PendingCommand StopMotor(Guid owner, string motor)
     {
         var key = (motor ?? string.Empty).Trim().ToLowerInvariant();
@@ -709,7 +709,7 @@ public sealed class BoardSession
     }
 
     /// <summary>
-    /// Zero a motor (F-11): the current physical position becomes step 0.
+    /// Zero a motor: the current physical position becomes step 0.
     /// The device retains the new zero across reboots and power loss.
     /// </summary>
     public PendingCommand ZeroMotor(Guid owner, string motor)
@@ -906,7 +906,7 @@ public sealed class BoardSession
                         break;
                 }
 
-                // F-9 latch: a refused move never latched, and its early
+                // Moving latch: a refused move never latched, and its early
                 // non-Ok outcome clears the latch set when it was sent.
                 if (isMotion)
                 {
@@ -914,7 +914,7 @@ public sealed class BoardSession
                     // share _pendingMotionMotor.
                     var zero = command.CommandLine.StartsWith("zero ", StringComparison.Ordinal);
 
-                    // F-11: an applied zero makes the physical position the
+                    // An applied zero makes the physical position the
                     // origin, so the cached position becomes 0. A refused
                     // zero moved nothing and leaves the cache as it is.
                     if (zero && command.Applied)
