@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,11 +43,11 @@ public sealed class Component_Deadband : Component
             "The incoming value to filter.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+        inputs.AddNumber(
             "Threshold", "Th",
             "How far the input must move from the held value before the output follows, in the input's own units.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(5);
+            Requirement.MayBeMissing).Set(5);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

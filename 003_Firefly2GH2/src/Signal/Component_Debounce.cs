@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -43,11 +42,11 @@ public sealed class Component_Debounce : Component
             "The raw (possibly bouncing) on/off input; 0 or 1.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<int>)inputs.AddInteger(
+        inputs.AddInteger(
             "Stable", "Sb",
             "How many consecutive reads a new value must hold before the output accepts it (at least 1).",
             Access.Item,
-            Requirement.MayBeMissing)).Set(3);
+            Requirement.MayBeMissing).Set(3);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

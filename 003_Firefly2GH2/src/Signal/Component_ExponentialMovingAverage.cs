@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,11 +43,11 @@ public sealed class Component_ExponentialMovingAverage : Component
             "The incoming value to smooth.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+        inputs.AddNumber(
             "Factor", "Fa",
             "The weight on the running history, 0.0-1.0 (clamped just below 1.0). Higher values smooth more and converge more slowly.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(0.9);
+            Requirement.MayBeMissing).Set(0.9);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

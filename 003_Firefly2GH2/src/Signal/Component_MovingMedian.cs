@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,11 +43,11 @@ public sealed class Component_MovingMedian : Component
             "The incoming value to filter.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<int>)inputs.AddInteger(
+        inputs.AddInteger(
             "Samples", "Sa",
             "The number of most-recent samples to take the median of (at least 1).",
             Access.Item,
-            Requirement.MayBeMissing)).Set(5);
+            Requirement.MayBeMissing).Set(5);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,16 +43,16 @@ public sealed class Component_OneEuroFilter : Component
             "The incoming value to smooth.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+        inputs.AddNumber(
             "Min Cutoff", "Mc",
             "The smoothing at rest; lower means smoother (per update).",
             Access.Item,
-            Requirement.MayBeMissing)).Set(0.1);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+            Requirement.MayBeMissing).Set(0.1);
+        inputs.AddNumber(
             "Beta", "Be",
             "How sharply the filter speeds up on motion; higher means less lag.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(0.02);
+            Requirement.MayBeMissing).Set(0.02);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

@@ -4,7 +4,6 @@ using Grasshopper2.Doc;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -60,26 +59,26 @@ public sealed class Component_Ramp : Component
 
     protected override void AddInputs(InputAdder inputs)
     {
-        ((Parameters.Parameter<bool>)inputs.AddBoolean(
+        inputs.AddBoolean(
             "Enable", "En",
             "Runs the ramp while true; pauses (holding the current value) while false, resuming where it left off.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(true);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+            Requirement.MayBeMissing).Set(true);
+        inputs.AddNumber(
             "Min", "Mn",
             "The value at the start of each ramp.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(0.0);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+            Requirement.MayBeMissing).Set(0.0);
+        inputs.AddNumber(
             "Max", "Mx",
             "The value at the end of each ramp.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(1.0);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+            Requirement.MayBeMissing).Set(1.0);
+        inputs.AddNumber(
             "Period", "Pe",
             "How long one ramp takes, in seconds, before it repeats.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(2.0);
+            Requirement.MayBeMissing).Set(2.0);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

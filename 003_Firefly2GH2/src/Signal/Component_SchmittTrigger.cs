@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,16 +43,16 @@ public sealed class Component_SchmittTrigger : Component
             "The incoming value to test.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+        inputs.AddNumber(
             "Low Threshold", "Lo",
             "The output drops to false when the input falls below this.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(400.0);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+            Requirement.MayBeMissing).Set(400.0);
+        inputs.AddNumber(
             "High Threshold", "Hi",
             "The output rises to true when the input climbs above this.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(600.0);
+            Requirement.MayBeMissing).Set(600.0);
     }
 
     protected override void AddOutputs(OutputAdder outputs)

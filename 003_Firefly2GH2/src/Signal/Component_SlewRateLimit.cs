@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,11 +43,11 @@ public sealed class Component_SlewRateLimit : Component
             "The incoming value to limit.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+        inputs.AddNumber(
             "Max Step", "Ms",
             "The largest change the output may make per update, in the input's own units.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(10.0);
+            Requirement.MayBeMissing).Set(10.0);
     }
 
     protected override void AddOutputs(OutputAdder outputs)
