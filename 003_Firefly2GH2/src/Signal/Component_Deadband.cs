@@ -57,16 +57,16 @@ public sealed class Component_Deadband : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // The fallback 5.0 equals the parameter's default, so a missing value behaves like an
         // untouched input.
-        if (!access.GetItem(1, out double threshold)) threshold = 5.0;                                   // 2: optional with fallback
+        if (!access.GetItem(1, out double threshold)) threshold = 5.0;                                   // optional with fallback
 
         // Under contention the factory may run more than once, but only one filter is stored and
         // reused per index.
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.Deadband());
         // The threshold is passed on every call, so changing it takes effect on the next value
         // without resetting the held value.
-        access.SetItem(0, filter.Push(number, threshold));                                                // 3: assign outputs
+        access.SetItem(0, filter.Push(number, threshold));                                                // assign outputs
     }
 }

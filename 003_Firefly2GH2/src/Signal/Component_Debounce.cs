@@ -56,13 +56,13 @@ public sealed class Component_Debounce : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out int number)) return;                                                    // 1: required data
+        if (!access.GetItem(0, out int number)) return;                                                    // required data
         // The fallback 3 equals the parameter's default of 3 consecutive reads.
-        if (!access.GetItem(1, out int stable)) stable = 3;                                              // 2: optional with fallback
+        if (!access.GetItem(1, out int stable)) stable = 3;                                              // optional with fallback
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.Debouncer());
         // Any nonzero input counts as on, so 2 or -1 behave like 1. The bool result is mapped back
         // to 0/1 for the integer output.
-        access.SetItem(0, filter.Push(number != 0, stable) ? 1 : 0);                                     // 3: assign outputs
+        access.SetItem(0, filter.Push(number != 0, stable) ? 1 : 0);                                     // assign outputs
     }
 }

@@ -57,14 +57,14 @@ public sealed class Component_ExponentialMovingAverage : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // The fallback 0.9 equals the parameter's default, so an unset factor smooths the same as
         // the untouched input.
-        if (!access.GetItem(1, out double factor)) factor = 0.9;                                        // 2: optional with fallback
+        if (!access.GetItem(1, out double factor)) factor = 0.9;                                        // optional with fallback
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.ExponentialSmoother());
         // The factor travels with every value, so changing it mid-stream alters the weighting
         // without discarding the running average.
-        access.SetItem(0, filter.Push(number, factor));                                                    // 3: assign outputs
+        access.SetItem(0, filter.Push(number, factor));                                                    // assign outputs
     }
 }

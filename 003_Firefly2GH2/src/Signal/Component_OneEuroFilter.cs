@@ -62,15 +62,15 @@ public sealed class Component_OneEuroFilter : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // Both fallbacks equal the parameter defaults: 0.1 for the minimum cutoff and 0.02 for
         // beta.
-        if (!access.GetItem(1, out double minCutoff)) minCutoff = 0.1;                                  // 2: optional with fallbacks
+        if (!access.GetItem(1, out double minCutoff)) minCutoff = 0.1;                                  // optional with fallbacks
         if (!access.GetItem(2, out double beta)) beta = 0.02;
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.OneEuroFilter());
         // The argument order is value, minimum cutoff, beta, the same order as the inputs.
         // Swapping the two tuning numbers would invert the smoothing behaviour.
-        access.SetItem(0, filter.Push(number, minCutoff, beta));                                           // 3: assign outputs
+        access.SetItem(0, filter.Push(number, minCutoff, beta));                                           // assign outputs
     }
 }

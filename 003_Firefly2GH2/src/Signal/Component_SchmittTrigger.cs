@@ -62,15 +62,15 @@ public sealed class Component_SchmittTrigger : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // Both fallbacks equal the parameter defaults of 400 and 600. With those, an input of 500
         // keeps whichever state was last latched.
-        if (!access.GetItem(1, out double low)) low = 400.0;                                             // 2: optional with fallback
+        if (!access.GetItem(1, out double low)) low = 400.0;                                             // optional with fallback
         if (!access.GetItem(2, out double high)) high = 600.0;
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.SchmittTrigger());
         // The argument order is value, low, high, matching the inputs. The latched bool becomes
         // 0/1 for the integer output.
-        access.SetItem(0, filter.Push(number, low, high) ? 1 : 0);                                         // 3: assign outputs
+        access.SetItem(0, filter.Push(number, low, high) ? 1 : 0);                                         // assign outputs
     }
 }

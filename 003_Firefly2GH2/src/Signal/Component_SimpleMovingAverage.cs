@@ -56,13 +56,13 @@ public sealed class Component_SimpleMovingAverage : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // The fallback of 5 samples equals the parameter's default.
-        if (!access.GetItem(1, out int samples)) samples = 5;                                            // 2: optional with fallback
+        if (!access.GetItem(1, out int samples)) samples = 5;                                            // optional with fallback
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.MovingAverage());
         // The window size is passed on every call, so changing it takes effect on the next value
         // without discarding the stored samples.
-        access.SetItem(0, filter.Push(number, samples));                                                   // 3: assign outputs
+        access.SetItem(0, filter.Push(number, samples));                                                   // assign outputs
     }
 }

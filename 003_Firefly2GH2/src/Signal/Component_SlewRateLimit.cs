@@ -57,13 +57,13 @@ public sealed class Component_SlewRateLimit : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // The fallback 10.0 equals the parameter's default step.
-        if (!access.GetItem(1, out double maxStep)) maxStep = 10.0;                                      // 2: optional with fallback
+        if (!access.GetItem(1, out double maxStep)) maxStep = 10.0;                                      // optional with fallback
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.SlewRateLimiter());
         // The step applies per processed value, not per second. From 0 toward 35 with step 10, the
         // output goes 10, 20, 30, 35.
-        access.SetItem(0, filter.Push(number, maxStep));                                                   // 3: assign outputs
+        access.SetItem(0, filter.Push(number, maxStep));                                                   // assign outputs
     }
 }
