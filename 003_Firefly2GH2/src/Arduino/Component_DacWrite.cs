@@ -126,7 +126,7 @@ public sealed class Component_DacWrite : Component
             access.AddWarning("No board.", "Connect one to the Board input, or right-click it to pick a connected one.");
             return;
         }
-        BoardSession? session = BoardSessionManager.Find(portName, (object)Document);
+        BoardSession? session = BoardSessionManager.Find(portName, Document);
         if (session is null)
         {
             access.AddWarning("Board not connected.", "The board on " + portName + " is not connected.");

@@ -129,15 +129,15 @@ public abstract class StepperComponentBase : Component
         inputs.Add(new Param_Board(), Requirement.MustExist);
         var motor = new Param_Pin("stepper", "m", false) { UserName = "Mt" };
         motor.ModifyNameAndInfo("Motor", "The board's motor slot to use (a firmware resource, not a pin). Pick one in the value panel.");
-        ((Parameter<int>)motor).Set(new[] { 1 });
+        motor.Set(new[] { 1 });
         inputs.Add(motor, Requirement.MayBeMissing);
         inputs.Add(new Param_Pin("dout", "d", true) { UserName = "Pn" }, Requirement.MayBeMissing);
         AddTargetInput(inputs);
-        ((Parameter<int>)inputs.AddInteger("Speed", "Sp", "The peak speed in steps per second. The board clamps this to what it can generate.", Access.Item, Requirement.MustExist)).Set(new[] { 500 });
-        ((Parameter<int>)inputs.AddInteger("Acceleration", "Ac", "The acceleration (and deceleration) in steps per second squared.", Access.Item, Requirement.MustExist)).Set(new[] { 1000 });
+        inputs.AddInteger("Speed", "Sp", "The peak speed in steps per second. The board clamps this to what it can generate.", Access.Item, Requirement.MustExist).Set(new[] { 500 });
+        inputs.AddInteger("Acceleration", "Ac", "The acceleration (and deceleration) in steps per second squared.", Access.Item, Requirement.MustExist).Set(new[] { 1000 });
         AddCycleInputs(inputs);
-        ((Parameter<bool>)inputs.AddBoolean("Zero", "Zr", "Homing: on becoming true, the motor's current position is declared to be 0. Come to rest first — a moving motor cannot be zeroed. Wire a Button: drive the shaft onto your reference mark, tap, calibrated.", Access.Item, Requirement.MustExist)).Set(new[] { false });
-        ((Parameter<bool>)inputs.AddBoolean("Stop", "St", StopDescription, Access.Item, Requirement.MustExist)).Set(new[] { false });
+        inputs.AddBoolean("Zero", "Zr", "Homing: on becoming true, the motor's current position is declared to be 0. Come to rest first — a moving motor cannot be zeroed. Wire a Button: drive the shaft onto your reference mark, tap, calibrated.", Access.Item, Requirement.MustExist).Set(new[] { false });
+        inputs.AddBoolean("Stop", "St", StopDescription, Access.Item, Requirement.MustExist).Set(new[] { false });
     }
 
     protected override void AddOutputs(OutputAdder outputs)
