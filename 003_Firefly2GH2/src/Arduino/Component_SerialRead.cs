@@ -127,7 +127,7 @@ public sealed class Component_SerialRead : Component
             // Stop the timer, or it would re-fault every tick.
             _streaming = false;
             HaltTimer();
-            access.AddError("Invalid baud rate.", $"The baud rate must be between {1200} and {1000000}.");
+            access.AddError("Invalid baud rate.", $"The baud rate must be between {SerialPortUtility.MinBaudRate} and {SerialPortUtility.MaxBaudRate}.");
             return;
         }
 
@@ -162,7 +162,7 @@ public sealed class Component_SerialRead : Component
         _fresh = false;
         if (AllMessages) {
             string[] drained = _stream.Drain(out int droppedCount);
-            if (droppedCount > 0) access.AddWarning("Message backlog overflowed.", $"More than {1000} messages queued between updates; the oldest {droppedCount} were dropped.");
+            if (droppedCount > 0) access.AddWarning("Message backlog overflowed.", $"More than {SerialTextStream.MaxQueue} messages queued between updates; the oldest {droppedCount} were dropped.");
             // When a batch was drained, the tail flag keeps ticks requesting until a later solve
             // drains nothing.
             _tailPending = drained.Length > 0;
