@@ -338,7 +338,7 @@ namespace Firefly2.GH2.Arduino
             access.SetTwig(1, _hold.Read(session, ourTargets, delta));
             // The board is never asked for faster than 10 ms; Commit applies the same floor, so
             // the text output matches what is declared.
-            var effectiveInterval = Math.Max(10, interval);
+            var effectiveInterval = Math.Max(Firmata2Protocol.MinReportIntervalMs, interval);
             var deltaNote = delta > 0 ? $" delta {delta}" : string.Empty;
             access.SetItem(0,
                 $"report {string.Join(",", ourTargets.Distinct())} every {effectiveInterval}{deltaNote}");
@@ -395,7 +395,7 @@ namespace Firefly2.GH2.Arduino
                 // Distinct and ordinal-sorted so the declared set stays the same whatever order
                 // the branches staged in, and duplicate pins across branches collapse.
                 var merged = stagedTargets.Distinct().OrderBy(t => t, StringComparer.Ordinal).ToArray();
-                var interval = Math.Max(10, _stagedInterval[session]);
+                var interval = Math.Max(Firmata2Protocol.MinReportIntervalMs, _stagedInterval[session]);
 
                 session.Declare(
                     InstanceId,

@@ -285,7 +285,7 @@ namespace Firefly2.GH2.Arduino
             string note = changeMode ? " delta 1" : string.Empty;
             // The text shows the rate the board will actually be asked for, floored at 10 ms to
             // match Commit; an interval of 0 prints as 10.
-            access.SetItem(0, $"report {string.Join(",", targets.Distinct())} every {Math.Max(10, intervalMs)}{note}");
+            access.SetItem(0, $"report {string.Join(",", targets.Distinct())} every {Math.Max(Firmata2Protocol.MinReportIntervalMs, intervalMs)}{note}");
             // An interval of 0 means as fast as possible, which for the timer is 2 ms (about 500
             // Hz), not zero. The fastest branch of the solution sets the poll.
             TimeSpan poll = TimeSpan.FromMilliseconds(intervalMs <= 0 ? FastestIntervalMs : intervalMs);
@@ -359,7 +359,7 @@ namespace Firefly2.GH2.Arduino
                     .ToArray();
 
                 // The board is never asked for less than 10 ms, whatever the staged interval.
-                int everyMs = Math.Max(10, _stagedInterval[session]);
+                int everyMs = Math.Max(Firmata2Protocol.MinReportIntervalMs, _stagedInterval[session]);
                 session.Declare(InstanceId, assignments, new ReportNeed(targets, everyMs, _stagedDelta[session]));
                 Watch(session);
                 _committedNeeds[session] = (targets, _stagedDelta[session]);
