@@ -56,7 +56,7 @@ public sealed class Component_ConnectBoard : ModularComponent
         inputs.RegularAdder.Add(new Param_SerialPort(), Requirement.MustExist);
         var baud = inputs.AddHiddenInteger("Baud", "Bd",
             "The baud rate in bits per second. Leave at 115200 unless you changed BAUD in the Firefly Firmata sketch.", "Serial", Swatch.Yellow4,
-            Access.Item, Requirement.MustExist).Set(115200);
+            Access.Item, Requirement.MustExist).Set(Firmata2Protocol.BaudRate);
         foreach (var rate in new[] { 9600, 19200, 38400, 57600, 115200, 230400, 250000, 1000000 })
             baud.Presets.Add(rate.ToString(), $"{rate} bits per second.", rate);
         // Input 2 is the Baud input added just above.
