@@ -111,7 +111,7 @@ public sealed class Component_AnalogWrite : Component
             }
         }
 
-        access.GetItem(0, out string sessionsText);
+        access.GetItem(0, out string boardName);
         var pins = Array.Empty<int>();
         if (access.GetTwig(1, out Twig<int> pinTwig) && pinTwig is not null)
             pins = pinTwig.ToItemArray(ToArrayMethod.SkipNulls);
@@ -119,15 +119,15 @@ public sealed class Component_AnalogWrite : Component
         if (access.GetTwig(2, out Twig<int> valueTwig) && valueTwig is not null)
             values = valueTwig.ToItemArray(ToArrayMethod.SkipNulls);
 
-        if (string.IsNullOrWhiteSpace(sessionsText))
+        if (string.IsNullOrWhiteSpace(boardName))
         {
             access.AddWarning("No board.", "Connect one to the Board input, or right-click it to pick a connected one.");
             return;
         }
-        var session = BoardSessionManager.Find(sessionsText, Document);
+        var session = BoardSessionManager.Find(boardName, Document);
         if (session is null)
         {
-            access.AddWarning("Board not connected.", $"The board on {sessionsText} is not connected.");
+            access.AddWarning("Board not connected.", $"The board on {boardName} is not connected.");
             RequestRetry();
             return;
         }
