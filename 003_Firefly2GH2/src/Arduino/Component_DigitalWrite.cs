@@ -97,7 +97,7 @@ public sealed class Component_DigitalWrite : Component
             }
         }
 
-        access.GetItem<string>(0, out string box);
+        access.GetItem<string>(0, out string boardName);
         int[] pins = Array.Empty<int>();
         if (access.GetTwig<int>(1, out Twig<int> pinTwig) && pinTwig is not null)
             pins = pinTwig.ToItemArray(ToArrayMethod.TrimAll);
@@ -105,13 +105,13 @@ public sealed class Component_DigitalWrite : Component
         if (access.GetTwig<bool>(2, out Twig<bool> valueTwig) && valueTwig is not null)
             values = valueTwig.ToItemArray(ToArrayMethod.TrimAll);
 
-        if (string.IsNullOrWhiteSpace(box)) {
+        if (string.IsNullOrWhiteSpace(boardName)) {
             access.AddWarning("No board.", "Connect one to the Board input, or right-click it to pick a connected one.");
             return;
         }
-        BoardSession session = BoardSessionManager.Find(box, Document);
+        BoardSession session = BoardSessionManager.Find(boardName, Document);
         if (session is null) {
-            access.AddWarning("Board not connected.", "The board on " + box + " is not connected.");
+            access.AddWarning("Board not connected.", "The board on " + boardName + " is not connected.");
             RequestRetry();
             return;
         }
@@ -143,8 +143,8 @@ public sealed class Component_DigitalWrite : Component
         // true,false give d2=1 d3=0 d4=0.
         for (int i = 0; i < claims.Length; i++) pairs[i] = new KeyValuePair<string, int>(claims[i], values[Math.Min(i, values.Length - 1)] ? 1 : 0);
         lock (_gate) {
-            if (!_stagedPairs.TryGetValue(session, out List<KeyValuePair<string, int>> trio)) _stagedPairs[session] = trio = new List<KeyValuePair<string, int>>();
-            trio.AddRange(pairs);
+            if (!_stagedPairs.TryGetValue(session, out List<KeyValuePair<string, int>> stagedPairs)) _stagedPairs[session] = stagedPairs = new List<KeyValuePair<string, int>>();
+            stagedPairs.AddRange(pairs);
         }
         access.SetItem(0, "set " + string.Join(" ", pairs.Select(p => $"{p.Key}={p.Value}")));
     }
