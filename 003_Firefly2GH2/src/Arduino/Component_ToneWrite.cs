@@ -126,7 +126,7 @@ namespace Firefly2.GH2.Arduino
                 }
             }
 
-            access.GetItem(0, out string? boardPattern);
+            access.GetItem(0, out string? boardName);
 
             int[] pins = Array.Empty<int>();
             if (access.GetTwig(1, out Twig<int> pinTwig) && pinTwig != null)
@@ -153,16 +153,16 @@ namespace Firefly2.GH2.Arduino
                 freshFireThisSolve = trigger && !_lastTrigger;
             }
 
-            if (string.IsNullOrWhiteSpace(boardPattern))
+            if (string.IsNullOrWhiteSpace(boardName))
             {
                 access.AddWarning("No board.", "Connect one to the Board input, or right-click it to pick a connected one.");
                 return;
             }
 
-            var session = BoardSessionManager.Find(boardPattern!, Document);
+            var session = BoardSessionManager.Find(boardName!, Document);
             if (session == null)
             {
-                access.AddWarning("Board not connected.", $"The board on {boardPattern} is not connected.");
+                access.AddWarning("Board not connected.", $"The board on {boardName} is not connected.");
                 // Re-solves after one second, and again on each later solve, until the board is
                 // found.
                 RequestRetry();
@@ -371,7 +371,7 @@ namespace Firefly2.GH2.Arduino
                 string line = string.Join(" ", pairs.Select(p => $"{p.Key}={p.Value}"));
                 // The resend is skipped only when both the line text and the session generation
                 // match the last write. A new generation forces the same line out again.
-                if (_lastPairs.TryGetValue(session, out var tone) && tone == line
+                if (_lastPairs.TryGetValue(session, out var lastLine) && lastLine == line
                     && _lastGeneration.TryGetValue(session, out var lastGeneration) && lastGeneration == session.Generation)
                 {
                     continue;
