@@ -99,9 +99,8 @@ namespace Firefly2.GH2.Arduino
             interval.Set(DefaultIntervalMs);
 
                     interval.Presets.Add("As fast as possible", "Sample whenever new data arrives (floored to a UI-safe rate).", 0);
-                    int[] ms1 = new[] { 10, 20, DefaultIntervalMs, 50, 100, 200, 500, 1000, 2000, 5000 };
-                    foreach (int v in ms1)
-                        interval.Presets.Add($"{v} ms", $"Sample every {v} milliseconds.", v);
+                    foreach (int ms in new[] { 10, 20, DefaultIntervalMs, 50, 100, 200, 500, 1000, 2000, 5000 })
+                        interval.Presets.Add($"{ms} ms", $"Sample every {ms} milliseconds.", ms);
 
                     var pullup = inputs.AddHiddenBoolean(
                         "Pullup",
@@ -314,8 +313,7 @@ namespace Firefly2.GH2.Arduino
                 // the old solution's staging.
                 _stagingSolution = default;
 
-                bool completed = e.Solution.Phase == SolutionPhase.Completed;
-                if (completed)
+                if (e.Solution.Phase == SolutionPhase.Completed)
                     Commit(); // an errored or canceled solve must not declare anything
 
                 // Cleared whether or not anything was committed, so nothing staged leaks into the
