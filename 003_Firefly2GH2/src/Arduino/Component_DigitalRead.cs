@@ -253,14 +253,14 @@ namespace Firefly2.GH2.Arduino
                     : new PinAssignment(t, "din", Array.Empty<string>())));
                 // Several components on one board share one report, so the smallest interval wins:
                 // 50 ms and 20 ms stage as 20 ms.
-                _stagedInterval[session] = _stagedInterval.TryGetValue(session, out int i)
-                    ? Math.Min(i, intervalMs)
+                _stagedInterval[session] = _stagedInterval.TryGetValue(session, out int soFar)
+                    ? Math.Min(soFar, intervalMs)
                     : intervalMs;
                 int stagedDelta = changeMode ? 1 : 0;
                 // Delta 1 survives only if every staging for the session asked for it; one By
                 // Interval staging (0) turns the whole session to 0.
-                _stagedDelta[session] = _stagedDelta.TryGetValue(session, out int d)
-                    ? (d <= 0 || stagedDelta <= 0 ? 0 : Math.Min(d, stagedDelta))
+                _stagedDelta[session] = _stagedDelta.TryGetValue(session, out int soFarDelta)
+                    ? (soFarDelta <= 0 || stagedDelta <= 0 ? 0 : Math.Min(soFarDelta, stagedDelta))
                     : stagedDelta;
             }
 
@@ -388,13 +388,13 @@ namespace Firefly2.GH2.Arduino
             // entirely and does not re-arm the timer; the requested solve re-arms it through Process.
             if (_retryQueued && (!_streaming || DateTime.UtcNow >= _retryDue))
             {
-                Document? restored = Document;
-                if (restored == null)
+                Document? document = Document;
+                if (document == null)
                     return;
                 // Cleared only once a document exists, so a tick with no document keeps the retry
                 // pending for the next timer trigger.
                 _retryQueued = false;
-                ReSolveCoordinator.For(restored).Request(this);
+                ReSolveCoordinator.For(document).Request(this);
                 return;
             }
             if (!_streaming)
