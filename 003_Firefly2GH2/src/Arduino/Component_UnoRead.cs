@@ -67,9 +67,9 @@ namespace Firefly2.GH2.Arduino
 
             var interval = inputs.AddInteger("Interval", "Iv", "Milliseconds between updates. 0 = update as fast as data arrives.", "Serial", Swatch.Yellow6, Access.Item, Requirement.MayBeMissing).Set(DefaultIntervalMs);
             interval.Presets.Add("As fast as possible", "Update whenever new data arrives (floored to a UI-safe rate).", 0);
-            foreach (int rate in new[] { 10, 20, DefaultIntervalMs, 50, 100, 200, 500, 1000, 2000, 5000 })
+            foreach (int ms in new[] { 10, 20, DefaultIntervalMs, 50, 100, 200, 500, 1000, 2000, 5000 })
             {
-                interval.Presets.Add($"{rate} ms", $"Update every {rate} milliseconds.", rate);
+                interval.Presets.Add($"{ms} ms", $"Update every {ms} milliseconds.", ms);
             }
 
             inputs[2].CustomValues.Set("__icon", "BaudRate");
