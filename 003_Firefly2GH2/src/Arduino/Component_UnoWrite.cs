@@ -61,8 +61,8 @@ namespace Firefly2.GH2.Arduino
                                  .Set(DefaultBaud);
             // Presets only offer choices; any typed value is still checked by IsValidBaudRate in
             // Process.
-            foreach (var b in new[] { 9600, 19200, 38400, 57600, 115200, 230400, 250000, 1000000 })
-                baudRate.Presets.Add($"{b}", $"{b} bits per second.", b);
+            foreach (var rate in new[] { 9600, 19200, 38400, 57600, 115200, 230400, 250000, 1000000 })
+                baudRate.Presets.Add($"{rate}", $"{rate} bits per second.", rate);
             
 
             // One value picker per supported output pin, in display order.
