@@ -73,7 +73,7 @@ public abstract class StepperComponentBase : Component
     /// stays pending. Requests go through the per-document coordinator rather than expiring the
     /// component from the timer thread.
     /// </summary>
-    private void RetryTick(object? state) { if (!_retryQueued) return; Document d = Document!; if (d == null) return; _retryQueued = false; ReSolveCoordinator.For(d).Request(this); }
+    private void RetryTick(object? state) { if (!_retryQueued) return; Document? document = Document; if (document == null) return; _retryQueued = false; ReSolveCoordinator.For(document).Request(this); }
 
     /// <summary>Whether the targets are absolute positions rather than relative step counts.</summary>
     private protected abstract bool Absolute { get; }
@@ -252,7 +252,7 @@ public abstract class StepperComponentBase : Component
         SetExtraOutputs(access, session, motor);
     }
 
-    private void OnSolutionStopped(object? s, SolutionEventArgs e)
+    private void OnSolutionStopped(object? sender, SolutionEventArgs e)
     {
         lock (_gate)
         {
