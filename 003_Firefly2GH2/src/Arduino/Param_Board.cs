@@ -44,14 +44,14 @@ namespace Firefly2.GH2.Arduino
                 Presets.Clear();
                 // Sorted case-insensitively by port so the preset order is stable between
                 // rebuilds.
-                foreach (var s in BoardSessionManager.ActiveSessions.OrderBy(s => s.PortName, StringComparer.OrdinalIgnoreCase))
+                foreach (var session in BoardSessionManager.ActiveSessions.OrderBy(s => s.PortName, StringComparer.OrdinalIgnoreCase))
                 {
-                    var id = s.Protocol.Identity;
+                    var id = session.Protocol.Identity;
                     // A null Identity means the session has not yet reported what board it is.
-                    string v = id == null ? s.PortName + " (connecting…)" : $"{s.PortName} ({id.DisplayName})";
+                    string label = id == null ? session.PortName + " (connecting…)" : $"{session.PortName} ({id.DisplayName})";
                     // The preset value is the bare port name; the board name shown is only the
                     // label.
-                    Presets.Add(v, "Board currently connected in this session.", s.PortName);
+                    Presets.Add(label, "Board currently connected in this session.", session.PortName);
                 }
             }
             catch { /* the serial stack failed to load */ }
