@@ -57,17 +57,17 @@ public sealed class ReSolveCoordinator
     }
 
     /// <summary>
-    /// Marks <paramref name="obj"/> for re-computation and records that the document needs a
+    /// Marks <paramref name="component"/> for re-computation and records that the document needs a
     /// resolve pass. Safe to call from any thread.
     /// </summary>
-    public void Request(IDocumentObject? obj)
+    public void Request(IDocumentObject? component)
     {
         // Null requests are ignored rather than queued.
-        if (obj is null) return;
+        if (component is null) return;
 
         lock (_gate)
         {
-            _pending.Add(obj);
+            _pending.Add(component);
             TryKick();
         }
     }
@@ -90,7 +90,7 @@ public sealed class ReSolveCoordinator
         {
             // Flag every component that reported since the last pass, then start ONE
             // resolve.
-            foreach (IDocumentObject obj in _pending) obj.Expire();
+            foreach (IDocumentObject component in _pending) component.Expire();
             // Cleared before Start, so the set only holds reports that no started pass has covered
             // yet.
             _pending.Clear();
