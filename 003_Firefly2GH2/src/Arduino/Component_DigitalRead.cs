@@ -99,9 +99,8 @@ namespace Firefly2.GH2.Arduino
             interval.Set(DefaultIntervalMs);
 
                     interval.Presets.Add("As fast as possible", "Sample whenever new data arrives (floored to a UI-safe rate).", 0);
-                    int[] ms1 = new[] { 10, 20, DefaultIntervalMs, 50, 100, 200, 500, 1000, 2000, 5000 };
-                    foreach (int v in ms1)
-                        interval.Presets.Add($"{v} ms", $"Sample every {v} milliseconds.", v);
+                    foreach (int ms in new[] { 10, 20, DefaultIntervalMs, 50, 100, 200, 500, 1000, 2000, 5000 })
+                        interval.Presets.Add($"{ms} ms", $"Sample every {ms} milliseconds.", ms);
 
                     var pullup = inputs.AddHiddenBoolean(
                         "Pullup",
@@ -254,14 +253,14 @@ namespace Firefly2.GH2.Arduino
                     : new PinAssignment(t, "din", Array.Empty<string>())));
                 // Several components on one board share one report, so the smallest interval wins:
                 // 50 ms and 20 ms stage as 20 ms.
-                _stagedInterval[session] = _stagedInterval.TryGetValue(session, out int i)
-                    ? Math.Min(i, intervalMs)
+                _stagedInterval[session] = _stagedInterval.TryGetValue(session, out int soFar)
+                    ? Math.Min(soFar, intervalMs)
                     : intervalMs;
                 int stagedDelta = changeMode ? 1 : 0;
                 // Delta 1 survives only if every staging for the session asked for it; one By
                 // Interval staging (0) turns the whole session to 0.
-                _stagedDelta[session] = _stagedDelta.TryGetValue(session, out int d)
-                    ? (d <= 0 || stagedDelta <= 0 ? 0 : Math.Min(d, stagedDelta))
+                _stagedDelta[session] = _stagedDelta.TryGetValue(session, out int soFarDelta)
+                    ? (soFarDelta <= 0 || stagedDelta <= 0 ? 0 : Math.Min(soFarDelta, stagedDelta))
                     : stagedDelta;
             }
 
@@ -285,7 +284,7 @@ namespace Firefly2.GH2.Arduino
             string note = changeMode ? " delta 1" : string.Empty;
             // The text shows the rate the board will actually be asked for, floored at 10 ms to
             // match Commit; an interval of 0 prints as 10.
-            access.SetItem(0, $"report {string.Join(",", targets.Distinct())} every {Math.Max(10, intervalMs)}{note}");
+            access.SetItem(0, $"report {string.Join(",", targets.Distinct())} every {Math.Max(Firmata2Protocol.MinReportIntervalMs, intervalMs)}{note}");
             // An interval of 0 means as fast as possible, which for the timer is 2 ms (about 500
             // Hz), not zero. The fastest branch of the solution sets the poll.
             TimeSpan poll = TimeSpan.FromMilliseconds(intervalMs <= 0 ? FastestIntervalMs : intervalMs);
@@ -314,8 +313,7 @@ namespace Firefly2.GH2.Arduino
                 // the old solution's staging.
                 _stagingSolution = default;
 
-                bool completed = e.Solution.Phase == SolutionPhase.Completed;
-                if (completed)
+                if (e.Solution.Phase == SolutionPhase.Completed)
                     Commit(); // an errored or canceled solve must not declare anything
 
                 // Cleared whether or not anything was committed, so nothing staged leaks into the
@@ -359,7 +357,7 @@ namespace Firefly2.GH2.Arduino
                     .ToArray();
 
                 // The board is never asked for less than 10 ms, whatever the staged interval.
-                int everyMs = Math.Max(10, _stagedInterval[session]);
+                int everyMs = Math.Max(Firmata2Protocol.MinReportIntervalMs, _stagedInterval[session]);
                 session.Declare(InstanceId, assignments, new ReportNeed(targets, everyMs, _stagedDelta[session]));
                 Watch(session);
                 _committedNeeds[session] = (targets, _stagedDelta[session]);
@@ -390,13 +388,13 @@ namespace Firefly2.GH2.Arduino
             // entirely and does not re-arm the timer; the requested solve re-arms it through Process.
             if (_retryQueued && (!_streaming || DateTime.UtcNow >= _retryDue))
             {
-                Document? restored = Document;
-                if (restored == null)
+                Document? document = Document;
+                if (document == null)
                     return;
                 // Cleared only once a document exists, so a tick with no document keeps the retry
                 // pending for the next timer trigger.
                 _retryQueued = false;
-                ReSolveCoordinator.For(restored).Request(this);
+                ReSolveCoordinator.For(document).Request(this);
                 return;
             }
             if (!_streaming)

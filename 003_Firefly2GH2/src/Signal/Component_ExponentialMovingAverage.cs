@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,11 +43,11 @@ public sealed class Component_ExponentialMovingAverage : Component
             "The incoming value to smooth.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+        inputs.AddNumber(
             "Factor", "Fa",
             "The weight on the running history, 0.0-1.0 (clamped just below 1.0). Higher values smooth more and converge more slowly.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(0.9);
+            Requirement.MayBeMissing).Set(0.9);
     }
 
     protected override void AddOutputs(OutputAdder outputs)
@@ -58,14 +57,14 @@ public sealed class Component_ExponentialMovingAverage : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // The fallback 0.9 equals the parameter's default, so an unset factor smooths the same as
         // the untouched input.
-        if (!access.GetItem(1, out double factor)) factor = 0.9;                                        // 2: optional with fallback
+        if (!access.GetItem(1, out double factor)) factor = 0.9;                                        // optional with fallback
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.ExponentialSmoother());
         // The factor travels with every value, so changing it mid-stream alters the weighting
         // without discarding the running average.
-        access.SetItem(0, filter.Push(number, factor));                                                    // 3: assign outputs
+        access.SetItem(0, filter.Push(number, factor));                                                    // assign outputs
     }
 }

@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,11 +43,11 @@ public sealed class Component_MovingMedian : Component
             "The incoming value to filter.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<int>)inputs.AddInteger(
+        inputs.AddInteger(
             "Samples", "Sa",
             "The number of most-recent samples to take the median of (at least 1).",
             Access.Item,
-            Requirement.MayBeMissing)).Set(5);
+            Requirement.MayBeMissing).Set(5);
     }
 
     protected override void AddOutputs(OutputAdder outputs)
@@ -58,13 +57,13 @@ public sealed class Component_MovingMedian : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // The fallback of 5 samples equals the parameter's default.
-        if (!access.GetItem(1, out int samples)) samples = 5;                                              // 2: optional with fallback
+        if (!access.GetItem(1, out int samples)) samples = 5;                                              // optional with fallback
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.MedianFilter());
         // The sample count is passed on every call, so changing it resizes the window for the next
         // value rather than resetting it.
-        access.SetItem(0, filter.Push(number, samples));                                                   // 3: assign outputs
+        access.SetItem(0, filter.Push(number, samples));                                                   // assign outputs
     }
 }

@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,16 +43,16 @@ public sealed class Component_SchmittTrigger : Component
             "The incoming value to test.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+        inputs.AddNumber(
             "Low Threshold", "Lo",
             "The output drops to false when the input falls below this.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(400.0);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+            Requirement.MayBeMissing).Set(400.0);
+        inputs.AddNumber(
             "High Threshold", "Hi",
             "The output rises to true when the input climbs above this.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(600.0);
+            Requirement.MayBeMissing).Set(600.0);
     }
 
     protected override void AddOutputs(OutputAdder outputs)
@@ -63,15 +62,15 @@ public sealed class Component_SchmittTrigger : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // Both fallbacks equal the parameter defaults of 400 and 600. With those, an input of 500
         // keeps whichever state was last latched.
-        if (!access.GetItem(1, out double low)) low = 400.0;                                             // 2: optional with fallback
+        if (!access.GetItem(1, out double low)) low = 400.0;                                             // optional with fallback
         if (!access.GetItem(2, out double high)) high = 600.0;
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.SchmittTrigger());
         // The argument order is value, low, high, matching the inputs. The latched bool becomes
         // 0/1 for the integer output.
-        access.SetItem(0, filter.Push(number, low, high) ? 1 : 0);                                         // 3: assign outputs
+        access.SetItem(0, filter.Push(number, low, high) ? 1 : 0);                                         // assign outputs
     }
 }

@@ -3,7 +3,6 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.Parameters;
-using Parameters = Grasshopper2.Parameters;
 
 namespace Firefly2.GH2.Signal;
 
@@ -44,11 +43,11 @@ public sealed class Component_SlewRateLimit : Component
             "The incoming value to limit.",
             Access.Item,
             Requirement.MustExist);
-        ((Parameters.Parameter<double>)inputs.AddNumber(
+        inputs.AddNumber(
             "Max Step", "Ms",
             "The largest change the output may make per update, in the input's own units.",
             Access.Item,
-            Requirement.MayBeMissing)).Set(10.0);
+            Requirement.MayBeMissing).Set(10.0);
     }
 
     protected override void AddOutputs(OutputAdder outputs)
@@ -58,13 +57,13 @@ public sealed class Component_SlewRateLimit : Component
 
     protected override void Process(IDataAccess access)
     {
-        if (!access.GetItem(0, out double number)) return;                                                 // 1: required data
+        if (!access.GetItem(0, out double number)) return;                                                 // required data
         // The fallback 10.0 equals the parameter's default step.
-        if (!access.GetItem(1, out double maxStep)) maxStep = 10.0;                                      // 2: optional with fallback
+        if (!access.GetItem(1, out double maxStep)) maxStep = 10.0;                                      // optional with fallback
 
         var filter = _filters.GetOrAdd(access.Index, _ => new global::Firefly2.Signal.SlewRateLimiter());
         // The step applies per processed value, not per second. From 0 toward 35 with step 10, the
         // output goes 10, 20, 30, 35.
-        access.SetItem(0, filter.Push(number, maxStep));                                                   // 3: assign outputs
+        access.SetItem(0, filter.Push(number, maxStep));                                                   // assign outputs
     }
 }
